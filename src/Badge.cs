@@ -37,15 +37,15 @@ namespace TelroRel
             Children.Add(box);
             // Box and label both fill the whole badge through proportional bounds (0,0,1,1), so
             // they resize along with it.
-            SetLayoutBounds(box, new Rect(0, 0, 1, 1));
-            SetLayoutFlags(box, AbsoluteLayoutFlags.All);
+            AbsoluteLayout.SetLayoutBounds(box, new Rect(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(box, AbsoluteLayoutFlags.All);
             // Text colour is read once at construction; a later colour change does not affect
             // existing badges.
             Label = new Label { TextColor = AppColors.BadgeTextColor, FontSize = fontSize, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center };
             Label.SetBinding(Label.TextProperty, new Binding(nameof(Text), BindingMode.OneWay, source: this));
             Children.Add(Label);
-            SetLayoutBounds(Label, new Rect(0, 0, 1, 1));
-            SetLayoutFlags(Label, AbsoluteLayoutFlags.All);
+            AbsoluteLayout.SetLayoutBounds(Label, new Rect(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(Label, AbsoluteLayoutFlags.All);
 
             // The width binding overrides the WidthRequest set above whenever Text changes; the
             // base width is captured first.

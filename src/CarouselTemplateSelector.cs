@@ -1,7 +1,4 @@
 using System.Windows.Input;
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Markup;
 using Microsoft.Maui.Controls;
 using System.Text.Json;
 

@@ -1,10 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Markup;
 using Microsoft.Maui.Controls.Shapes;
-using TelroRel.Resources.Languages;
 
 namespace TelroRel;
 

@@ -8,4 +8,5 @@ public class Config
     public static bool SwitchDarkMode = true;
     public static string Url = "https://portal.example/member-association/";
     public static string Font = "";
+    public static MauiApp MauiApp;
 }

@@ -1,6 +1,4 @@
 using CommunityToolkit.Maui.Behaviors;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui.Controls.Shapes;
 using System;
 
@@ -134,7 +132,7 @@ namespace TelroRel {
                 grid.Add(badge, 2, 0);
                 Grid.SetRowSpan(icon, 2);
                 Grid.SetRowSpan(badge, 2);
-                grid.SetBinding(BackgroundColorProperty, new Binding("selectedcolor"));
+                grid.SetBinding(VisualElement.BackgroundColorProperty, new Binding("selectedcolor"));
                 SwipeView swipeView = new SwipeView();
                 // Three right-hand swipe items. Item i binds swipecolor{i}c, swipecaption{i},
                 // swipecommand{i} and swipevisible{i} on the row's item.
@@ -142,7 +140,7 @@ namespace TelroRel {
                     SwipeItemView swipeItemView = new SwipeItemView();
                     Label lbl = new Label();
                     Frame f = new Frame { Content = lbl, CornerRadius = 30 };
-                    f.SetBinding(BackgroundColorProperty, "swipecolor" + i.ToString() + "c");
+                    f.SetBinding(VisualElement.BackgroundColorProperty, "swipecolor" + i.ToString() + "c");
                     lbl.SetBinding(Label.TextProperty, "swipecaption" + i.ToString());
                     swipeItemView.Content = f;
                     swipeItemView.Command = new Command((par) => {
@@ -161,7 +159,7 @@ namespace TelroRel {
                                 caption.Text = lixx.caption;
                             if(lixx != null && lixx.details != null)
                                 details.Text = lixx.details;
-                            if(lixx != null && lixx.captioncolor != null)
+                            if(lixx != null && lixx.color != null)
                                 caption.TextColor = LayoutPage.GetItemColor(lixx.color, AppColors.Text);
                             if(lixx != null && lixx.icon != null)
                                 icon.Source = lixx.icon;
@@ -179,7 +177,7 @@ namespace TelroRel {
                         });
                     });
                     swipeItemView.SetBinding(SwipeItemView.CommandParameterProperty, "swipecommand" + i.ToString());
-                    swipeItemView.SetBinding(IsVisibleProperty, "swipevisible" + i.ToString());
+                    swipeItemView.SetBinding(VisualElement.IsVisibleProperty, "swipevisible" + i.ToString());
                     swipeView.RightItems.Add(swipeItemView);
                 }
                 // The swipe closes as soon as an item is tapped, before the web service answers.

@@ -19,7 +19,7 @@ namespace TelroRel
             var navpage = new NavigationPage(page);
             navpage.Popped += Navpage_Popped;
             if (noheader)
-                NavigationPage.SetHasNavigationBar(navpage, false);
+                NavigationPage.SetHasNavigationBar(page, false);
             navpage.BackgroundColor = AppColors.Back;
             navpage.BarBackgroundColor = AppColors.TitleBack;
             navpage.BarTextColor = AppColors.TitleText;
@@ -83,7 +83,7 @@ namespace TelroRel
                     e.Cancel = true;
                 }
                 else
-                    first = true;
+                    first = false;
             };
             return v;
         }

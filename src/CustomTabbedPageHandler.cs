@@ -1,11 +1,9 @@
 using Google.Android.Material.BottomNavigation;
 using Microsoft.Extensions.Primitives;
-using Microsoft.Maui.Controls.Handlers.Compatibility;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Handlers;
 using ZXing.QrCode.Internal;
-using static Android.Text.Style.TtsSpan;
 
 namespace TelroRel;
 

@@ -93,6 +93,7 @@ namespace TelroRel
 						// photo can be posted later. Dictionary.Add throws when the same name is
 						// used twice on one page.
 						if (ctl.action == "#bildauswahl" || ctl.action == "#camera") {
+							postFields.Add(ctl.name + "name", new Entry());
 							postFields.Add(ctl.name, new Entry());
 							string foto = (fields != null && fields.ContainsKey(ctl.name)) ? fields[ctl.name] : "";
 							Image image = new Image();
@@ -226,7 +227,7 @@ namespace TelroRel
 							postFields.Add(ctl.name + "name", new Entry { Text = filename });
 							postFields.Add(ctl.name, new Entry { Text = Convert.ToBase64String(bytearray.ToArray()) });
 							
-							img = GetImage(new Uri(url), null, "Chat-Bilder", filename);
+							img = GetImage(new Uri(url), null, "Chat-Bilder", filename, 0);
 							if (string.IsNullOrEmpty(image) == false	&& string.IsNullOrEmpty(ctl.name) == false && !fotoimages.ContainsKey(ctl.name)) fotoimages.Add(ctl.name, img);
 
 							
@@ -409,7 +410,7 @@ namespace TelroRel
 					}
 					// Sections
 					else if (ctl.type.StartsWith("section")) {
-						AddLayout(Controls.GetSection(ctl), false, false);
+						AddLayout(Controls.GetSection(ctl, true), false, false);
 					}
 					// Camera
 					else if (ctl.type == "camera") {
@@ -602,7 +603,7 @@ namespace TelroRel
 						grid.Add(lbl, 0, 1);
 
 						// With no current layout the zoom grid replaces the whole page content.
-						if (currentLayout == null) ((Page as ContentPage).Content = grid);
+						if (currentLayout == null) (Page as ContentPage).Content = grid;
 						else AddLayout(grid, true);
 					}
 					// Image
@@ -1253,7 +1254,7 @@ namespace TelroRel
 					else if (ctl.type.StartsWith("chat")) {
                         // A suffix sets how many chat entries load at first, e.g. "chat20" shows
                         // the last 20 entries; a bare "chat" shows all. The "older" button exists
-                        // only with a chunk size, yet the reply handler below uses it either way.
+                        // only with a chunk size.
                         chatChunkSize = ctl.type.Length > 4 ? Convert.ToInt32(ctl.type.Substring(4)) : 0;
 						chatInsert = 0;
 						if (chatChunkSize > 0) {
@@ -1328,7 +1329,7 @@ namespace TelroRel
 											}
 										}
 									}
-									chatBtn.IsEnabled = false;
+									chatBtn?.IsEnabled = false;
 									// When a start entry was found it becomes the first shown row,
 									// so the scroll target is row 0.
 									if (scroll >= 0) {
@@ -1338,11 +1339,11 @@ namespace TelroRel
 									chatItems = new List<ChatItem>();
 									for (int i = chatPos; i < chatDaten.Count; i++)
 										ChatAddRow(chatDaten[i], ref datum);
-									chatBtn.IsVisible = chatPos > 0;
-									chatBtnLabel.Text = "ältere laden (" + chatPos.ToString() + ")";
+									chatBtn?.IsVisible = chatPos > 0;
+									chatBtnLabel?.Text = "ältere laden (" + chatPos.ToString() + ")";
 									chat.ItemsSource = chatItems;
 										
-									chatBtn.IsEnabled = true;
+									chatBtn?.IsEnabled = true;
 										if (scroll == -1) ScrollToListViewEnd();
 										else ScrollToListViewPos(scroll);
 										if (ungelesen) main.RefreshBadges(false, true);

@@ -4,18 +4,13 @@ using System.Web;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
-using CommunityToolkit.Maui.Markup;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
 using SkiaSharp;
-using SkiaSharp.Views.Maui.Controls;
 using System.ComponentModel;
-using CommunityToolkit.Maui.Converters;
-using Plugin.LatestVersionCompat;
 using Newtonsoft.Json;
 using Microsoft.Maui.Devices.Sensors;
 using System.ComponentModel.Design;
-using CommunityToolkit.Maui.Animations;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -558,7 +553,7 @@ namespace TelroRel
             if (field is Switch) return ((field as Switch).IsToggled ? "1" : "");
             if (field is EntryCell) return (field as EntryCell).Text;
             if (field is SearchBar) return (field as SearchBar).Text;
-            if (field is DatePicker ) return ((field as DatePicker).Date.ToString("dd.MM.yyyy"));
+            if (field is DatePicker ) return ((field as DatePicker).Date.Value.ToString("dd.MM.yyyy"));
             return "";
         }
 

@@ -10,10 +10,6 @@ using System.Web;
 using System.Text.Json;
 using System;
 using SkiaSharp;
-using CommunityToolkit.Maui.Markup;
-using CommunityToolkit.Maui.Core;
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Extensions;
 
 namespace TelroRel
 {
@@ -96,10 +92,10 @@ namespace TelroRel
                 if (Common.IsPush())
                 {
                     await Page.Navigation.PopAsync();
-                    // Only the first list view of this page is reloaded on the parent.
-                    if (parent != null && listviews != null)
+                    // Only the first list view of the parent is reloaded.
+                    if (parent != null && parent.listviews != null)
                     {
-                        parent.ListViewWebservice(listviews[0], null, true);
+                        parent.ListViewWebservice(parent.listviews[0], null, true);
                     }
                 }
                 else
@@ -146,7 +142,7 @@ namespace TelroRel
             {
                 main.Logout();
             }
-            else if (action == "#bildauswahl" || action == "#fileauswahl" || action == "#multiauswahlfile")
+            else if (action == "#bildauswahl" || action == "#fileauswahl" || action == "#videoauswahl" || action == "#multiauswahlfile")
             {
                 ShowWaiting(true);
                 FileResult result = null;
@@ -190,9 +186,7 @@ namespace TelroRel
                             videos[ctl.name].Source = "";
                             videos[ctl.name].IsVisible = false;
                         }
-                        // This indexer assumes every control using this action has an image entry.
-                        // The ContainsKey check only guards the line that shows the preview.
-                        fotoimages[ctl.name].Source = "";
+                        if (fotoimages.ContainsKey(ctl.name)) fotoimages[ctl.name].Source = "";
                         if (ctl != null && fotoimages.ContainsKey(ctl.name) && action == "#bildauswahl")
                         {
                             fotoimages[ctl.name].IsVisible = true;

@@ -1,8 +1,4 @@
 using System;
-using CommunityToolkit.Maui.Behaviors;
-using CommunityToolkit.Maui.Converters;
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Maui.Views;
 using FFImageLoading.Maui;
 using System.Diagnostics;

@@ -1,6 +1,4 @@
-using CommunityToolkit.Maui.Media;
 using CommunityToolkit.Maui.Views;
-using FFImageLoading.Maui;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
@@ -8,7 +6,6 @@ using Microsoft.Maui.Networking;
 using Microsoft.Maui.Primitives;
 using System;
 using System.Reflection.Metadata;
-using WingTipsDIB;
 using Aspect = Microsoft.Maui.Aspect;
 using Grid = Microsoft.Maui.Controls.Grid;
 using Label = Microsoft.Maui.Controls.Label;
@@ -114,8 +111,8 @@ public partial class LayoutPage
                     frame.Padding = new Thickness(0);
                     frame.Content = lvMenu;
                     popup.Content = frame;
-                    popup.VerticalOptions = LayoutAlignment.Center;
-                    popup.HorizontalOptions = LayoutAlignment.Fill;
+                    popup.VerticalOptions = Microsoft.Maui.Primitives.LayoutAlignment.Center;
+                    popup.HorizontalOptions = Microsoft.Maui.Primitives.LayoutAlignment.Fill;
                     this.Page.ShowPopup(popup);
                 });
                 Page.ToolbarItems.Add(toolbarItemMore);

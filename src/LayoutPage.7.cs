@@ -1,5 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Core.Views;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Dispatching;
 using Newtonsoft.Json;
@@ -267,6 +265,7 @@ namespace TelroRel
             Button,
             Source,
             Edit,
+            Cut = Button,   // "camera" sendet das Foto sofort
         }
 
         public void UpdateGeoPos()

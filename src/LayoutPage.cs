@@ -1,16 +1,10 @@
 using CommunityToolkit.Maui.Behaviors;
-using CommunityToolkit.Maui.Converters;
-using CommunityToolkit.Maui.Core.Extensions;
-using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Maui.Views;
-using FFImageLoading;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Plugin.Fingerprint;
 using Color = Microsoft.Maui.Graphics.Color;
-using FFImageLoading.Maui;
 using static TelroRel.Common;
 
 #pragma warning disable 0414
@@ -164,7 +158,7 @@ namespace TelroRel
                     // built after the position is available.
                     if (!HasGeoPos && pageitem.webservice.Contains("geopos"))
                     {
-                        Common.GetGeoPos((result) => { InitWebservice(); });
+                        Common.GetGeoPos((result) => { Common.geopos = result; InitWebservice(); });
                     }
                     else
                     {
@@ -257,35 +251,33 @@ namespace TelroRel
                 {
                     Auswahl.extra5 = fields["extra5"];
                 }
-                // The keys extra6 to extra12 all write into extra5, so when several are present
-                // the last one in this order wins.
                 if (fields.ContainsKey("extra6"))
                 {
-                    Auswahl.extra5 = fields["extra6"];
+                    Auswahl.extra6 = fields["extra6"];
                 }
                 if (fields.ContainsKey("extra7"))
                 {
-                    Auswahl.extra5 = fields["extra7"];
+                    Auswahl.extra7 = fields["extra7"];
                 }
                 if (fields.ContainsKey("extra8"))
                 {
-                    Auswahl.extra5 = fields["extra8"];
+                    Auswahl.extra8 = fields["extra8"];
                 }
                 if (fields.ContainsKey("extra9"))
                 {
-                    Auswahl.extra5 = fields["extra9"];
+                    Auswahl.extra9 = fields["extra9"];
                 }
                 if (fields.ContainsKey("extra10"))
                 {
-                    Auswahl.extra5 = fields["extra10"];
+                    Auswahl.extra10 = fields["extra10"];
                 }
                 if (fields.ContainsKey("extra11"))
                 {
-                    Auswahl.extra5 = fields["extra11"];
+                    Auswahl.extra11 = fields["extra11"];
                 }
                 if (fields.ContainsKey("extra12"))
                 {
-                    Auswahl.extra5 = fields["extra12"];
+                    Auswahl.extra12 = fields["extra12"];
                 }
                 if (fields.ContainsKey("status"))
                 {

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Reflection.Metadata.Ecma335;
-using CommunityToolkit.Maui.Markup;
 using Microsoft.Maui.Graphics;
-using Plugin.Fingerprint;
 namespace TelroRel
 {
 	/// <summary>Dies ist die Hauptseite der App, alle anderen Seiten werden danach erzeugt</summary>
@@ -64,7 +62,7 @@ namespace TelroRel
             {
                 // Start errors are shown with the stack trace and also sent to the server.
                 DisplayAlert("Fehler", ex.Message + "\r\n" + ex.StackTrace, "OK");
-                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, null, null);
+                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, (Common.WebserviceDelegate)null, null);
             }
         }
         /// <summary>Prüft, ob zwischenzeitlich eine aktuelle Version im App-Store bereitsteht: 
@@ -242,7 +240,7 @@ namespace TelroRel
             newPage.Content = verticalStackLayout;
             // A web page always replaces the main page inside a new navigation page. It is not
             // pushed onto the current stack.
-            App.app.SetMainPage(Controls.CreateNavigationPage(newPage));
+            App.app.SetMainPage(Controls.CreateNavigationPage(newPage, null));
         }
         /// <summary>Zeigt eine Info-Seite an falls kein Zugriff (Token nicht vorhanden)</summary>
         public void NotAuth()
@@ -261,7 +259,7 @@ namespace TelroRel
         {
             // The logout call goes out while the old token is still set. Only after that is the
             // token cleared, stored, and the layout reloaded without it.
-            Common.CallWebservice("logout", null, null);
+            Common.CallWebservice("logout", (Common.WebserviceDelegate)null, null);
             App.token = ""; //disable the token
             Common.Write("token.txt", App.token);
             Common.CacheLoeschen("");
@@ -507,7 +505,7 @@ namespace TelroRel
             }
             catch (Exception ex)
             {
-                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, null, null);
+                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, (Common.WebserviceDelegate)null, null);
             }
 			// Any exception is reported to the server, and the caller receives null.
 			return null; //Error
@@ -757,7 +755,7 @@ namespace TelroRel
                         Common.geopos = result;
                         if (!string.IsNullOrEmpty(App.token))
                         {
-                            Common.CallWebservice("geopos&pos=" + Common.geopos, null, null);
+                            Common.CallWebservice("geopos&pos=" + Common.geopos, (Common.WebserviceDelegate)null, null);
                         }
                         if (App.layoutPage != null) App.layoutPage.UpdateGeoPos();
                     }

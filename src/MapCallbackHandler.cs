@@ -18,6 +18,6 @@ internal class MapCallbackHandler : Java.Lang.Object, IOnMapReadyCallback
     /// </summary>
     public void OnMapReady(GoogleMap googleMap)
     {
-        mapHandler.UpdateValue(nameof(Map.Pins));
+        mapHandler.UpdateValue(nameof(Microsoft.Maui.Controls.Maps.Map.Pins));
     }
 }

@@ -1,4 +1,3 @@
-using Microsoft.Maui.Controls.Handlers.Compatibility;
 using Microsoft.Maui.Controls.Maps;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Markup;
@@ -19,7 +18,7 @@ public static class MauiProgram
             .UseMauiCommunityToolkitMarkup()
             .UseMauiMaps().ConfigureMauiHandlers(handlers =>
             {
-                handlers.AddHandler<Map, CustomMapHandler>();
+                handlers.AddHandler<Microsoft.Maui.Controls.Maps.Map, CustomMapHandler>();
                 handlers.AddHandler<CustomTabbedPage, CustomTabbedPageHandler>();
             })
             .UseBarcodeReader()

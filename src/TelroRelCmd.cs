@@ -1,11 +1,8 @@
 using Android.App;
 using Android.Content;
 using Android.OS;
-using AndroidX.Core.Content;
-using Java.Interop;
 using Microsoft.Maui.Platform;
 using TelroRel;
-using Context = Android.Content.Context;
 using Path = System.IO.Path;
 
 [assembly: Microsoft.Maui.Controls.Dependency(typeof(TelroRelCmd))]
