@@ -28,12 +28,10 @@ public static class MauiProgram
             fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
             fonts.AddFont("MaterialIcons-Regular.ttf", "MaterialIcons");
         });
-        Config.MauiApp = builder.Build();
-
-
 #if DEBUG
 		builder.Logging.AddDebug();
 #endif
+        Config.MauiApp = builder.Build();
         return Config.MauiApp;
 
     }

@@ -31,7 +31,6 @@ namespace Android.OS
         O = 26,
         S = 31,
         Tiramisu = 33,
-        UpsideDownCake = 34,
         VanillaIceCream = 35
     }
 
@@ -49,9 +48,7 @@ namespace Android.Runtime
 {
     public enum JniHandleOwnership
     {
-        DoNotTransfer = 0,
-        TransferLocalRef = 1,
-        TransferGlobalRef = 2
+        DoNotTransfer = 0
     }
 
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
