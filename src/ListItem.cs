@@ -95,5 +95,11 @@ namespace TelroRel
         {
             return MemberwiseClone();
         }
+
+        // Picker ohne ItemDisplayBinding zeigen den Text des Eintrags
+        public override string ToString()
+        {
+            return caption;
+        }
     }
 }

@@ -17,7 +17,7 @@ public static partial class Ui
     public static string Tap(string target)
     {
         Collect();
-        var node = Find(target, n => n.Keys.Length > 0, n => n.Keys, out var error);
+        var node = Find(target, n => n.Keys.Length > 0 && n.Group == "", n => n.Keys, out var error);
         if (node == null) return error;
         for (var n = node; n != null; n = n.Up >= 0 ? nodes[n.Up] : null)
             if (n.Act != null) return n.Act();

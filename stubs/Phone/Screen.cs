@@ -22,11 +22,12 @@ namespace Phone;
 public static partial class Ui
 {
     // One thing on the screen: its line (or, when Inline, a part of the line before it), the texts the
-    // user names it by (Keys), what a tap on it does (Act; without one the tap goes up the Up chain).
+    // user names it by (Keys; fields are named and numbered apart, by Group), what a tap on it does (Act;
+    // without one the tap goes up the Up chain).
     class Node
     {
         public int Depth, Up = -1;
-        public string Pre = "", Post = "";
+        public string Pre = "", Post = "", Group = "";
         public string[] Keys = [];
         public Func<string> Act;
         public object El;
@@ -64,8 +65,8 @@ public static partial class Ui
             var n = nodes[i];
             var keys = n.Keys.Select(k =>
             {
-                int c = seen[k] = seen.GetValueOrDefault(k) + 1;
-                return Cut(k, 200) + (total.GetValueOrDefault(k) > 1 && c > 1 ? "#" + c : "");
+                int c = seen[n.Group + "\n" + k] = seen.GetValueOrDefault(n.Group + "\n" + k) + 1;
+                return Cut(k, 200) + (total.GetValueOrDefault(n.Group + "\n" + k) > 1 && c > 1 ? "#" + c : "");
             }).ToList();
             if (n.Hidden) continue;
             string text = n.Pre + string.Join(" · ", keys) + n.Post;
@@ -91,7 +92,7 @@ public static partial class Ui
     {
         var total = new Dictionary<string, int>();
         for (int i = from; i < nodes.Count && (from > 0 || popupStart < 0 || i < popupStart); i++)
-            foreach (var k in nodes[i].Keys) total[k] = total.GetValueOrDefault(k) + 1;
+            foreach (var k in nodes[i].Keys) total[nodes[i].Group + "\n" + k] = total.GetValueOrDefault(nodes[i].Group + "\n" + k) + 1;
         return total;
     }
 
@@ -104,7 +105,7 @@ public static partial class Ui
         var root = Application.Current?.Windows.FirstOrDefault()?.Page;
         if (root == null) { Line(0, "(kein Fenster)"); return; }
         var modals = root.Navigation.ModalStack;
-        if (modals.Count > 0) { Line(0, $"(modal über {root.Title ?? root.GetType().Name})"); Page(modals[^1], 0); }
+        if (modals.Count > 0) { Line(0, "(modal)"); Page(modals[^1], 0); }
         else Page(root, 0);
         if (Popup.Open.Count > 0)
         {
@@ -124,8 +125,9 @@ public static partial class Ui
                 break;
             case NavigationPage n:
                 var stack = n.Navigation.NavigationStack;
-                if (n.CurrentPage != null && NavigationPage.GetHasNavigationBar(n) && NavigationPage.GetHasNavigationBar(n.CurrentPage))
-                    Line(d, (stack.Count > 1 ? "← " : "") + "== " + string.Join(" › ", stack.Select(x => x.Title)) + " ==");
+                string titles = string.Join(" › ", stack.Select(x => x.Title).Where(t => !string.IsNullOrEmpty(t)));
+                if (n.CurrentPage != null && NavigationPage.GetHasNavigationBar(n) && NavigationPage.GetHasNavigationBar(n.CurrentPage) && (titles != "" || stack.Count > 1))
+                    Line(d, (stack.Count > 1 ? "← " : "") + (titles == "" ? "" : "== " + titles + " =="));
                 if (n.CurrentPage != null) Page(n.CurrentPage, d);
                 break;
             case TabbedPage t:
@@ -186,7 +188,7 @@ public static partial class Ui
             var tap = e is View v ? TapAct(v.GestureRecognizers, v) : null;
             switch (e)
             {
-                case TelroRel.Badge b: Add(d, up, "(", b.Text, ")", b); break;
+                case TelroRel.Badge b: Add(d, up, "(" + b.Text + ")", null, "", b); break;
                 case TelroRel.RatingBar r: Rating(r, d, up); break;
                 case Label l: LabelNode(l, d, up, tap); break;
                 case Button b:
@@ -205,7 +207,7 @@ public static partial class Ui
                 case Switch sw: Add(d, up, sw.IsToggled ? "[x] " : "[ ] ", partner ?? "Schalter", Off(sw), sw, Press(sw, partner, () => sw.IsToggled = !sw.IsToggled)); break;
                 case CheckBox cb: Add(d, up, cb.IsChecked ? "[x] " : "[ ] ", partner ?? "Kästchen", Off(cb), cb, Press(cb, partner, () => cb.IsChecked = !cb.IsChecked)); break;
                 case RadioButton rb: Add(d, up, rb.IsChecked ? "(•) " : "( ) ", rb.Content?.ToString(), Off(rb), rb, Press(rb, rb.Content?.ToString(), () => rb.IsChecked = true)); break;
-                case Image im: if (Src(im.Source) is { Length: > 0 } src) Add(d, up, "<", src, ">", im, tap); break;
+                case Image im: if (im.Source is not (null or FontImageSource)) Add(d, up, "<", Src(im.Source), ">", im, tap); break;
                 case WebView w: Add(d, up, "<Web ", WebText(w.Source), ">", w, tap); break;
                 case ActivityIndicator ai: if (ai.IsRunning) Line(d, "(lädt …)"); break;
                 case MediaElement me: Add(d, up, "<Video ", me.Source?.ToString(), ">", me, tap); break;
@@ -274,6 +276,10 @@ public static partial class Ui
         if (self) Kids(content, d + 1, r);
         else Walk(content, d + 1, r);
         inRow = was;
+        // Pictures that only decorate a row with text (icons, arrows) are not drawn; they can still be tapped.
+        var parts = nodes.Skip(r + 1).ToList();
+        if (parts.Any(n => n.El is not Image && n.Keys.Length > 0 && !n.Hidden))
+            foreach (var n in parts.Where(n => n.El is Image && n.Act == null)) n.Hidden = true;
     }
 
     static void LabelNode(Label l, int d, int up, Func<string> tap)
@@ -472,8 +478,11 @@ public static partial class Ui
 
     static void Line(int d, string text) => Add(new Node { Depth = d, Pre = text });
 
-    static void Field(int d, int up, string kind, string name, string value, VisualElement el) =>
-        Add(d, up, "[" + kind + (string.IsNullOrEmpty(name) ? "" : " "), name, ": " + Clean(value) + "]" + Off(el), el);
+    static void Field(int d, int up, string kind, string name, string value, VisualElement el) => Add(new Node
+    {
+        Depth = d, Up = up, Pre = "[" + kind + (string.IsNullOrEmpty(name) ? "" : " "), Keys = Key(name), Post = ": " + Clean(value) + "]" + Off(el),
+        El = el, Group = el is InputView ? "type" : el.GetType().Name,
+    });
 
     static string[] Key(string text) => string.IsNullOrWhiteSpace(text) ? [] : [Clean(text)];
 
@@ -490,7 +499,7 @@ public static partial class Ui
         null => "",
         FileImageSource f => Path.GetFileName(f.File ?? ""),
         UriImageSource u => u.Uri?.ToString(),
-        FontImageSource f => "Symbol " + f.Glyph,
+        FontImageSource f => $"Symbol {(int)(f.Glyph + " ")[0]:X4}",
         StreamImageSource => "Bilddaten",
         _ => source.ToString(),
     };
