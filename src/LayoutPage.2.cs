@@ -1058,7 +1058,7 @@ namespace TelroRel
 						else if (ctl.type == "fieldcheckbox") {
 							// The box starts checked for any value other than empty; a null value
 							// also counts as checked.
-							AddLayout(Controls.GetCheckbox(this, ctl.caption, ctl.name, ctl.value != ""));
+							AddLayout(Controls.GetCheckbox(this, ctl.caption, feldname, ctl.value != ""));
 						}
 						// Ansonsten: einzeiliges Eingabefeld (und in allen anderen Fällen)
 						else {

@@ -355,7 +355,9 @@ namespace TelroRel
                 }
                 // The HTML or URL after "#html:" goes through Replace a second time, after the
                 // Replace applied to the whole action.
-                w.Source = Replace(action.Substring(6));
+                string src = Replace(action.Substring(6));
+                if (src.StartsWith("https://") || src.StartsWith("http://")) w.Source = src;
+                else w.Source = new HtmlWebViewSource { Html = FormatHtml(src) };
                 AddLayout(AddScroll(w), true, false);
                 if (IsBackBtn())
                 {

@@ -198,8 +198,8 @@ namespace TelroRel
             foreach (string fld in list)
             {
                 // Photos without a filename default to "foto.jpg".
-                if (!post_fields.ContainsKey(fld + "name"))
-                    post_fields.Add(fld + "name", "foto.jpg");
+                if (!post_fields.ContainsKey(fld + "name") || post_fields[fld + "name"] == "")
+                    post_fields[fld + "name"] = "foto.jpg";
                 var filename = post_fields[fld + "name"];
                 if (!webservice.StartsWith("savedata"))
                 {

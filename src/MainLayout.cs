@@ -354,7 +354,7 @@ namespace TelroRel
                         // characters.
                         if (string.IsNullOrEmpty(entry.modules) ||
                                                     ((pageitm.type.Length == 7 && !entry.modules.Contains("E")) || // AutoTab
-                                                    entry.modules.Contains(pageitm.type.Substring(7)))) //Autotab-C,A..
+                                                    (pageitm.type.Length > 7 && entry.modules.Contains(pageitm.type.Substring(7))))) //Autotab-C,A..
                             accounts.Add(Convert.ToInt32(entry.id), entry);
                     }
                     if (accounts.Count == 0)

@@ -138,7 +138,8 @@ public class Essentials : DispatchProxy
         Plug<IShare>(typeof(Share), (m, a) => a[0] switch
         {
             ShareTextRequest t => Did($"Teilen \"{t.Title}\": " + string.Join(" ", new[] { t.Subject, t.Text, t.Uri }.Where(s => !string.IsNullOrEmpty(s)))),
-            ShareFileRequest f => Did($"Teilen \"{f.Title}\": Datei " + f.File.FullPath),
+            ShareFileRequest f => File.Exists(f.File.FullPath) ? Did($"Teilen \"{f.Title}\": Datei " + f.File.FullPath)
+                : Task.FromException(new FileNotFoundException("Datei nicht gefunden", f.File.FullPath)),    // as Android's share
             _ => No,
         });
         Plug<IClipboard>(typeof(Clipboard), (m, a) => m.Name switch
@@ -150,8 +151,11 @@ public class Essentials : DispatchProxy
         });
         Plug<IGeolocation>(typeof(Geolocation), (m, a) => m.Name switch
         {
-            "GetLastKnownLocationAsync" or "GetLocationAsync" => Task.FromResult(new Location(Position) { Timestamp = DateTimeOffset.Now }),
-            "get_IsEnabled" => true,
+            // Location off: no last fix, and a fresh one fails as on Android.
+            "GetLastKnownLocationAsync" => Task.FromResult(Position == null ? null : new Location(Position) { Timestamp = DateTimeOffset.Now }),
+            "GetLocationAsync" => Position == null ? Task.FromException<Location>(new FeatureNotEnabledException("Standort ist aus"))
+                : Task.FromResult(new Location(Position) { Timestamp = DateTimeOffset.Now }),
+            "get_IsEnabled" => Position != null,
             "get_IsListeningForeground" => false,
             _ => No,
         });

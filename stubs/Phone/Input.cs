@@ -116,6 +116,20 @@ public static partial class Ui
         return page.SendBackButtonPressed() ? null : "Zurück: nichts mehr zu schließen (Android würde die App schließen)";
     }
 
+    /// <summary>Pulls the screen down: the first list on it that refreshes when pulled, else the refresh view
+    /// around what is shown, starts its refresh as the user's swipe down would.</summary>
+    public static string Pull()
+    {
+        Collect();
+        foreach (var node in nodes)
+            for (var e = node.El as Element; e != null; e = e.Parent)
+            {
+                if (e is ListView { IsPullToRefreshEnabled: true, IsRefreshing: false } lv) { ((IListViewController)lv).SendRefreshing(); return null; }
+                if (e is RefreshView { IsEnabled: true, IsRefreshing: false } rv) { rv.IsRefreshing = true; return null; }
+            }
+        return "Hier lässt sich nichts herunterziehen";
+    }
+
     /// <summary>The hamburger button: opens or closes the flyout menu.</summary>
     public static string Menu()
     {

@@ -46,6 +46,8 @@ public static class Program
 
         // Android starts the process's application, then the launcher activity.
         new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer).OnCreate();
+        Ui.Attach(Microsoft.Maui.Controls.Application.Current);
+        Animations.Install(Microsoft.Maui.Controls.Application.Current, MauiApplication.Current.Services);
         activity = new MainActivity();
         activity.PerformCreate(new Bundle());
         Show();
@@ -95,7 +97,7 @@ public static class Program
             var m = Regex.Match(rest, "^(\"[^\"]*\"|\\S+)\\s*(.*)$");
             return (m.Groups[1].Value.Trim('"'), m.Groups[2].Value);
         }
-        bool onScreen = verb is "tap" or "type" or "choose" or "date" or "menu" or "scan";
+        bool onScreen = verb is "tap" or "type" or "choose" or "date" or "menu" or "scan" or "pull";
         if (asleep && (onScreen || verb is "back" or "answer" or "finger")) return "Die App ist im Hintergrund (resume)";
         if (onScreen && Stubs.Device.FingerprintPrompt != null) return "Fingerabdruck erwartet: finger ok|fail";
         if (onScreen && Dialogs.IsOpen) return "Ein Dialog ist offen: answer KNOPF";
@@ -113,6 +115,7 @@ public static class Program
                 return null;
             case "back" when words.Count == 1: return Dialogs.Back() ? null : Ui.Back();
             case "menu" when words.Count == 1: return Ui.Menu();
+            case "pull" when words.Count == 1: return Ui.Pull();
             case "scan" when rest != "": return Ui.Scan(whole);
             case "photo" or "file": return Pick(verb == "photo", words.Skip(1).ToArray());
             case "finger" when words.Count == 2 && words[1] is "ok" or "fail" or "none":
@@ -124,6 +127,7 @@ public static class Program
                 var n = words.Skip(1).Select(w => double.Parse(w.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
                 Essentials.Position = n.Length == 3 ? new Location(n[0], n[1], n[2]) : new Location(n[0], n[1]);
                 return null;
+            case "geo" when rest == "off": Essentials.Position = null; return null;
             case "offline" or "online" when words.Count == 1: Essentials.SetOnline(verb == "online"); return null;
             case "push" when words.Count > 1 && words.Skip(1).All(w => w.Contains('=')):
                 var push = words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(kv => kv[0], kv => kv[1]);

@@ -46,6 +46,23 @@ public static partial class Ui
     static readonly MethodInfo sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", Any);
     static readonly MethodInfo cellTapped = typeof(Cell).GetMethod("OnTapped", Any);
 
+    // Android makes a view's handler when the view is attached to the window, not when the screen is drawn:
+    // a map's then (it draws its markers once the map is ready), a tabbed page's then (CustomTabbedPageHandler
+    // keeps the bottom bar of the last one made, none for tabs at the top, and the tab badges go there).
+    public static void Attach(Application app) => app.DescendantAdded += (_, e) =>
+    {
+        if (e.Element is Map m && m.Handler == null && TelroRel.Config.MauiApp != null)
+            m.ToHandler(mauiContext ??= new MauiContext(TelroRel.Config.MauiApp.Services));
+        if (e.Element is TelroRel.CustomTabbedPage t && !made.TryGetValue(t, out _))
+        {
+            made.Add(t, null);
+            bool bottom = Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific.TabbedPage.GetToolbarPlacement(t)
+                == Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific.ToolbarPlacement.Bottom;
+            TelroRel.CustomTabbedPageHandler.bottomNavigationView = bottom ? bars.GetValue(t, _ => new BottomNavigationView()) : null;
+        }
+    };
+    static readonly ConditionalWeakTable<TabbedPage, object> made = new();
+
     public static string Render()
     {
         Collect();
@@ -126,7 +143,7 @@ public static partial class Ui
             case NavigationPage n:
                 var stack = n.Navigation.NavigationStack;
                 string titles = string.Join(" › ", stack.Select(x => x.Title).Where(t => !string.IsNullOrEmpty(t)));
-                if (n.CurrentPage != null && NavigationPage.GetHasNavigationBar(n) && NavigationPage.GetHasNavigationBar(n.CurrentPage) && (titles != "" || stack.Count > 1))
+                if (n.CurrentPage != null && NavigationPage.GetHasNavigationBar(n.CurrentPage) && (titles != "" || stack.Count > 1))    // the bar follows the shown page only
                     Line(d, (stack.Count > 1 ? "← " : "") + (titles == "" ? "" : "== " + titles + " =="));
                 if (n.CurrentPage != null) Page(n.CurrentPage, d);
                 break;
@@ -138,6 +155,7 @@ public static partial class Ui
             case ContentPage c:
                 if (c.Parent is not NavigationPage && !string.IsNullOrEmpty(c.Title)) Line(d, "== " + c.Title + " ==");
                 Toolbar(c, d);
+                if (c.BackgroundImageSource != null) Line(d, "<Hintergrund " + Src(c.BackgroundImageSource) + ">");
                 Walk(c.Content, d, -1);
                 break;
             default:
@@ -150,7 +168,7 @@ public static partial class Ui
     {
         BottomNavigationView bar = null;
         if (t is TelroRel.CustomTabbedPage)
-            TelroRel.CustomTabbedPageHandler.bottomNavigationView = bar = bars.GetValue(t, _ => new BottomNavigationView());
+            bars.TryGetValue(t, out bar);
         int i = 0;
         foreach (var child in t.Children)
         {
@@ -208,7 +226,7 @@ public static partial class Ui
                 case CheckBox cb: Add(d, up, cb.IsChecked ? "[x] " : "[ ] ", partner ?? "Kästchen", Off(cb), cb, Press(cb, partner, () => cb.IsChecked = !cb.IsChecked)); break;
                 case RadioButton rb: Add(d, up, rb.IsChecked ? "(•) " : "( ) ", rb.Content?.ToString(), Off(rb), rb, Press(rb, rb.Content?.ToString(), () => rb.IsChecked = true)); break;
                 case Image im: if (im.Source is not (null or FontImageSource)) Add(d, up, "<", Src(im.Source), ">", im, tap); break;
-                case WebView w: Add(d, up, "<Web ", WebText(w.Source), ">", w, tap); break;
+                case WebView w: Add(d, up, "<Web ", WebText(w.Source), ">", w, tap); WebLinks(w, d, up); break;
                 case ActivityIndicator ai: if (ai.IsRunning) Line(d, "(lädt …)"); break;
                 case MediaElement me: Add(d, up, "<Video ", me.Source?.ToString(), ">", me, tap); break;
                 case Map m: MapNode(m, d, up); break;
@@ -243,7 +261,7 @@ public static partial class Ui
         }
     }
 
-    // Children in the order seen (a grid row by row); a label beside a switch becomes the switch's text.
+    // Children in the order seen (a grid row by row); a label beside a switch (in a grid: in its row) becomes the switch's text.
     static void LayoutKids(Layout l, int d, int up)
     {
         var kids = l.Children.OfType<View>().Where(v => v.IsVisible).ToList();
@@ -254,7 +272,8 @@ public static partial class Ui
         {
             if (kids[i] is not (Switch or CheckBox)) continue;
             foreach (int j in new[] { i - 1, i + 1 })
-                if (j >= 0 && j < kids.Count && kids[j] is Label lb && !used.Contains(lb) && lb.GestureRecognizers.Count == 0 && !string.IsNullOrWhiteSpace(lb.Text))
+                if (j >= 0 && j < kids.Count && kids[j] is Label lb && !used.Contains(lb) && lb.GestureRecognizers.Count == 0 && !string.IsNullOrWhiteSpace(lb.Text)
+                    && (l is not Grid || Grid.GetRow(lb) == Grid.GetRow(kids[i])))
                 {
                     partner[kids[i]] = Clean(lb.Text);
                     used.Add(lb);
@@ -290,7 +309,54 @@ public static partial class Ui
         foreach (var s in spans ?? [])
             if (TapAct(s.GestureRecognizers, l) is { } a)
                 Add(new Node { Depth = d, Up = up, Keys = Key(s.Text), Act = a, Hidden = true });
-        if (!string.IsNullOrWhiteSpace(text)) Add(d, up, "", text, "", l, tap);
+        // In the rows of a page's list a text in a colour of its own (not black, white or grey) shows it: ‹#RRGGBB›.
+        string colour = listRow && l.TextColor != null && l.TextColor.GetSaturation() > 0.25 ? " ‹" + l.TextColor.ToArgbHex() + "›" : "";
+        if (!string.IsNullOrWhiteSpace(text)) Add(d, up, "", text, colour, l, tap);
+    }
+
+    // The links of a web view's HTML, named by their text: a tap is the web view navigating there (the app may
+    // cancel it, else the page is loaded). An address is loaded as on Android: the app is asked first
+    // (Navigating), then the page is fetched – pages of the portal (loopback) only; its text is shown below.
+    static void WebLinks(WebView w, int d, int up)
+    {
+        bool Allowed(string url)
+        {
+            var e = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, w.Source, url);
+            ((IWebViewController)w).SendNavigating(e);
+            return !e.Cancel;
+        }
+        string html = (w.Source as HtmlWebViewSource)?.Html;
+        if (w.Source is UrlWebViewSource u)
+        {
+            if (!loaded.TryGetValue(w, out var page) || page.Item1 != u)
+                loaded.AddOrUpdate(w, page = Tuple.Create(u, Allowed(u.Url) ? Fetch(u.Url) : null));
+            html = page.Item2;
+            Line(d + 1, html == null ? "(Seite nicht geladen)" : Cut(HtmlText(html), 200));
+        }
+        foreach (Match m in Regex.Matches(html ?? "", "<a\\s[^>]*href=\"([^\"]*)\"[^>]*>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+        {
+            string url = WebUtility.HtmlDecode(m.Groups[1].Value);
+            if (w.Source is UrlWebViewSource b && Uri.TryCreate(b.Url, UriKind.Absolute, out var at) && Uri.TryCreate(at, url, out var full)) url = full.ToString();
+            Add(new Node { Depth = d, Up = up, Keys = Key(WebUtility.HtmlDecode(Regex.Replace(m.Groups[2].Value, "<[^>]*>", ""))), El = w, Hidden = true, Act = () =>
+            {
+                if (!Allowed(url)) return null;
+                var s = new UrlWebViewSource { Url = url };
+                loaded.AddOrUpdate(w, Tuple.Create(s, Fetch(url)));    // asked once per link, as Android does
+                w.Source = s;
+                return null;
+            } });
+        }
+    }
+
+    // The page each web view with an address has loaded (null: cancelled or not reachable).
+    static readonly ConditionalWeakTable<WebView, Tuple<UrlWebViewSource, string>> loaded = new();
+    static readonly HttpClient browser = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    static string Fetch(string url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !uri.IsLoopback || uri.Scheme is not ("http" or "https")) return null;
+        try { return browser.GetStringAsync(uri).GetAwaiter().GetResult(); }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { return null; }
     }
 
     static void Rating(TelroRel.RatingBar r, int d, int up)
@@ -302,7 +368,17 @@ public static partial class Ui
             Add(new Node { Depth = d, Up = up, Keys = ["Stern" + (i + 1)], El = stars[i], Act = TapAct(stars[i].GestureRecognizers, stars[i]), Hidden = true });
     }
 
+    static bool listRow;
+
     static void ListRows(ListView lv, int d, int up)
+    {
+        bool was = listRow;
+        listRow = lv.ItemTemplate is not TelroRel.MenuTemplateSelector;
+        try { ListRowsOf(lv, d, up); }
+        finally { listRow = was; }
+    }
+
+    static void ListRowsOf(ListView lv, int d, int up)
     {
         var items = ((ITemplatedItemsView<Cell>)lv).TemplatedItems;
         if (items.Count == 0) Line(d, "(leere Liste)");
@@ -507,10 +583,12 @@ public static partial class Ui
     static string WebText(WebViewSource source) => source switch
     {
         UrlWebViewSource u => u.Url,
-        HtmlWebViewSource h => "html: " + Cut(Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(
-            h.Html ?? "", @"<(script|style)\b.*?</\1>|<[^>]*>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase)), @"\s+", " ").Trim(), 200),
+        HtmlWebViewSource h => "html: " + Cut(HtmlText(h.Html), 200),
         _ => "",
     };
+
+    static string HtmlText(string html) => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(
+        html ?? "", @"<(script|style)\b.*?</\1>|<[^>]*>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase)), @"\s+", " ").Trim();
 
     // The texts of a view made from a template (group headers, swipe items), joined.
     static string Text(View v, object context)

@@ -428,7 +428,7 @@ public class Service
         return Fill(Json(d), c, true);
     }
 
-    // Swipe (zusage: toggles, answers the row) or button/chat invitation (einladungannehmen: accepts).
+    // Swipe (zusage: toggles, answers the row, caption green when attending, red when not) or button/chat invitation (einladungannehmen: accepts).
     string Attend(Call c, bool toggle)
     {
         var list = LoadList(c.Get("liste"));
@@ -441,7 +441,7 @@ public class Service
         Save("lists/" + c.Get("liste") + ".json", list);
         bool now = mine == null || !toggle;
         string count = t.Count + (t.Count == 1 ? " Zusage" : " Zusagen");
-        if (toggle) return Json(new JsonObject { ["caption"] = S(it["caption"]), ["details"] = (now ? "Sie haben zugesagt" : "Sie haben abgesagt") + " (" + count + ")" });
+        if (toggle) return Json(new JsonObject { ["caption"] = S(it["caption"]), ["details"] = (now ? "Sie haben zugesagt" : "Sie haben abgesagt") + " (" + count + ")", ["color"] = now ? "#2E7D32" : "#C62828" });
         return Json(new JsonObject { ["ok"] = "Sie haben für „" + S(it["caption"]) + "“ zugesagt (" + count + ")." });
     }
 
@@ -647,6 +647,14 @@ public class Service
             ["caption"] = "Diagnose",
             ["details"] = "Angemeldet als " + NameOf(c.User) + " (" + sessions + " Anmeldung" + (sessions == 1 ? "" : "en") + "), Standort: " + (pos == "" ? "unbekannt" : pos),
             ["extra1"] = "home",
+            // What the portal sees of this app (extra6…extra12).
+            ["extra6"] = c.Std.GetValueOrDefault("v", "?"),
+            ["extra7"] = c.Std.GetValueOrDefault("os", "?"),
+            ["extra8"] = c.Std.GetValueOrDefault("lng", "?"),
+            ["extra9"] = c.Std.GetValueOrDefault("appid", "?"),
+            ["extra10"] = devices["push"]?[c.User] != null ? "registriert" : "fehlt",
+            ["extra11"] = UserObj(Users(), c.User)["konten"].AsArray().Count.ToString(),
+            ["extra12"] = S(UserObj(Users(), c.User)["status"]).Replace("|", ", "),
         });
     }
 
@@ -716,6 +724,10 @@ public class Service
             }
             name = Safe(Path.GetFileName(name));
             Directory.CreateDirectory(Path.Combine(state, "files"));
+            // Another upload of the same name keeps its file: this one gets "-2", "-3"… before the extension.
+            string given = name;
+            for (int n = 2; File.Exists(Path.Combine(state, "files", name)) && !File.ReadAllBytes(Path.Combine(state, "files", name)).SequenceEqual(bytes); n++)
+                name = Path.GetFileNameWithoutExtension(given) + "-" + n + Path.GetExtension(given);
             File.WriteAllBytes(Path.Combine(state, "files", name), bytes);
             fields[key] = name;
             files.Add((key, name));
