@@ -1,0 +1,214 @@
+using Microsoft.Maui.Controls;
+using Newtonsoft.Json;
+
+namespace TelroRel.Tests;
+
+/// <summary>
+/// The rules of MainLayout, MenuPage and LayoutPage that the pages rest on: placeholders, visibility,
+/// the start page, menu commands, list search, posted fields and the ERROR:/INFO: replies.
+/// </summary>
+[Collection("Rules")]
+public class LayoutRulesTests
+{
+    const string Termine = """
+        [ { "id": "1", "caption": "Sommerfest", "details": "Am Vereinsheim" },
+          { "id": "2", "caption": "Training", "details": "Jugend VEREINSHEIM" }, { "id": "3", "caption": "Vorstand" } ]
+        """;
+    readonly RulesApp app;
+
+    public LayoutRulesTests(RulesApp app)
+    {
+        this.app = app;
+        app.Reset();
+    }
+
+    static string Rows(Page page) => string.Join(",", ((IEnumerable<ListItem>)RulesApp.Views<ListView>(page).Single().ItemsSource).Select(i => i.caption));
+
+    static string Alert(string message) => $"[Dialog] Fehler\n  {message}\n  [OK]\n";
+
+    void Tap(Page page, string button) => app.Ui(() => ((IButtonController)RulesApp.Views<Button>(page).Single(b => b.Text == button)).SendClicked());
+
+    [Fact]
+    public void ReplaceFillsTheSelectionFieldsAndDropsUnknownKeys()
+    {
+        App.token = "tk";
+        var selection = new ListItem
+        {
+            id = "1", caption = "c", details = "d", html = "h", link = "l", status = "s", icon = "i", badge = "b",
+            extra1 = "e1", extra12 = "e12", extra = new() { ["tel"] = "030" },
+        };
+        Assert.Equal("1|c|d|h|l|s|i|b|e1|e12|tk|030||#x#",
+            MainLayout.Replace("#ID#|#CAPTION#|#DETAILS#|#HTML#|#LINK#|#DEBUGSTATUS#|#ICON#|#BADGE#|#EXTRA1#|#EXTRA12#|#TOKEN#|#KEYtel#|#KEYfax#|#x#", selection));
+        Assert.Equal("||#x#", MainLayout.Replace("#ID#|#KEYtel#|#x#", null));
+        Assert.Equal("", MainLayout.Replace(null, selection));
+    }
+
+    [Theory]
+    [InlineData("""[{"id":"3"},{"id":"4"}]""", "4")]
+    [InlineData(null, "9")]
+    public void LastIdIsTheLastCachedBlogChatIdElseThatOfItsFallback(string blogchat, string lastid)
+    {
+        Common.Delete("getblogchat&id=va5");
+        if (blogchat != null) Common.Write("getblogchat&id=va5", blogchat);
+        Common.Write("getblogchat0&id=va5", """[{"id":"8"},{"id":"9"}]""");
+        Assert.Equal("lastid=" + lastid, MainLayout.Replace("lastid=#LASTID#", new ListItem { id = "5" }));
+    }
+
+    [Fact]
+    public void PageReplaceAddsAccountFormFieldsAndSettings()
+    {
+        string replaced = null;
+        app.Ui(() =>
+        {
+            var page = new LayoutPage(new ContentPage(), new PageItem { name = "x" }, App.mainLayout, null, new ListItem { id = "5" }, 7, false);
+            page.postFields = new() { ["menge"] = new Entry { Text = "3" } };
+            replaced = page.Replace("#ID#/#ACCOUNTID#/#FIELD:menge#/#FIELD:fehlt#/#verein#/#familie#");
+        });
+        Assert.Equal("5/7/3//TSV/", replaced);
+    }
+
+    [Theory]
+    [InlineData("#verein#", null, null, "")]                        // a setting with a value shows it
+    [InlineData("#leer#", null, null, null)]                        // an empty setting hides it
+    [InlineData("#familie#", null, null, null)]
+    [InlineData("#network:online", null, null, "")]
+    [InlineData("#network:offline", null, null, null)]
+    [InlineData("#ifgeo", null, null, null)]                        // no position known
+    [InlineData("#ifnotgeo", null, null, "")]
+    [InlineData(null, "DIAL:1", "a~b~c", "b")]                      // the number's part of the selection's dial
+    [InlineData(null, "DIAL:3", "a~b~c", null)]
+    [InlineData("token:ab", null, null, "")]                        // token "abc"
+    [InlineData("token:x", null, null, null)]
+    [InlineData("Mitglied-Privat", null, "Gast|Mitglied", "")]      // a part of the selection's status in the control's
+    [InlineData("Vorstand", null, "Gast|Mitglied", null)]
+    public void IsActionVisibleRules(string status, string action, string selection, string visible)
+    {
+        App.token = "abc";
+        Common.SetProperty("leer", "");
+        try
+        {
+            var control = new ControlItem { status = status, action = action };
+            Assert.Equal(visible, MainLayout.IsActionVisible(control, new ListItem { dial = selection, status = selection }));
+        }
+        finally { Common.properties.Remove("leer"); }
+    }
+
+    [Theory]
+    [InlineData("", "news", "home", "login,news,home,start", "login")]
+    [InlineData("tk", "news", "home", "login,news,home,start", "news")]
+    [InlineData("tk", "", "home", "login,home,start", "home")]
+    [InlineData("tk", "", null, "login,start", "start")]
+    [InlineData("tk", "weg", null, "login,startintern,startextern", "startintern")]
+    [InlineData("", "", null, "startintern,startextern", "startextern")]
+    [InlineData("tk", "", null, "login", "Layout 'start' nicht gefunden")]
+    public void ShowStartTakesLoginWithoutTokenElseTheChosenThenTheLayoutsStartPage(string token, string startPage, string start, string pages, string shown)
+    {
+        App.token = token;
+        App.layout = new Layout
+        {
+            pages = pages.Split(',').Select(p => new PageItem { name = p, caption = p, webservice = "-", controls = [] }).ToList(),
+            config = start == null ? [] : [new KeyValItem { key = "start", val = start }],
+        };
+        App.mainLayout.configuration.Set("StartPageXX", startPage);
+        try { app.Ui(() => App.mainLayout.ShowStart()); }
+        finally { App.mainLayout.configuration.Set("StartPageXX", ""); }
+        string dialogs = app.Dialogs();
+        if (shown.StartsWith("Layout")) Assert.Equal(Alert(shown), dialogs);
+        else Assert.Equal(shown, RulesApp.Shown.Title);
+    }
+
+    [Theory]
+    [InlineData("news-4-2", "News 4-2")]                            // page, then the selection's id after the first "-"
+    [InlineData("news", "News ")]
+    [InlineData("https://portal.example/x", "Web")]
+    [InlineData("nix-1", "Layout nix nicht gefunden")]
+    public void ExecuteCommandOpensThePageWithTheIdAfterItsFirstDash(string action, string shown)
+    {
+        app.Ui(() => App.mainLayout.ExecuteCommand("Web", action));
+        string dialogs = app.Dialogs();
+        if (shown.StartsWith("Layout")) Assert.Equal(Alert(shown), dialogs);
+        else Assert.Equal(shown, RulesApp.Shown.Title);
+    }
+
+    [Theory]
+    [InlineData("", "", true)]
+    [InlineData("extern", "", true)]
+    [InlineData("intern", "", false)]
+    [InlineData("intern", "tk", true)]
+    [InlineData("extern", "tk", false)]
+    public void MenuShowsExternItemsLoggedOutAndInternItemsLoggedIn(string sichtbar, string token, bool shown)
+    {
+        App.token = token;
+        Assert.Equal(shown, MenuPage.MenuSichtbar(sichtbar));
+    }
+
+    [Theory]
+    [InlineData("VEREIN", "Sommerfest,Training", "2 Treffer")]     // any case, in caption or details
+    [InlineData("som  verein", "Sommerfest", "1 Treffer")]          // every word, extra spaces skipped
+    [InlineData("", "Sommerfest,Training,Vorstand", null)]
+    public void SearchFieldFiltersTheCachedListByEveryWord(string search, string rows, string hits)
+    {
+        app.Answers["termine"] = _ => (200, Termine);
+        var page = app.Open("termine");
+        var bar = RulesApp.Views<SearchBar>(page).Single();
+        app.Ui(() => bar.Text = "zzz");
+        app.Ui(() => bar.Text = search);
+        Assert.Equal(rows, Rows(page));
+        Assert.Equal(hits, RulesApp.Views<Label>(page).SingleOrDefault(l => l.IsVisible && l.Text?.EndsWith("Treffer") == true)?.Text);
+    }
+
+    [Theory]
+    [InlineData("Senden", "7_menge=2;datum={heute};farbe=blau;name=TSV;ok=1;text=")]
+    [InlineData("Nur 7", "menge=2")]                                // a nested form's button: only its fields, unprefixed
+    public void SubmitPostsTheFormsFieldsAndShowsTheOkReply(string button, string posted)
+    {
+        app.Answers["senden"] = _ => (200, """{"ok":"Gespeichert"}""");
+        var page = app.Open("formular");
+        Tap(page, button);
+        var call = app.Calls.Single(c => c.Action == "senden");
+        Assert.Equal("application/json; charset=utf-8", call.ContentType);
+        var fields = JsonConvert.DeserializeObject<Dictionary<string, string>>(call.Body).OrderBy(f => f.Key, StringComparer.Ordinal);
+        Assert.Equal(posted.Replace("{heute}", DateTime.Now.ToString("dd.MM.yyyy")), string.Join(";", fields.Select(f => f.Key + "=" + f.Value)));
+        Assert.Equal("[Dialog] Hinweis\n  Gespeichert\n  [OK]\n", app.Dialogs());
+    }
+
+    [Fact]
+    public void SubmitErrorShowsTheMessageThenRunsTheAction()
+    {
+        app.Answers["senden"] = _ => (200, "ERROR:Ungültig|ACTION:login");
+        Tap(app.Open("formular"), "Senden");
+        Assert.Equal(Alert("Ungültig"), app.Dialogs());
+        Assert.Equal("Anmelden", RulesApp.Shown.Title);
+    }
+
+    [Theory]
+    [InlineData("INFO:Keine Termine", "Termine", null, "")]
+    [InlineData("ERROR:Kein Zugriff|ACTION:login", "Anmelden", "Kein Zugriff", null)]
+    [InlineData("""[{"id":"1","caption":"Sommerfest"}]""", "Termine", null, "Sommerfest")]
+    public void ListRepliesShowInfoTextOrTheErrorAndRunItsAction(string reply, string shown, string alert, string rows)
+    {
+        app.Answers["termine"] = _ => (200, reply);
+        var page = app.Open("termine");
+        Assert.Equal(alert == null ? "" : Alert(alert), app.Dialogs());
+        Assert.Equal(shown, RulesApp.Shown.Title);
+        if (rows == null) return;
+        Assert.Equal(rows, Rows(page));
+        Assert.Equal(reply.StartsWith("INFO:"), RulesApp.Views<Label>(page).Any(l => l.IsVisible && l.Text == "Keine Termine"));
+        Assert.DoesNotContain(app.Calls, c => c.Action.Contains("exeption:"));     // an INFO: text is no parse error
+    }
+
+    [Theory]
+    [InlineData("ERROR:Abgelaufen|ACTION:login", "Abgelaufen", "", 2)]    // with an action: logged out, layout reloaded
+    [InlineData("ERROR:Wartung", "Wartung", "alt", 1)]
+    public void MenuErrorShowsTheMessageAndWithAnActionLogsOut(string reply, string alert, string token, int menuCalls)
+    {
+        App.token = "alt";
+        Common.Write("token.txt", "alt");
+        app.Answers["menu"] = c => (200, c.Query.Contains("&token=alt&") ? reply : RulesApp.LayoutJson);
+        app.Ui(() => App.mainLayout.LoadLayout(null, false));
+        Assert.Equal(Alert(alert), app.Dialogs());
+        Assert.Equal(token, App.token);
+        Assert.Equal(token, Common.Read("token.txt"));
+        Assert.Equal(menuCalls, app.Calls.Count(c => c.Action.StartsWith("menu")));
+    }
+}
