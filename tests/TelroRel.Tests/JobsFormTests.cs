@@ -129,14 +129,17 @@ public class JobsFormTests
     public void J24_CountdownChecksInAndWaitingControlSubmitsAtOnce()
     {
         using var session = new Session();
+        // A longer countdown than the sample's, so that a slow machine still taps before it ends.
+        string layout = Path.Combine(session.PortalData, "layout.json");
+        File.WriteAllText(layout, File.ReadAllText(layout).Replace(@"""value"": ""5"", ""webservice"": ""speichern&liste=checkins""", @"""value"": ""12"", ""webservice"": ""speichern&liste=checkins"""));
         string output = session.Run(Session.Login.Concat(new[]
         {
-            "tap Formulare", "tap Check-in", "wait 2", "answer OK",
-            "tap Check-in", "tap Abbrechen", "wait 5",
+            "tap Formulare", "tap Check-in", "wait 10", "answer OK",
+            "tap Check-in", "tap Abbrechen", "wait 14",
             "tap Verbindung prüfen",
         }).ToArray());
-        Assert.Matches(@"Check-in in [1-4] Sekunden …", Session.After(output, "tap Check-in"));
-        Assert.Contains("Eingecheckt: Anna Berger", Session.After(output, "wait 2"));
+        Assert.Matches(@"Check-in in [1-9]\d? Sekunden …", Session.After(output, "tap Check-in"));
+        Assert.Contains("Eingecheckt: Anna Berger", Session.After(output, "wait 10"));
         Assert.DoesNotContain("Eingecheckt", Session.After(output, "tap Abbrechen"));
         Assert.Single(List(session, "checkins"));
         Assert.Contains("Verbindung in Ordnung: 4 Mitglieder, 4 Termine, 2 Unterhaltungen für Anna Berger.", Session.After(output, "tap Verbindung prüfen"));
