@@ -15,6 +15,7 @@ public class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
     TimeSpan skipped;
     long seq;
     static int httpInFlight;
+    static long lastResponse;
 
     /// <summary>Called whenever no work is due (the phone lets pages show their dialogs).</summary>
     public Action Idle;
@@ -81,6 +82,8 @@ public class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
             if (RunDue()) { quietSince = watch.Elapsed; settle = true; continue; }
             Idle?.Invoke();
             if (Volatile.Read(ref httpInFlight) > 0) { WaitForPost(20); quietSince = watch.Elapsed; settle = true; continue; }
+            // A reply's body is still read after its headers came: give it a moment to reach the app.
+            if (Stopwatch.GetElapsedTime(Volatile.Read(ref lastResponse)) < TimeSpan.FromMilliseconds(400)) { WaitForPost(10); continue; }
             if (settle && watch.Elapsed - quietSince < TimeSpan.FromMilliseconds(80)) { WaitForPost(10); continue; }
             TimeSpan due;
             lock (queue) due = queue.Where(q => q.shortTimer).Select(q => q.due).DefaultIfEmpty(TimeSpan.MaxValue).Min();
@@ -113,7 +116,7 @@ public class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
             listener.Subscribe(new Observer<KeyValuePair<string, object>>(e =>
             {
                 if (e.Key == "System.Net.Http.Request") Interlocked.Increment(ref httpInFlight);
-                else if (e.Key == "System.Net.Http.Response") Interlocked.Decrement(ref httpInFlight);
+                else if (e.Key == "System.Net.Http.Response") { Volatile.Write(ref lastResponse, Stopwatch.GetTimestamp()); Interlocked.Decrement(ref httpInFlight); }
             }), (name, _, _) => true);
         }));
     }
