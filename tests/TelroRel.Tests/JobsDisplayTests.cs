@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace TelroRel.Tests;
@@ -6,9 +5,6 @@ namespace TelroRel.Tests;
 public class JobsDisplayTests
 {
     static string[] LoggedIn(params string[] commands) => Session.Login.Concat(commands).ToArray();
-
-    static JsonNode Stored(Session session, string list) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(session.PortalData, "state", "lists", list + ".json")));
 
     [Fact]
     public void J13_ListRowsSwipeSearchAndTap()
@@ -18,7 +14,7 @@ public class JobsDisplayTests
         Assert.Contains("• Juli 2025", Session.After(output, "tap Termine"));
         // The swipe reply (one row) replaces the row's details and colours its caption.
         Assert.Contains("• Training Turnen ‹#2E7D32› · Sie haben zugesagt (2 Zusagen)", Session.After(output, "tap Zusagen"));
-        Assert.Contains("anna", Stored(session, "termine")["items"][0]["teilnehmer"].ToJsonString());
+        Assert.Contains("anna", session.Stored("termine")[0]["teilnehmer"].ToJsonString());
         string search = Session.After(output, "type");
         Assert.Contains("2 Treffer", search);
         Assert.DoesNotContain("Training Turnen", search);
@@ -34,7 +30,7 @@ public class JobsDisplayTests
         string grid = Session.After(output, "tap \"Bezahlt melden\"");
         Assert.Contains("„Beitrag 2025“ wurde aktualisiert.", grid);
         Assert.Contains("[Gemeldet]", grid);
-        Assert.Equal("Gemeldet", Stored(session, "beitraege")["items"][0]["extra3"].ToString());
+        Assert.Equal("Gemeldet", session.Stored("beitraege")[0]["extra3"].ToString());
         Assert.Contains("— Geschäftsstelle —", Session.After(output, "tap Kontakt"));
         Assert.Contains("Gerät: Aktivität: android.intent.action.VIEW tel:030 1234567", Session.After(output, "tap Anrufen"));
     }
@@ -48,7 +44,7 @@ public class JobsDisplayTests
         Assert.Contains("T-Shirt-Größe", form);
         Assert.Contains("[ ] Shuttle", form);
         Assert.Contains("[x] Essen", form);
-        var posted = Stored(session, "anmeldungen")["items"].AsArray().Last()["extra"];
+        var posted = session.Stored("anmeldungen").Last()["extra"];
         Assert.Equal("XL", posted["q1_shirt"].ToString());
         Assert.Equal("Nüsse", posted["q2_allergien"].ToString());
         Assert.Equal("1", posted["o1_shuttle"].ToString());

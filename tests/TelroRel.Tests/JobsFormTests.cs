@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using SkiaSharp;
 
 namespace TelroRel.Tests;
@@ -20,7 +19,7 @@ public class JobsFormTests
         Assert.Contains("Anmeldung jetzt absenden?", Session.After(output, "tap Absenden"));
         Assert.Contains("Danke, Anna Berger! Ihre Anmeldung zum Kurs Rückenfit ist eingegangen.", Session.After(output, "answer Ja"));
         Assert.Contains("Anna Berger: Rückenfit", Session.After(output, "tap Eingegangene Anmeldungen"));
-        var posted = List(session, "anmeldungen")[0]["extra"];
+        var posted = session.Stored("anmeldungen")[0]["extra"];
         var expected = new Dictionary<string, string>
         {
             ["name"] = "Anna Berger", ["mitgliedsnr"] = "M-1001", ["webseite"] = "https://anna.example", ["kurs"] = "Rückenfit",
@@ -50,7 +49,7 @@ public class JobsFormTests
         Assert.Contains("Ihre Bilder sind jetzt in der Galerie.", Session.After(output, "tap Hochladen"));
         Assert.Contains("[Speichern]", Session.After(output, "tap Foto mit Zuschnitt"));
         Assert.Contains("Ihre Bilder sind jetzt in der Galerie.", Session.After(output, "tap Schnappschuss"));
-        var items = List(session, "galerie");
+        var items = session.Stored("galerie");
         // newest first: Schnappschuss (camera), Schnappschuss (cameraedit), Abendtraining ×2
         Assert.Equal(new[] { "Schnappschuss", "Schnappschuss", "Abendtraining", "Abendtraining" }, items.Take(4).Select(i => (string)i["caption"]));
         SKSizeI Size(int n) => SKBitmap.DecodeBounds(Path.Combine(session.PortalData, "state", "files", (string)items[n]["extra"]["foto"])).Size;
@@ -79,7 +78,7 @@ public class JobsFormTests
         Assert.DoesNotContain("<Bilddaten#3>", Session.After(output, "file "));   // the video is no image
         Assert.Matches(@"Dieses Bild aus der Auswahl entfernen\?\s+sommerfest\.jpg", Session.After(output, "tap Bilddaten#1"));
         Assert.Contains("Ihre Bilder sind jetzt in der Galerie.", Session.After(output, "tap Hochladen"));
-        var items = List(session, "galerie");
+        var items = session.Stored("galerie");
         Assert.Equal(new[] { "Sommerfest", "Sommerfest", "Mannschaftsfoto" }, items.Take(3).Select(i => (string)i["caption"]));
         var sent = items[0]["extra"].AsObject().Where(kv => kv.Key.StartsWith("fotos")).Select(kv => kv.Key + "=" + kv.Value).ToList();
         Assert.Equal(2, sent.Count);
@@ -103,7 +102,7 @@ public class JobsFormTests
         Assert.Contains("satzung.pdf", Session.After(output, "file " + Path.Combine(files, "satzung.pdf")));
         Assert.Contains("training.mp4", Session.After(output, "file " + Path.Combine(files, "training.mp4")));
         Assert.Contains("Das Dokument „Trainingsplan“ wurde hochgeladen.", Session.After(output, "tap Hochladen"));
-        var posted = List(session, "dokumente").Last()["extra"];
+        var posted = session.Stored("dokumente").Last()["extra"];
         Assert.Equal("satzung.pdf", (string)posted["file"]);
         Assert.Equal("training.mp4", (string)posted["video"]);
         foreach (var name in new[] { "satzung.pdf", "training.mp4" })
@@ -130,8 +129,7 @@ public class JobsFormTests
     {
         using var session = new Session();
         // A longer countdown than the sample's, so that a slow machine still taps before it ends.
-        string layout = Path.Combine(session.PortalData, "layout.json");
-        File.WriteAllText(layout, File.ReadAllText(layout).Replace(@"""value"": ""5"", ""webservice"": ""speichern&liste=checkins""", @"""value"": ""12"", ""webservice"": ""speichern&liste=checkins"""));
+        session.Edit("layout.json", @"""value"": ""5"", ""webservice"": ""speichern&liste=checkins""", @"""value"": ""12"", ""webservice"": ""speichern&liste=checkins""");
         string output = session.Run(Session.Login.Concat(new[]
         {
             "tap Formulare", "tap Check-in", "wait 10", "answer OK",
@@ -141,13 +139,9 @@ public class JobsFormTests
         Assert.Matches(@"Check-in in [1-9]\d? Sekunden …", Session.After(output, "tap Check-in"));
         Assert.Contains("Eingecheckt: Anna Berger", Session.After(output, "wait 10"));
         Assert.DoesNotContain("Eingecheckt", Session.After(output, "tap Abbrechen"));
-        Assert.Single(List(session, "checkins"));
+        Assert.Single(session.Stored("checkins"));
         Assert.Contains("Verbindung in Ordnung: 4 Mitglieder, 4 Termine, 2 Unterhaltungen für Anna Berger.", Session.After(output, "tap Verbindung prüfen"));
     }
-
-    // The items of a list as the portal stored them after the run.
-    static JsonArray List(Session session, string name) =>
-        JsonNode.Parse(File.ReadAllText(Path.Combine(session.PortalData, "state", "lists", name + ".json")))["items"].AsArray();
 
     // A photo as a phone camera takes it (larger than the layout's resize), beside the session's data.
     static string Picture(Session session, string name, int width, int height)

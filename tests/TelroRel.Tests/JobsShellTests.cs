@@ -7,12 +7,12 @@ public class JobsShellTests
     {
         using var session = new Session();
         string output = session.Run(new[] { "menu", "back" }.Concat(Session.Login).Concat(new[] { "menu", "tap Sommerfest" }).ToArray());
-        string loggedOut = output[..output.IndexOf("> back")], menu = Shown(output, "menu");
+        string loggedOut = output[..output.IndexOf("> back")], menu = Session.Shown(output, "menu");
         Assert.Contains("• Anmelden", loggedOut);
         Assert.DoesNotContain("• Abmelden", loggedOut);
         Assert.Contains("• Abmelden", menu);
         Assert.Contains("• Termine · (4)", menu);
-        string page = Shown(output, "tap Sommerfest");
+        string page = Session.Shown(output, "tap Sommerfest");
         Assert.Contains("== Sommerfest 2025 ==", page);
         Assert.Contains("Am 21. Juni feiern wir auf dem Sportplatz", page);
         Assert.DoesNotContain("] offen", page);
@@ -23,7 +23,7 @@ public class JobsShellTests
     {
         using var session = new Session();
         string output = session.Run(Session.Login.Concat(new[] { "menu", "tap Beenden", "screen" }).ToArray());
-        Assert.Contains("Gerät: App beendet", Shown(output, "tap Beenden"));
+        Assert.Contains("Gerät: App beendet", Session.Shown(output, "tap Beenden"));
         Assert.DoesNotContain("> screen", output);
     }
 
@@ -32,11 +32,11 @@ public class JobsShellTests
     {
         using var session = new Session();
         string output = session.Run(Session.Login.Concat(new[] { "menu", "tap Konten", "tap Förderverein" }).ToArray());
-        string first = Shown(output, "tap Konten");
+        string first = Session.Shown(output, "tap Konten");
         Assert.Contains("Tabs: ▶TSV Musterstadt · Förderverein\n", first.Replace("\r", ""));
         Assert.Contains("Kontobewegungen (Konto 1)", first);
         Assert.Contains("Hallenmiete", first);
-        string second = Shown(output, "tap Förderverein");
+        string second = Session.Shown(output, "tap Förderverein");
         Assert.Contains("Kontobewegungen (Konto 2)", second);
         Assert.Contains("Spende Sommerfest", second);
     }
@@ -47,19 +47,19 @@ public class JobsShellTests
         using var session = new Session();
         string tokens = Path.Combine(session.PortalData, "state", "tokens.json");
         string output = session.Run(Session.Login.Concat(new[] { "menu", "tap Abmelden", "menu" }).ToArray());
-        Assert.Contains("Hallo Anna Berger!", Shown(output, "tap Anmelden"));
-        string loggedOut = Shown(output, "tap Abmelden");
+        Assert.Contains("Hallo Anna Berger!", Session.Shown(output, "tap Anmelden"));
+        string loggedOut = Session.Shown(output, "tap Abmelden");
         Assert.Contains("== Anmelden ==", loggedOut);
         Assert.DoesNotContain("[Dialog]", loggedOut);
         Assert.DoesNotContain("benutzer", File.ReadAllText(tokens));
         Assert.Equal("", File.ReadAllText(Path.Combine(session.PhoneData, "token.txt")));
-        Assert.DoesNotContain("• Abmelden", Shown(output, "menu"));
+        Assert.DoesNotContain("• Abmelden", Session.Shown(output, "menu"));
 
         session.Run(Session.Login);
         File.WriteAllText(tokens, "{}");    // the portal forgets the session
         output = session.Run("answer OK");
         Assert.Contains("Ihre Anmeldung ist abgelaufen. Bitte melden Sie sich neu an.", output);
-        Assert.Contains("== Anmelden ==", Shown(output, "answer OK"));
+        Assert.Contains("== Anmelden ==", Session.Shown(output, "answer OK"));
         Assert.Equal("", File.ReadAllText(Path.Combine(session.PhoneData, "token.txt")));
     }
 
@@ -70,10 +70,10 @@ public class JobsShellTests
         session.Run(Session.Login);
         string output = session.Run("tap Termine", "finger ok", "sleep", "resume", "finger fail");
         Assert.Contains("[Fingerabdruck: Login: Bitte bestätigen Sie Ihre Identität]", output[..output.IndexOf("> tap Termine")]);
-        Assert.Contains("Fingerabdruck erwartet", Shown(output, "tap Termine"));
-        Assert.Contains("Hallo Anna Berger!", Shown(output, "finger ok"));
-        Assert.Contains("[Fingerabdruck:", Shown(output, "resume"));
-        Assert.Contains("== Anmelden ==", Shown(output, "finger fail"));
+        Assert.Contains("Fingerabdruck erwartet", Session.Shown(output, "tap Termine"));
+        Assert.Contains("Hallo Anna Berger!", Session.Shown(output, "finger ok"));
+        Assert.Contains("[Fingerabdruck:", Session.Shown(output, "resume"));
+        Assert.Contains("== Anmelden ==", Session.Shown(output, "finger fail"));
         Assert.Equal("", File.ReadAllText(Path.Combine(session.PhoneData, "token.txt")));
     }
 
@@ -85,11 +85,11 @@ public class JobsShellTests
         {
             "tap Diagnose", "back", "geo off", "wait 125", "geo 52.5 13.4", "tap Karte",
         }).ToArray());
-        string diagnose = Shown(output, "tap Diagnose");
+        string diagnose = Session.Shown(output, "tap Diagnose");
         Assert.Contains("== Übersicht › Diagnose ==", diagnose);
         Assert.Contains("Beim Portal: Version 44, System And, Sprache de, App-ID 1", diagnose);
         Assert.Contains(", Push registriert, 3 Konten, Mitglied, Vorstand", diagnose);
-        Assert.Contains("Nächster Ort: Vereinsheim (1,8 km)", Shown(output, "tap Karte"));
+        Assert.Contains("Nächster Ort: Vereinsheim (1,8 km)", Session.Shown(output, "tap Karte"));
     }
 
     [Fact]
@@ -97,13 +97,13 @@ public class JobsShellTests
     {
         using var session = new Session();
         string output = session.Run(Session.Login.Concat(new[] { "tap Mehr", "tap Termine#2", "menu", "tap Der Verein", "tap Kontakt" }).ToArray());
-        Assert.Contains("Tabs: ▶Übersicht · Nachrichten (1) · Termine (4) · Mehr", Shown(output, "tap Anmelden"));
-        string jumped = Shown(output, "tap Termine#2");
+        Assert.Contains("Tabs: ▶Übersicht · Nachrichten (1) · Termine (4) · Mehr", Session.Shown(output, "tap Anmelden"));
+        string jumped = Session.Shown(output, "tap Termine#2");
         Assert.Contains("· ▶Termine", jumped);
         Assert.Contains("== Termine ==", jumped);
         Assert.Contains("Mitgliederversammlung", jumped);
-        Assert.Contains("Tabs: ▶Über uns · Vorstand · Kontakt", Shown(output, "tap Der Verein"));
-        Assert.Contains("E-Mail · info@tsv-musterstadt.example", Shown(output, "tap Kontakt"));
+        Assert.Contains("Tabs: ▶Über uns · Vorstand · Kontakt", Session.Shown(output, "tap Der Verein"));
+        Assert.Contains("E-Mail · info@tsv-musterstadt.example", Session.Shown(output, "tap Kontakt"));
     }
 
     [Fact]
@@ -116,18 +116,18 @@ public class JobsShellTests
             "tap Übersicht", "tap Diagnose", "tap Navigation in der Seite", "tap Pinnwand", "tap sf_return",
             "menu", "tap Mitgliedsausweis",
         }).ToArray());
-        Assert.Matches(@"• Sommerfest · .*\[swipe: Zusagen", Shown(output, "tap Termine"));
-        Assert.Contains("← == Termine › Sommerfest ==", Shown(output, "tap Sommerfest"));
-        string back = Shown(output, "answer OK");
+        Assert.Matches(@"• Sommerfest · .*\[swipe: Zusagen", Session.Shown(output, "tap Termine"));
+        Assert.Contains("← == Termine › Sommerfest ==", Session.Shown(output, "tap Sommerfest"));
+        string back = Session.Shown(output, "answer OK");
         Assert.Contains("== Termine ==", back);
         Assert.Matches(@"• Sommerfest · Grillen, Musik und Kinderturnier · \[swipe: Absagen", back);
-        string inPlace = Shown(output, "tap Pinnwand");
+        string inPlace = Session.Shown(output, "tap Pinnwand");
         Assert.Contains("← == Übersicht › Pinnwand ==", inPlace);
         Assert.Contains("<sf_return.png>", inPlace);
-        string returned = Shown(output, "tap sf_return");
+        string returned = Session.Shown(output, "tap sf_return");
         Assert.Contains("← == Übersicht › Übersicht ==", returned);
         Assert.Contains("Hallo Anna Berger!", returned);
-        string card = Shown(output, "tap Mitgliedsausweis");
+        string card = Session.Shown(output, "tap Mitgliedsausweis");
         Assert.Contains("Mitgliedsnummer M-1001", card);
         Assert.DoesNotContain("==", card);
     }
@@ -141,23 +141,15 @@ public class JobsShellTests
             "tap Extras", "tap Gruß in dieser Seite", "back", "tap Extras", "tap Vereinsseite (neue Seite)",
             "tap unserer Website", "tap info@tsv-musterstadt.example", "tap 030 1234567", "menu", "tap Website",
         }).ToArray());
-        Assert.Contains("<Web html: TSV Musterstadt 1908 e.V. Hallo Anna Berger, schön dass Sie da sind.>", Shown(output, "tap Gruß"));
-        string page = Shown(output, "tap Vereinsseite");
+        Assert.Contains("<Web html: TSV Musterstadt 1908 e.V. Hallo Anna Berger, schön dass Sie da sind.>", Session.Shown(output, "tap Gruß in dieser Seite"));
+        string page = Session.Shown(output, "tap Vereinsseite (neue Seite)");
         Assert.Contains("== Übersicht › Extras › Vereinsseite (neue Seite) ==", page);
         Assert.Contains("Seit 1908 Sport für alle", page);
-        Assert.Contains("Gerät: Browser öffnet https://tsv-musterstadt.example/", Shown(output, "tap unserer Website"));
-        Assert.Contains("Gerät: E-Mail an info@tsv-musterstadt.example", Shown(output, "tap info@"));
-        Assert.Contains("Gerät: Telefon wählt 0301234567", Shown(output, "tap 030"));
-        string site = Shown(output, "tap Website");
+        Assert.Contains("Gerät: Browser öffnet https://tsv-musterstadt.example/", Session.Shown(output, "tap unserer Website"));
+        Assert.Contains("Gerät: E-Mail an info@tsv-musterstadt.example", Session.Shown(output, "tap info@tsv-musterstadt.example"));
+        Assert.Contains("Gerät: Telefon wählt 0301234567", Session.Shown(output, "tap 030 1234567"));
+        string site = Session.Shown(output, "tap Website");
         Assert.Contains("== Website ==", site);
         Assert.Contains("Seit 1908 Sport für alle", site);
-    }
-
-    // What the phone showed after the last such command, up to the next one.
-    static string Shown(string output, string command)
-    {
-        string after = Session.After(output, command);
-        int next = after.IndexOf("\n> ", StringComparison.Ordinal);
-        return next < 0 ? after : after[..next];
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 
 namespace TelroRel.Tests;
@@ -61,6 +62,27 @@ public sealed class Session : IDisposable
         int at = output.LastIndexOf("> " + command, StringComparison.Ordinal);
         Assert.True(at >= 0, "Befehl nicht ausgeführt: " + command + "\n" + output);
         return output.Substring(at);
+    }
+
+    /// <summary>What the phone printed after the n-th time (0: the last time) the command was typed, up to the next command.</summary>
+    public static string Shown(string output, string command, int n = 0)
+    {
+        var shown = output.Split("\n> ").Where(s => s.StartsWith(command + "\n", StringComparison.Ordinal)).ToList();
+        Assert.True(shown.Count >= Math.Max(n, 1), "Befehl nicht ausgeführt: " + command + "\n" + output);
+        return shown[n == 0 ? shown.Count - 1 : n - 1];
+    }
+
+    /// <summary>The items of a list as this session's portal stored them.</summary>
+    public JsonArray Stored(string list) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(PortalData, "state", "lists", list + ".json")))["items"].AsArray();
+
+    /// <summary>Changes a data file of this session's portal, as the portal's staff would.</summary>
+    public void Edit(string file, string from, string to)
+    {
+        string path = Path.Combine(PortalData, file);
+        string text = File.ReadAllText(path);
+        Assert.Contains(from, text);
+        File.WriteAllText(path, text.Replace(from, to));
     }
 
     public void Dispose()
