@@ -66,10 +66,6 @@ namespace Microsoft.Maui.Controls.Maps
         public static readonly BindableProperty ItemTemplateProperty = BindableProperty.Create(nameof(ItemTemplate), typeof(DataTemplate), typeof(Map),
             propertyChanged: (b, o, n) => ((Map)b).RecreatePins());
 
-        public Map() : this(new MapSpan(new Location(20.793062527, -156.336394697), 0.5, 0.5))
-        {
-        }
-
         public Map(MapSpan region)
         {
             MoveToRegion(region);
