@@ -20,9 +20,10 @@ public class CustomMapHandler : MapHandler
     {
     }
 
-    protected override IOnMapReadyCallback GetMapReadyCallback()
+    protected override void ConnectHandler(MapView platformView)
     {
-        return new MapCallbackHandler(this);
+        base.ConnectHandler(platformView);
+        platformView.GetMapAsync(new MapCallbackHandler(this));
     }
 
     /// <summary>

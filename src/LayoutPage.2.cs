@@ -89,9 +89,9 @@ namespace TelroRel
 						button.FontSize = Common.GetFontSize(typeof(Button));
 						AddLayout(button);
 						
-						// Photo actions get an empty Entry under the control name so a picked
-						// photo can be posted later. Dictionary.Add throws when the same name is
-						// used twice on one page.
+						// Photo actions get two empty Entries, under the control name and under
+						// <name>name, so a picked photo and its file name can be posted later.
+						// Dictionary.Add throws when the same name is used twice on one page.
 						if (ctl.action == "#bildauswahl" || ctl.action == "#camera") {
 							postFields.Add(ctl.name + "name", new Entry());
 							postFields.Add(ctl.name, new Entry());

@@ -51,8 +51,6 @@ public class Dialogs : DispatchProxy
 
     public static bool IsOpen => open.Count > 0;
 
-    public static Pick WaitingPick => open.FirstOrDefault() as Pick;
-
     /// <summary>The open dialog as text, null when none is open.</summary>
     public static string Describe()
     {

@@ -140,14 +140,7 @@ namespace Microsoft.Maui.Maps.Handlers
 
     public class MapHandler : ViewHandler<Map, MapView>, IMapHandler
     {
-        public static PropertyMapper<Map, MapHandler> Mapper = new(ViewMapper)
-        {
-            [nameof(Microsoft.Maui.Controls.Maps.Map.Pins)] = MapPins,
-        };
-
-        public MapHandler() : base(Mapper)
-        {
-        }
+        public static PropertyMapper<Map, MapHandler> Mapper = new(ViewMapper);
 
         public MapHandler(IPropertyMapper mapper) : base(mapper ?? Mapper)
         {
@@ -157,33 +150,11 @@ namespace Microsoft.Maui.Maps.Handlers
 
         protected override MapView CreatePlatformView() => new MapView();
 
+        /// <summary>Asks for the platform map; Map is set once it is ready.</summary>
         protected override void ConnectHandler(MapView platformView)
         {
             base.ConnectHandler(platformView);
-            var ready = GetMapReadyCallback();
-            platformView.GetMapAsync(new ReadyCallback(googleMap =>
-            {
-                Map = googleMap;
-                ready?.OnMapReady(googleMap);
-            }));
-        }
-
-        /// <summary>Told when the platform map is ready (Map is set by then). By default it draws the pins.</summary>
-        protected virtual IOnMapReadyCallback GetMapReadyCallback() => new ReadyCallback(_ => UpdateValue(nameof(Microsoft.Maui.Controls.Maps.Map.Pins)));
-
-        /// <summary>Draws one marker per pin on the platform map; nothing while it is not ready.</summary>
-        public static void MapPins(IMapHandler handler, Map map)
-        {
-            if (handler.Map == null)
-                return;
-            handler.Map.Clear();
-            foreach (var pin in map.Pins)
-            {
-                var options = new MarkerOptions().SetTitle(pin.Label).SetSnippet(pin.Address);
-                if (pin.Location != null)
-                    options.SetPosition(new LatLng(pin.Location.Latitude, pin.Location.Longitude));
-                handler.Map.AddMarker(options);
-            }
+            platformView.GetMapAsync(new ReadyCallback(googleMap => Map = googleMap));
         }
 
         class ReadyCallback(Action<GoogleMap> ready) : IOnMapReadyCallback
