@@ -1,10 +1,14 @@
 // Stands in for the phone's touch screen, keyboard and keys: taps, typing, choosing in a picker, setting a date,
-// the back key, the menu (hamburger) button and the camera seeing a code – each on what Screen.cs shows.
+// the back key, the menu (hamburger) button, dragging and pinching with the fingers and the camera seeing a code –
+// each on what Screen.cs shows.
 // Every command returns null when done, else a message, and then has changed nothing.
 using System.Globalization;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Maui.Views;
+using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Graphics;
 using ZXing.Net.Maui.Controls;
 
 namespace Phone;
@@ -149,6 +153,55 @@ public static partial class Ui
         if (camera == null) return "Keine Kamera auf dem Bildschirm";
         camera.Detect(code);
         return null;
+    }
+
+    /// <summary>One finger drags by (dx, dy) screen units on the first view shown that a pan recognizer watches:
+    /// MAUI's recognizer hears the start, the move and the end.</summary>
+    public static string Drag(double dx, double dy)
+    {
+        var (view, pan) = Watched<PanGestureRecognizer>();
+        if (view == null) return "Hier lässt sich nichts ziehen";
+        IPanGestureController c = pan;
+        c.SendPanStarted(view, 1);
+        c.SendPan(view, dx, dy, 1);
+        c.SendPanCompleted(view, 1);
+        return null;
+    }
+
+    /// <summary>Two fingers spread (factor > 1) or pinch (< 1) on the first view shown that a pinch recognizer
+    /// watches, around its middle.</summary>
+    public static string Pinch(double factor)
+    {
+        var (view, pinch) = Watched<PinchGestureRecognizer>();
+        if (view == null) return "Hier lässt sich nichts zoomen";
+        IPinchGestureController c = pinch;
+        c.SendPinchStarted(view, new Point(0.5, 0.5));
+        c.SendPinch(view, factor, new Point(0.5, 0.5));
+        c.SendPinchEnded(view);
+        return null;
+    }
+
+    // The first view shown (or around a view shown) with a recognizer of that kind; its page is laid out to the
+    // screen first, as Android has it before a finger can touch it.
+    static (View, T) Watched<T>() where T : GestureRecognizer
+    {
+        Collect();
+        foreach (var node in nodes.Skip(Math.Max(popupStart, 0)))
+            for (var e = node.El as Element; e != null; e = e.Parent)
+                if (e is View v && v.GestureRecognizers.OfType<T>().FirstOrDefault() is T r)
+                {
+                    var page = v.Parent;
+                    while (page != null && page is not ContentPage) page = page.Parent;
+                    if (v.Width <= 0 && (page as ContentPage)?.Content is ICrossPlatformLayout content)
+                    {
+                        var screen = DeviceDisplay.MainDisplayInfo;
+                        var size = new Size(screen.Width / screen.Density, screen.Height / screen.Density);
+                        content.CrossPlatformMeasure(size.Width, size.Height);
+                        content.CrossPlatformArrange(new Rect(Point.Zero, size));
+                    }
+                    return (v, r);
+                }
+        return (null, null);
     }
 
     // The Nth node of a kind whose name is the text ("TEXT#N"; "#N" alone: the Nth of the kind), else the

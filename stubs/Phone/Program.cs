@@ -97,7 +97,7 @@ public static class Program
             var m = Regex.Match(rest, "^(\"[^\"]*\"|\\S+)\\s*(.*)$");
             return (m.Groups[1].Value.Trim('"'), m.Groups[2].Value);
         }
-        bool onScreen = verb is "tap" or "type" or "choose" or "date" or "menu" or "scan" or "pull";
+        bool onScreen = verb is "tap" or "type" or "choose" or "date" or "menu" or "scan" or "pull" or "drag" or "pinch";
         if (asleep && (onScreen || verb is "back" or "answer" or "finger")) return "Die App ist im Hintergrund (resume)";
         if (onScreen && Stubs.Device.FingerprintPrompt != null) return "Fingerabdruck erwartet: finger ok|fail";
         if (onScreen && Dialogs.IsOpen) return "Ein Dialog ist offen: answer KNOPF";
@@ -129,9 +129,10 @@ public static class Program
                 return null;
             case "geo" when rest == "off": Essentials.Position = null; return null;
             case "offline" or "online" when words.Count == 1: Essentials.SetOnline(verb == "online"); return null;
-            case "push" when words.Count > 1 && words.Skip(1).All(w => w.Contains('=')):
-                var push = words.Skip(1).Select(w => w.Split('=', 2)).ToDictionary(kv => kv[0], kv => kv[1]);
-                new MyFirebaseMessagingService().OnMessageReceived(new Firebase.Messaging.RemoteMessage(push));
+            case "push" when words.Count > 1 && words.Skip(1).Count(w => !w.Contains('=')) is 0 or 2:    // the two words without '=': the notification part
+                var push = words.Skip(1).Where(w => w.Contains('=')).Select(w => w.Split('=', 2)).ToDictionary(kv => kv[0], kv => kv[1]);
+                var note = words.Skip(1).Where(w => !w.Contains('=')).ToList();
+                new MyFirebaseMessagingService().Deliver(new Firebase.Messaging.RemoteMessage(push, note.ElementAtOrDefault(0), note.ElementAtOrDefault(1)), asleep);
                 return null;
             case "notification" when words.Count == 2 && int.TryParse(words[1], out int i):
                 if (i < 1 || i > NotificationManager.Active.Count) return "Keine Benachrichtigung " + i;
@@ -141,6 +142,14 @@ public static class Program
                 if (tapped.Notification.ContentIntent?.Intent is { } intent) activity.PerformNewIntent(intent);
                 if (asleep) { asleep = false; activity.PerformResume(); }
                 return null;
+            case "intent" when words.Count == 2:    // another app calls the app back with an address (VIEW intent)
+                activity.PerformNewIntent(new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(words[1])));
+                if (asleep) { asleep = false; activity.PerformResume(); }
+                return null;
+            case "drag" when words.Count == 3 && words.Skip(1).All(w => double.TryParse(w.Replace(',', '.'), CultureInfo.InvariantCulture, out _)):
+                return Ui.Drag(double.Parse(words[1].Replace(',', '.'), CultureInfo.InvariantCulture), double.Parse(words[2].Replace(',', '.'), CultureInfo.InvariantCulture));
+            case "pinch" when words.Count == 2 && double.TryParse(words[1].Replace(',', '.'), CultureInfo.InvariantCulture, out double f) && f > 0:
+                return Ui.Pinch(f);
             case "sleep" when words.Count == 1:
                 if (asleep) return "Die App ist schon im Hintergrund";
                 asleep = true;

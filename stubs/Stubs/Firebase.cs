@@ -1,7 +1,8 @@
 // Stands in for the Xamarin Firebase bindings (FirebaseApp, FirebaseMessagingService, RemoteMessage) and
 // Plugin.Firebase (CrossFirebase, CrossFirebaseCloudMessaging). The push service issues one token per
-// install, kept in the app data folder; the phone delivers pushes through OnMessageReceived and taps on
-// push notifications through CrossFirebaseCloudMessaging.Current.Tap.
+// install, kept in the app data folder; the phone delivers pushes through FirebaseMessagingService.Deliver
+// (OnMessageReceived, or in the background the system's notification) and taps on push notifications
+// through CrossFirebaseCloudMessaging.Current.Tap.
 namespace Firebase
 {
     public class FirebaseApp
@@ -38,6 +39,30 @@ namespace Firebase.Messaging
 
     public class FirebaseMessagingService
     {
+        static int shown;
+
+        /// <summary>As the FCM SDK hands a message on: in the background one with a notification part goes to the
+        /// status bar as the system shows it (fallback channel; a tap opens the launcher activity with the data as
+        /// extras) and the service hears nothing; every other one goes to OnMessageReceived.</summary>
+        public void Deliver(RemoteMessage message, bool background)
+        {
+            var note = message.GetNotification();
+            if (!background || note == null)
+            {
+                OnMessageReceived(message);
+                return;
+            }
+            var context = global::Android.App.Application.Context;
+            var manager = (global::Android.App.NotificationManager)context.GetSystemService(global::Android.Content.Context.NotificationService);
+            manager.CreateNotificationChannel(new global::Android.App.NotificationChannel("fcm_fallback_notification_channel", "Sonstiges", global::Android.App.NotificationImportance.Default));
+            var intent = new global::Android.Content.Intent("android.intent.action.MAIN");
+            foreach (var kv in message.Data)
+                intent.PutExtra(kv.Key, kv.Value);
+            var tap = global::Android.App.PendingIntent.GetActivity(context, ++shown, intent, global::Android.App.PendingIntentFlags.Immutable);
+            manager.Notify("FCM-Notification:" + shown, 0, new global::AndroidX.Core.App.NotificationCompat.Builder(context, "fcm_fallback_notification_channel")
+                .SetContentTitle(note.Title).SetContentText(note.Body).SetAutoCancel(true).SetContentIntent(tap).Build());
+        }
+
         public virtual void OnNewToken(string token)
         {
         }

@@ -33,10 +33,13 @@ public class JobsDeviceTests
     public void J32_StorePurchaseStaysUnpaidAndSumUpIsLaunched()
     {
         using var session = new Session();
+        session.Url = session.Url.Replace("member-association", "chiro");    // the tenant whose app takes the payment app's return
         string output = session.Run(Session.Login.Concat(new[]
         {
             "tap Beiträge", "tap Beitrag im App-Store bezahlen", "answer OK", "tap Beitrag mit SumUp bezahlen",
+            "sleep", "intent chirosumup://result?smp-status=success&smp-tx-code=T1",
         }).ToArray());
+        Assert.Contains("Rückmeldung von SumUp: smp-status=success&smp-tx-code=T1", Session.After(output, "intent "));
         Assert.Contains("Produkt nicht gefunden: beitrag2025", Session.Shown(output, "tap Beitrag im App-Store bezahlen"));
         Assert.DoesNotContain("kauf", State(session, "geraete.json"));
         Assert.Contains("Gerät: Aktivität: android.intent.action.VIEW sumupmerchant://pay/1.0?affiliate-key=&app-id=de.telrorel.app"

@@ -41,8 +41,8 @@ public class JobsFormTests
             "tap Galerie", "tap Foto aufnehmen", "type Titel Abendtraining",
             "tap Foto aufnehmen", "photo " + big, "tap Foto auswählen", "photo " + Path.Combine(files, "pokal.png"),
             "tap Hochladen", "answer OK", "back",
-            // cameraedit: whole photo, Speichern; camera: taken when the page is built, sent at once
-            "tap Formulare", "tap Foto mit Zuschnitt", "photo " + big, "tap Speichern", "answer OK",
+            // cameraedit: framed to half the size, moved to the right edge, Speichern; camera: taken when the page is built, sent at once
+            "tap Formulare", "tap Foto mit Zuschnitt", "photo " + big, "pinch 0.5", "drag 1000 0", "tap Speichern", "answer OK",
             "tap Schnappschuss", "photo " + Path.Combine(files, "training.jpg"), "answer OK",
         }).ToArray());
         Assert.Contains("<Bilddaten#2>", Session.After(output, "photo " + Path.Combine(files, "pokal.png")));
@@ -55,7 +55,9 @@ public class JobsFormTests
         SKSizeI Size(int n) => SKBitmap.DecodeBounds(Path.Combine(session.PortalData, "state", "files", (string)items[n]["extra"]["foto"])).Size;
         Assert.Matches(@"^\d{14}_foto(-\d)?\.jpg$", (string)items[0]["extra"]["foto"]);
         Assert.Equal(File.ReadAllBytes(Path.Combine(files, "training.jpg")), File.ReadAllBytes(Path.Combine(session.PortalData, "state", "files", (string)items[0]["extra"]["foto"])));   // camera: sent as taken
-        Assert.Equal(new SKSizeI(2000, 1500), Size(1));      // cameraedit: the whole photo, cropped nothing
+        Assert.Equal(new SKSizeI(1000, 750), Size(1));       // cameraedit: cut to the frame
+        using (var cut = SKBitmap.Decode(Path.Combine(session.PortalData, "state", "files", (string)items[1]["extra"]["foto"])))
+            Assert.True(cut.GetPixel(0, 0).Red > 200);      // from the photo's right (orange) half
         Assert.Matches(@"^\d{14}_foto(-\d)?\.jpg$", (string)items[2]["extra"]["foto"]);
         Assert.Equal(new SKSizeI(1000, 750), Size(2));       // #camera: resized to 1000 px
         Assert.EndsWith("_pokal.png", (string)items[2]["extra"]["foto2"]);
@@ -148,7 +150,11 @@ public class JobsFormTests
     {
         string path = Path.Combine(Path.GetDirectoryName(session.PortalData), name);
         using var bitmap = new SKBitmap(width, height);
-        using (var canvas = new SKCanvas(bitmap)) canvas.Clear(SKColors.SkyBlue);
+        using (var canvas = new SKCanvas(bitmap))
+        {
+            canvas.Clear(SKColors.SkyBlue);
+            canvas.DrawRect(width / 2, 0, width / 2, height, new SKPaint { Color = SKColors.Orange });    // the right half
+        }
         using var data = SKImage.FromBitmap(bitmap).Encode(name.EndsWith(".png") ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, 90);
         File.WriteAllBytes(path, data.ToArray());
         return path;

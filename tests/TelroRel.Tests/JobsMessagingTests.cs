@@ -82,17 +82,21 @@ public class JobsMessagingTests
         string output = session.Run(Session.Login.Concat(new[]
         {
             "push title=Vereinschat body=\"Ben Keller: Neue Nachricht\" badge=3 command=gruppenchat id=1 caption=Vereinschat",
-            "notification 1",
+            "notification 1", "push Termine \"Neuer Termin am Freitag\"",
+            "sleep", "push Verein \"Neuer Beitrag\" command=pinnwand", "notification 2",
         }).ToArray());
-        string push = Session.After(output, "push ");
+        string push = Session.After(output, "push title=");
         Assert.Contains("1) Vereinschat – Ben Keller: Neue Nachricht", push);
         Assert.Contains("Gerät: Symbol-Badge: 3", push);
-        string opened = Session.After(output, "notification 1");
+        string opened = Session.Shown(output, "notification 1");
         Assert.Contains("Gerät: Benachrichtigung angetippt: Vereinschat", opened);
         Assert.Contains("== Vereinschat ==", opened);
         Assert.Contains("Ich bin dabei. Bilder vom Turnier", opened);
         Assert.DoesNotContain("Benachrichtigungen:", opened);
         Assert.Contains("\"push\"", File.ReadAllText(Path.Combine(session.PortalData, "state", "geraete.json")));
+        Assert.Contains("1) Termine – Neuer Termin am Freitag", Session.Shown(output, "push Termine \"Neuer Termin am Freitag\""));
+        Assert.Contains("Gerät: Benachrichtigung FCM-Notification:1#0: Verein – Neuer Beitrag", Session.Shown(output, "push Verein \"Neuer Beitrag\" command=pinnwand"));
+        Assert.Contains("== Pinnwand ==", Session.After(output, "notification 2"));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public sealed class Session : IDisposable
     readonly WebApplication portal;
     public string PortalData { get; }
     public string PhoneData { get; }
-    public string Url { get; }
+    public string Url { get; set; }
 
     public Session()
     {
