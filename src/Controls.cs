@@ -77,7 +77,7 @@ namespace TelroRel
                     new TelroRelCmd().LaunchApp(e.Url);
                     e.Cancel = true;
                 }
-                else if (ctl != null && !first)
+                else if (ctl != null && (!first || v.Source is HtmlWebViewSource))
                 {
                     Browser.OpenAsync(e.Url);
                     e.Cancel = true;

@@ -709,6 +709,7 @@ namespace TelroRel
 							
 							Map map;
 							MapSpan mapspan;
+							List<Pin> pins = new List<Pin>();
 							if (!string.IsNullOrEmpty(ctl.value)) {
 								Location location = GetLocation(Replace(ctl.value == "current" ? Common.geopos : ctl.value));
 								mapspan = new MapSpan(location, deltaLatLng, deltaLatLng);
@@ -718,14 +719,13 @@ namespace TelroRel
 								Location location = GetLocation(Common.geopos);
 								mapspan = new MapSpan(location, deltaLatLng, deltaLatLng);
 								map = new Map(mapspan);
-								map.Pins.Add(new CustomPin { Location = location, Label = "Mein Standort", ImageSource = Microsoft.Maui.Controls.ImageSource.FromFile("pinpink.png") });
+								pins.Add(new CustomPin { Location = location, Label = "Mein Standort", ImageSource = Microsoft.Maui.Controls.ImageSource.FromFile("pinpink.png") });
 							}
 							else {
 								// With neither value nor position the map starts at 51°N 11°E.
 								mapspan = new MapSpan(new Location(51, 11), deltaLatLng, deltaLatLng);
 								map = new Map(mapspan);
 							}
-							List<Pin> pins = new List<Pin>();
 
 							map.ItemTemplate = new DataTemplate(() => {
 								var pin = new CustomPin();

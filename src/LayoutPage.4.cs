@@ -251,9 +251,9 @@ namespace TelroRel
                 string s = action.Substring(13);
                 string k = Common.Parse(ref s, "=");
                 Common.SetProperty(k, s);
-                // auswahl must be non-null here. A non-empty extra1 then moves on to that page
-                // without pushing the current page onto the callstack.
-                if (!string.IsNullOrEmpty(auswahl.extra1))
+                // With a selection, a non-empty extra1 then moves on to that page without pushing
+                // the current page onto the callstack.
+                if (!string.IsNullOrEmpty(auswahl?.extra1))
                 {
                     GotoPage(auswahl.extra1, null, true);
                 }

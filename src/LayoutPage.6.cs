@@ -183,10 +183,10 @@ public partial class LayoutPage
         int fontsiz = System.Convert.ToInt32(Common.GetFontSize(typeof(Label), Common.iOS ? 10 : -2));
         string style = (Common.iOS ? "font-family:Arial;" : "");
         style += "font-size:" + fontsiz + "pt;";
-        // ToHex returns "#AARRGGBB". Substring(3) drops the "#" and the alpha byte, leaving the
-        // RRGGBB that CSS expects.
-        style += "background-color:#" + AppColors.Back.ToHex().Substring(3) + ";";
-        style += "color:#" + AppColors.Text.ToHex().Substring(3) + ";";
+        // ToHex returns "#RRGGBB". Substring(1) drops the "#", leaving the RRGGBB that CSS
+        // expects.
+        style += "background-color:#" + AppColors.Back.ToHex().Substring(1) + ";";
+        style += "color:#" + AppColors.Text.ToHex().Substring(1) + ";";
         return "<HTML><BODY style=\"" + style + "\">" + html + "</BODY></HTML>";
     }
 

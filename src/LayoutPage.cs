@@ -383,12 +383,12 @@ namespace TelroRel
                         postFields = new Dictionary<string, object>();
                         refreshview.IsRefreshing = true;
                         currentLayout = new Grid();
+                        gridViews.Clear();
                         BuildHeaderImage(item);
                         BuildControls(item.controls, fields);
+                        refreshview.Content = currentLayout;
                         refreshview.IsRefreshing = false;
                     });
-                    // The refresh command builds a new currentLayout but never assigns it to
-                    // refreshview.Content, so the view keeps showing the Grid assigned here.
                     refreshview.Content = currentLayout;
                     (Page as ContentPage).Content = refreshview;
                 }

@@ -81,10 +81,10 @@ namespace TelroRel
                     if (okMsg) await DisplayAlert("Check Version", "Aktuell installiert: " + installedVersionNumber + ", kein Update vorhanden", "OK");
                     return;
                 }
-                // Versions are compared as plain strings, character by character, so "2.0" counts
-                // as newer than "1.9" and an update is offered only when the store value sorts
-                // after the installed one.
-                if (String.Compare(latestVersionNumber, installedVersionNumber) > 0)
+                // Versions are compared as version numbers, part by part, so "1.0.100" counts as
+                // newer than "1.0.44" and an update is offered only when the store value is higher
+                // than the installed one.
+                if (new Version(latestVersionNumber) > new Version(installedVersionNumber))
                 {
                     if (await DisplayAlert("Neue Version verfügbar", "Es ist die neue App-Version " + latestVersionNumber + " verfügbar. Installiert ist die Version " + installedVersionNumber + ". Möchten Sie die App jetzt aktualisieren?", "Ja", "Nein"))
                     {

@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Maps;
 using Newtonsoft.Json;
 
 namespace TelroRel.Tests;
@@ -27,6 +28,15 @@ public class LayoutRulesTests
     static string Alert(string message) => $"[Dialog] Fehler\n  {message}\n  [OK]\n";
 
     void Tap(Page page, string button) => app.Ui(() => ((IButtonController)RulesApp.Views<Button>(page).Single(b => b.Text == button)).SendClicked());
+
+    /// <summary>Opens a page "neu" without webservice or selection, of that type with those controls.</summary>
+    Page Own(string type, params ControlItem[] controls)
+    {
+        App.layout = new Layout { pages = [new PageItem { name = "neu", caption = "Neu", type = type, webservice = "-", controls = [.. controls] }], config = [] };
+        return app.Open("neu");
+    }
+
+    static WebView Web(Page page) => RulesApp.Views<WebView>(page).Single();
 
     [Fact]
     public void ReplaceFillsTheSelectionFieldsAndDropsUnknownKeys()
@@ -210,5 +220,63 @@ public class LayoutRulesTests
         Assert.Equal(token, App.token);
         Assert.Equal(token, Common.Read("token.txt"));
         Assert.Equal(menuCalls, app.Calls.Count(c => c.Action.StartsWith("menu")));
+    }
+
+    [Fact]
+    public void PullOnARefreshviewShowsTheRebuiltControls()
+    {
+        app.Answers["termine"] = _ => (200, Termine);
+        var page = Own("refreshview", new ControlItem { type = "listview", webservice = "termine" });
+        app.Answers["termine"] = _ => (200, """[{"id":"4","caption":"Neu"}]""");
+        app.Ui(() => RulesApp.Views<RefreshView>(page).Single().Command.Execute(null));
+        Assert.Equal("Neu", Rows(page));
+    }
+
+    [Fact]
+    public void SetPropertyOnAPageWithoutSelectionSetsItAndThrowsNothing()
+    {
+        var page = Own(null, new ControlItem { type = "button", caption = "Aus", action = "#setproperty:networkstatus=nein" });
+        Stubs.Device.TakeNews();
+        try
+        {
+            Tap(page, "Aus");
+            Assert.Equal("nein", Common.GetProperty("networkstatus"));
+            Assert.DoesNotContain(Stubs.Device.TakeNews(), n => n.StartsWith("Ausnahme"));
+        }
+        finally { Common.properties.Remove("networkstatus"); }
+    }
+
+    [Fact]
+    public void HtmlControlOpensTheFirstTappedLinkInTheBrowser()
+    {
+        var web = Web(Own(null, new ControlItem { type = "html", caption = "<a href=\"https://example.org/\">Extern</a>" }));
+        var e = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, "https://example.org/");
+        app.Ui(() => ((IWebViewController)web).SendNavigating(e));
+        Assert.True(e.Cancel);
+    }
+
+    [Fact]
+    public void HtmlControlGivesCssTheColoursAsRrggbb()
+    {
+        var web = Web(Own(null, new ControlItem { type = "html", caption = "<p>Text</p>" }));
+        Assert.Contains("background-color:#FFFFFF;color:#202020;", ((HtmlWebViewSource)web.Source).Html);
+    }
+
+    [Fact]
+    public void MapWithAWebserviceShowsTheOwnPositionBesideThePortalsPins()
+    {
+        Common.geopos = "47.7036/12.0119";
+        app.Answers["orte"] = _ => (200, """[{"id":"1","caption":"Halle","extra1":"52.52/13.405"}]""");
+        var map = RulesApp.Views<Microsoft.Maui.Controls.Maps.Map>(Own(null, new ControlItem { type = "map120", webservice = "orte" })).Single();
+        Assert.Equal("Mein Standort,Halle", string.Join(",", ((IEnumerable<Pin>)map.ItemsSource).Select(p => p.Label)));
+    }
+
+    [Theory]
+    [InlineData("1.0.100", "[Dialog] Neue Version verfügbar")]     // installed: 1.0.44
+    [InlineData("1.0.5", "[Dialog] Check Version")]
+    public void CheckUpdateComparesVersionNumbers(string latest, string dialog)
+    {
+        app.Ui(() => App.mainLayout.CheckUpdate(latest, true));
+        Assert.StartsWith(dialog, app.Dialogs());
     }
 }
