@@ -290,7 +290,7 @@ namespace TelroRel
 									while (name.Contains(".")) Common.Parse(ref name, ".");
 									// "mp4" is sent as video/mp4, every other extension as image/
 									// plus the extension, e.g. "jpg" becomes image/jpg.
-									MultiauswahlAdd(bytes, "foto", item, "1000", name, name == "mp4" ? "video/mp4" : "image/" + name);
+									MultiauswahlAdd(bytes, ctl.name, item, "1000", name, name == "mp4" ? "video/mp4" : "image/" + name);
 								}
 							}
 						}
@@ -299,8 +299,7 @@ namespace TelroRel
 					else if (ctl.type == "buttonvideo" || ctl.type == "buttonfile") {
 						
 						// Strips the "button" prefix, leaving "video" or "file"; this text is used
-						// in the action ("#videoauswahl" or "#fileauswahl") and as the posted
-						// field names.
+						// in the action ("#videoauswahl" or "#fileauswahl").
 						string video = ctl.type.Substring("button".Length);
 						
 						Button button = GetButton(ctl.caption, ctl);
@@ -309,11 +308,9 @@ namespace TelroRel
 
 						lblFile = new Label();
 						AddLayout(lblFile);
-						// The posted names are fixed and do not depend on the control name or
-						// prefix, so two such controls of the same kind on one page make
-						// Dictionary.Add throw.
-						postFields.Add(video + "name", new Entry());
-						postFields.Add(video, new Entry());
+						// Posted under the control name, as the chosen file is written.
+						postFields.Add(ctl.name + "name", new Entry());
+						postFields.Add(ctl.name, new Entry());
 						if (ctl.type == "buttonvideo") {
 							var vid = new CommunityToolkit.Maui.Views.MediaElement();
 							// Only a named, first-registered player is hidden until a video is

@@ -219,12 +219,12 @@ namespace TelroRel
                     {
                         // extra5 carries the attachment names and extra4 the quoted text for the
                         // send page.
-                        item.extra5 = bild + (itm.Item.attachments == null ? "" : itm.Item.attachments);
+                        item.extra5 = bild + "\n" + itm.Item.attachments;
                         item.extra4 = from + Zitiere(nachricht);
                     }
                     else if (aktion == anhang + " weiterleiten")
                     {
-                        item.extra5 = bild + (itm.Item.attachments == null ? "" : itm.Item.attachments);
+                        item.extra5 = bild + "\n" + itm.Item.attachments;
                     }
                     else
                     {

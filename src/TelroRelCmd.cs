@@ -81,7 +81,7 @@ namespace TelroRel
                     flags = PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable;
                 else
                     flags = PendingIntentFlags.UpdateCurrent;
-                PendingIntent resultPendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, App.pendingIntentId, intent, flags);
+                PendingIntent resultPendingIntent = PendingIntent.GetActivity(Android.App.Application.Context, App.pendingIntentId++, intent, flags);
 
                 // contruct the Notification
                 var builder = new AndroidX.Core.App.NotificationCompat.Builder(Android.App.Application.Context, "default");
@@ -122,11 +122,11 @@ namespace TelroRel
                 }
                 else if (keys != null && keys.ContainsKey("tag"))
                 {
-                    Manager.Notify(keys["tag"].ToString(), App.messageId, notification);
+                    Manager.Notify(keys["tag"].ToString(), App.messageId++, notification);
                 }
                 else
                 {
-                    Manager.Notify(App.messageId, notification);
+                    Manager.Notify(App.messageId++, notification);
                 }
             }
             catch (Exception) { }

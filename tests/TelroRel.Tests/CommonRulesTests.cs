@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace TelroRel.Tests;
 
-/// <summary>The rules of Common, Ini and ReadJson that every request, cache and setting rests on.</summary>
+/// <summary>The rules of Common, Ini and ReadJson that every request, cache and setting rests on; TelroRelCmd's notifications.</summary>
 [Collection("Rules")]
 public class CommonRulesTests
 {
@@ -168,5 +168,14 @@ public class CommonRulesTests
         // The report: the reply, then "exeption:" with the message, as the action.
         for (int i = 0; i < 50 && !app.Calls.Any(c => c.Action.Contains("exeption:")); i++) await Task.Delay(20);
         Assert.Equal(reported, app.Calls.Any(c => c.Action.StartsWith(reply + "\r\nexeption:")));
+    }
+
+    [Fact]
+    public void EveryNotificationHasItsOwnIdAndOpensWithItsOwnExtras()
+    {
+        Android.App.NotificationManager.Active.Clear();
+        new TelroRelCmd().Alert("Termin", "a");
+        new TelroRelCmd().Alert("Pinnwand", "b");
+        Assert.Equal(["Termin", "Pinnwand"], Android.App.NotificationManager.Active.Select(n => n.Notification.ContentIntent.Intent.Extras.GetString("title")));
     }
 }

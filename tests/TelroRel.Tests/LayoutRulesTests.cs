@@ -172,6 +172,38 @@ public class LayoutRulesTests
         Assert.Equal("[Dialog] Hinweis\n  Gespeichert\n  [OK]\n", app.Dialogs());
     }
 
+    Dictionary<string, string> Posted() => JsonConvert.DeserializeObject<Dictionary<string, string>>(app.Calls.Single(c => c.Action == "senden").Body);
+
+    [Fact]
+    public void ChosenFileIsPostedUnderTheControlsName()
+    {
+        string file = Path.Combine(Session.Root, "stubs", "Portal", "data", "files", "satzung.pdf");
+        Phone.Essentials.NextFiles = [file];
+        var page = app.Open("anhaenge");
+        Tap(page, "Datei wählen");
+        Tap(page, "Senden");
+        Assert.Equal("satzung.pdf", Posted()["anhangname"]);
+        Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(file)), Posted()["anhang"]);
+    }
+
+    [Fact]
+    public void PreloadedFilesArePostedUnderTheControlsName()
+    {
+        File.Copy(Path.Combine(Session.Root, "stubs", "Portal", "data", "files", "pokal.png"), Path.Combine(new TelroRelCmd().GetDownloadPath("Chat-Bilder"), "pokal.png"), true);
+        Tap(app.Open("anhaenge"), "Senden");
+        Assert.EndsWith("pokal.png", Posted()["fotos1name"]);
+    }
+
+    [Fact]
+    public void ForwardGivesThePictureAndTheAttachmentsOneALine()
+    {
+        app.Answers["chat"] = _ => (200, """[{"id":"3","caption":"02.06.2025 10:02 - Ben","details":"#BILD:training.jpg|Foto","link":"l","status":"","attachments":"pokal.png"}]""");
+        app.Open("chat");
+        app.Ui(() => Phone.Ui.Tap("sf_foreward.png"));
+        app.Ui(() => Phone.Dialogs.Answer("Anhänge weiterleiten"));
+        Assert.Contains("training.jpg\npokal.png", RulesApp.Views<Label>(RulesApp.Shown).Select(l => l.Text));
+    }
+
     [Fact]
     public void SubmitErrorShowsTheMessageThenRunsTheAction()
     {

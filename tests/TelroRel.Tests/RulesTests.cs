@@ -41,7 +41,13 @@ public sealed class RulesApp : IDisposable
               { "type": "fieldcheckbox", "name": "ok", "value": "x" },
               { "type": "fielddate", "name": "datum" },
               { "type": "controls", "webservice": "positionen" },
-              { "type": "button", "caption": "Senden", "webservice": "senden" } ] } ] }
+              { "type": "button", "caption": "Senden", "webservice": "senden" } ] },
+            { "name": "anhaenge", "caption": "Anhänge", "webservice": "-", "controls": [
+              { "type": "buttonfile", "name": "anhang", "caption": "Datei wählen" },
+              { "type": "buttonmulti", "name": "fotos", "value": "pokal.png" },
+              { "type": "button", "caption": "Senden", "webservice": "senden" } ] },
+            { "name": "chat", "caption": "Chat", "webservice": "-", "controls": [ { "type": "chat20", "webservice": "chat" } ] },
+            { "name": "messagessend", "caption": "Weiterleiten", "controls": [ { "type": "label", "caption": "#EXTRA5#" } ] } ] }
         """;
     const string Positionen = """
         [ { "id": "7", "controls": [ { "type": "field", "name": "menge", "value": "2" },

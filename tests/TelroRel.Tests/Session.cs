@@ -13,7 +13,7 @@ public sealed class Session : IDisposable
 {
     public static readonly string[] Login = { "type #1 anna", "type #2 sommer25", "tap Anmelden" };
 
-    static readonly string Root = FindRoot();
+    public static readonly string Root = FindRoot();
     readonly WebApplication portal;
     public string PortalData { get; }
     public string PhoneData { get; }
