@@ -163,6 +163,13 @@ namespace TelroRel
                         }
                         mainLayout.Logout();
                     }
+                    else if (App.app.MainPage == mainLayout.notAuthPage)
+                    {
+                        // Unlocked: built again as at the start, with a new menu (the old one still
+                        // belongs to the side menu the lock page replaced).
+                        mainLayout.menu = new MenuPage();
+                        mainLayout.LoadLayout();
+                    }
                 }
             }
         }

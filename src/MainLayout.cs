@@ -14,6 +14,8 @@ namespace TelroRel
 		public Dictionary<TabbedPage,List<TabbedData>> tablist;
         /// <summary>Badge-Anzeigen (von außen nicht verändern!)</summary>
         public Dictionary<string, string> badges;
+        /// <summary>Die Sperrseite von NotAuth (solange sie angezeigt wird, ist die App gesperrt)</summary>
+        public ContentPage notAuthPage;
 
 
         public MainLayout()
@@ -247,7 +249,8 @@ namespace TelroRel
         {
             ContentPage newPage = new ContentPage();
             newPage.Content = Controls.GetLabel("Zugriff verweigert.");
-            App.app.SetMainPage(newPage);                
+            App.app.InitPage(false);
+            App.app.SetMainPage(notAuthPage = newPage);                
         }
         /// <summary>Anwendung soll sich vom Server abmelden und sic hbeenden</summary>
         public void Exit()
@@ -436,7 +439,7 @@ namespace TelroRel
                                 {
                                     tabitem.IconImageSource = Common.GetImageSource(newitem.icon, AppColors.BarText);
                                 }
-                                new TelroRelCmd().SetTabBadge(tabindex, GetBadgeInt(action.action));
+                                int index = tabindex; newpage.Appearing += (s, e) => new TelroRelCmd().SetTabBadge(index, GetBadgeInt(action.action));
                                 // tabindex only counts tabs that were actually added, so the badge
                                 // index matches the tab's position.
                                 tabindex++; //Tab == 1
@@ -473,7 +476,7 @@ namespace TelroRel
                             // This overrides the icon chosen above, so every account tab shows the
                             // same icon.
                             tabitem.IconImageSource = "home25.png"; ///alle Symbole gleich darstellen
-                            new TelroRelCmd().SetTabBadge(tabnum, GetBadgeInt(item.name + account.Key));
+                            int index = tabnum; newpage.Appearing += (s, e) => new TelroRelCmd().SetTabBadge(index, GetBadgeInt(item.name + account.Key));
                             tabnum++;
                             newpage.Children.Add(tabitem);
                         }                        
@@ -834,7 +837,7 @@ namespace TelroRel
                     /// Angezeigte Werte in allen Badges eintragen aus Antwort
                     badges = ReadJson.Dictionary(result);
                     string bx = GetBadge("badge");
-                    if (!string.IsNullOrEmpty(bx)) Common.SetBadge(bx);
+                    if (bx != null) Common.SetBadge(bx);
 
 
                     Application.Current.Dispatcher.Dispatch(() =>
@@ -864,14 +867,12 @@ namespace TelroRel
                                 }
                             }
                         }
-                        if (refreshListView)
+                        if (refreshListView && App.layoutPage != null)
                         {
-                            // When refreshListView is true, App.layoutPage is expected to exist by
-                            // the time this runs.
                             App.layoutPage.RefreshListViewOrChat(deltasync);
                         }
                         menu.RefreshMenuBadges(this);
-                        if (App.layout != null) App.layoutPage.RefreshButtonsMenu();
+                        if (App.layoutPage != null) App.layoutPage.RefreshButtonsMenu();
                     });
                 }
                 catch (Exception ex)

@@ -61,7 +61,7 @@ public class MenuPage : ContentPage
                 foreach (KeyValItem keyval in App.layout.colors)
                     AppColors.Add(keyval.key.ToLower(), Color.FromArgb(keyval.val));
             }
-            Common.SetProperty("ColorBarBack", AppColors.TitleBack.ToHex());
+            Preferences.Set("ColorBarBack", AppColors.TitleBack.ToHex());
             if (App.layout.config != null)
             {
                 foreach (KeyValItem keyval in App.layout.config)

@@ -33,7 +33,7 @@ public class JobsShellTests
         using var session = new Session();
         string output = session.Run(Session.Login.Concat(new[] { "menu", "tap Konten", "tap Förderverein" }).ToArray());
         string first = Session.Shown(output, "tap Konten");
-        Assert.Contains("Tabs: ▶TSV Musterstadt · Förderverein\n", first.Replace("\r", ""));
+        Assert.Contains("Tabs: ▶TSV Musterstadt (2) · Förderverein (1)\n", first.Replace("\r", ""));
         Assert.Contains("Kontobewegungen (Konto 1)", first);
         Assert.Contains("Hallenmiete", first);
         string second = Session.Shown(output, "tap Förderverein");

@@ -5,7 +5,7 @@ namespace TelroRel.Tests;
 
 /// <summary>
 /// The rules of MainLayout, MenuPage and LayoutPage that the pages rest on: placeholders, visibility,
-/// the start page, menu commands, list search, posted fields and the ERROR:/INFO: replies.
+/// the start page, menu commands, list search, posted fields, the ERROR:/INFO: replies, the lock and the badges.
 /// </summary>
 [Collection("Rules")]
 public class LayoutRulesTests
@@ -210,5 +210,60 @@ public class LayoutRulesTests
         Assert.Equal(token, App.token);
         Assert.Equal(token, Common.Read("token.txt"));
         Assert.Equal(menuCalls, app.Calls.Count(c => c.Action.StartsWith("menu")));
+    }
+
+    [Fact]
+    public void LockPageWithTheSideMenuOnIsTheWholeWindow()
+    {
+        app.Ui(() => { App.app.InitPage(true); App.mainLayout.NotAuth(); });
+        Assert.Equal("Zugriff verweigert.", ((App.app.MainPage as ContentPage)?.Content as Label)?.Text);
+    }
+
+    [Fact]
+    public void SuccessfulCheckWhileLockedBuildsTheAppAsAtTheStart()
+    {
+        Common.Write("auth.txt", "all");
+        app.Ui(() => { App.mainLayout.NotAuth(); App.CheckAuth(); });
+        app.Ui(() => Stubs.Device.FingerprintAnswer.TrySetResult(true));
+        Assert.Equal("Anmelden", RulesApp.Shown.Title);
+    }
+
+    [Fact]
+    public void LayoutStoresTheStatusBarColourWhereTheStartReadsIt()
+    {
+        app.Answers["menu"] = _ => (200, RulesApp.LayoutJson.Replace("\"menu\": []", "\"colors\": [ { \"key\": \"titleback\", \"val\": \"#123456\" } ], \"menu\": []"));
+        app.Ui(() => App.mainLayout.LoadLayout(null, false));
+        Assert.Equal("#123456", Microsoft.Maui.Storage.Preferences.Get("ColorBarBack", ""));
+    }
+
+    [Theory]
+    [InlineData("reiter", "news", 0)]
+    [InlineData("konten", "konten2", 1)]                            // autotab: a tab per account, key page name + account id
+    public void TabBadgesGoOnTheBarOfTheTabbedPageOnceItIsShown(string page, string key, int tab)
+    {
+        app.Answers["getaccounts"] = _ => (200, """[{"id":"1","caption":"A"},{"id":"2","caption":"B"}]""");
+        App.mainLayout.badges = new() { [key] = "3" };
+        app.Open(page);
+        Assert.Equal(3, CustomTabbedPageHandler.bottomNavigationView.GetOrCreateBadge(tab).Number);
+    }
+
+    [Fact]
+    public void BadgeRefreshBeforeAnyLayoutPageLeavesThePagesAlone()
+    {
+        var page = App.layoutPage;
+        App.layoutPage = null;
+        Stubs.Device.TakeNews();
+        try { app.Ui(() => App.mainLayout.RefreshBadges()); }
+        finally { App.layoutPage = page; }
+        Assert.DoesNotContain(Stubs.Device.TakeNews(), n => n.StartsWith("Ausnahme"));
+    }
+
+    [Fact]
+    public void BadgeZeroClearsTheIconBadge()
+    {
+        app.Answers["refreshbadges"] = _ => (200, """{"badge":"0"}""");
+        Common.SetBadge(2);
+        app.Ui(() => App.mainLayout.RefreshBadges());
+        Assert.Equal(0, ME.Leolin.Shortcutbadger.ShortcutBadger.Count);
     }
 }

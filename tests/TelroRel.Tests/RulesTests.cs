@@ -31,6 +31,8 @@ public sealed class RulesApp : IDisposable
             { "name": "login", "caption": "Anmelden", "webservice": "-", "controls": [] },
             { "name": "start", "caption": "Start", "webservice": "-", "controls": [] },
             { "name": "news", "caption": "News #ID#", "webservice": "-", "controls": [] },
+            { "name": "reiter", "type": "tabbottom", "caption": "Reiter", "controls": [ { "type": "button", "caption": "News", "action": "news" } ] },
+            { "name": "konten", "type": "autotab", "caption": "Konten", "webservice": "-", "controls": [] },
             { "name": "termine", "caption": "Termine", "webservice": "-", "controls": [
               { "type": "fieldsearch", "name": "suche", "action": "#refreshlistview:termine" },
               { "type": "listview", "webservice": "termine" } ] },
@@ -94,6 +96,7 @@ public sealed class RulesApp : IDisposable
             Phone.Essentials.Install(data);
             Phone.Patches.Install();
             new MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer).OnCreate();
+            Phone.Ui.Attach(Application.Current);
             new MainActivity().PerformCreate(new Bundle());
         });
         layout = App.layout;
