@@ -97,6 +97,8 @@ public static class Program
             var m = Regex.Match(rest, "^(\"[^\"]*\"|\\S+)\\s*(.*)$");
             return (m.Groups[1].Value.Trim('"'), m.Groups[2].Value);
         }
+        // A number as typed, with a decimal point or comma.
+        static bool Number(string word, out double number) => double.TryParse(word.Replace(',', '.'), CultureInfo.InvariantCulture, out number);
         bool onScreen = verb is "tap" or "type" or "choose" or "date" or "menu" or "scan" or "pull" or "drag" or "pinch";
         if (asleep && (onScreen || verb is "back" or "answer" or "finger")) return "Die App ist im Hintergrund (resume)";
         if (onScreen && Stubs.Device.FingerprintPrompt != null) return "Fingerabdruck erwartet: finger ok|fail";
@@ -123,8 +125,8 @@ public static class Program
                 if (Stubs.Device.FingerprintPrompt == null || Stubs.Device.FingerprintAnswer == null) return "Kein Fingerabdruck erwartet";
                 Stubs.Device.FingerprintAnswer.TrySetResult(words[1] == "ok");
                 return null;
-            case "geo" when words.Count is 3 or 4 && words.Skip(1).All(w => double.TryParse(w.Replace(',', '.'), CultureInfo.InvariantCulture, out _)):
-                var n = words.Skip(1).Select(w => double.Parse(w.Replace(',', '.'), CultureInfo.InvariantCulture)).ToArray();
+            case "geo" when words.Count is 3 or 4 && words.Skip(1).All(w => Number(w, out _)):
+                var n = words.Skip(1).Select(w => Number(w, out double d) ? d : 0).ToArray();
                 Essentials.Position = n.Length == 3 ? new Location(n[0], n[1], n[2]) : new Location(n[0], n[1]);
                 return null;
             case "geo" when rest == "off": Essentials.Position = null; return null;
@@ -146,9 +148,9 @@ public static class Program
                 activity.PerformNewIntent(new Android.Content.Intent(Android.Content.Intent.ActionView, Android.Net.Uri.Parse(words[1])));
                 if (asleep) { asleep = false; activity.PerformResume(); }
                 return null;
-            case "drag" when words.Count == 3 && words.Skip(1).All(w => double.TryParse(w.Replace(',', '.'), CultureInfo.InvariantCulture, out _)):
-                return Ui.Drag(double.Parse(words[1].Replace(',', '.'), CultureInfo.InvariantCulture), double.Parse(words[2].Replace(',', '.'), CultureInfo.InvariantCulture));
-            case "pinch" when words.Count == 2 && double.TryParse(words[1].Replace(',', '.'), CultureInfo.InvariantCulture, out double f) && f > 0:
+            case "drag" when words.Count == 3 && Number(words[1], out double dx) && Number(words[2], out double dy):
+                return Ui.Drag(dx, dy);
+            case "pinch" when words.Count == 2 && Number(words[1], out double f) && f > 0:
                 return Ui.Pinch(f);
             case "sleep" when words.Count == 1:
                 if (asleep) return "Die App ist schon im Hintergrund";
@@ -160,7 +162,7 @@ public static class Program
                 asleep = false;
                 activity.PerformResume();
                 return null;
-            case "wait" when words.Count == 2 && double.TryParse(words[1].Replace(',', '.'), CultureInfo.InvariantCulture, out double s) && s >= 0:
+            case "wait" when words.Count == 2 && Number(words[1], out double s) && s >= 0:
                 UiThread.Main.Wait(s);
                 return null;
         }
