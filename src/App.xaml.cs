@@ -163,10 +163,12 @@ namespace TelroRel
                         }
                         mainLayout.Logout();
                     }
-                    else if (App.app.MainPage == mainLayout.notAuthPage)
+                    else if (mainLayout.notAuthPage != null)
                     {
                         // Unlocked: built again as at the start, with a new menu (the old one still
-                        // belongs to the side menu the lock page replaced).
+                        // belongs to the side menu the lock page replaced), whatever page replaced
+                        // the lock page meanwhile.
+                        mainLayout.notAuthPage = null;
                         mainLayout.menu = new MenuPage();
                         mainLayout.LoadLayout();
                     }

@@ -384,6 +384,7 @@ namespace TelroRel
                         refreshview.IsRefreshing = true;
                         currentLayout = new Grid();
                         gridViews.Clear();
+                        listviews?.Clear();
                         BuildHeaderImage(item);
                         BuildControls(item.controls, fields);
                         refreshview.Content = currentLayout;

@@ -30,6 +30,7 @@ namespace TelroRel
 
         static void FirebaseIntent(Intent intent)
         {
+            Plugin.Firebase.CloudMessaging.FirebaseCloudMessagingImplementation.OnNewIntent(intent);
         }
 
         void FirebaseCreateNotificationChannel()                                     // Benachrichtungs-Kanal für Android 8+ anlegen

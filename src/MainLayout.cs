@@ -14,7 +14,7 @@ namespace TelroRel
 		public Dictionary<TabbedPage,List<TabbedData>> tablist;
         /// <summary>Badge-Anzeigen (von außen nicht verändern!)</summary>
         public Dictionary<string, string> badges;
-        /// <summary>Die Sperrseite von NotAuth (solange sie angezeigt wird, ist die App gesperrt)</summary>
+        /// <summary>Die Sperrseite von NotAuth (gesetzt, bis die App nach dem Entsperren neu aufgebaut ist)</summary>
         public ContentPage notAuthPage;
 
 

@@ -1,8 +1,8 @@
 // Stands in for the Xamarin Firebase bindings (FirebaseApp, FirebaseMessagingService, RemoteMessage) and
 // Plugin.Firebase (CrossFirebase, CrossFirebaseCloudMessaging). The push service issues one token per
 // install, kept in the app data folder; the phone delivers pushes through FirebaseMessagingService.Deliver
-// (OnMessageReceived, or in the background the system's notification) and taps on push notifications
-// through CrossFirebaseCloudMessaging.Current.Tap.
+// (OnMessageReceived, or in the background the system's notification); the tap on such a notification
+// reaches NotificationTapped through FirebaseCloudMessagingImplementation.OnNewIntent.
 namespace Firebase
 {
     public class FirebaseApp
@@ -41,9 +41,12 @@ namespace Firebase.Messaging
     {
         static int shown;
 
+        /// <summary>The extra that marks the intent of a push notification that the system showed.</summary>
+        public const string MessageId = "google.message_id";
+
         /// <summary>As the FCM SDK hands a message on: in the background one with a notification part goes to the
         /// status bar as the system shows it (fallback channel; a tap opens the launcher activity with the data as
-        /// extras) and the service hears nothing; every other one goes to OnMessageReceived.</summary>
+        /// extras, marked with the message id) and the service hears nothing; every other one goes to OnMessageReceived.</summary>
         public void Deliver(RemoteMessage message, bool background)
         {
             var note = message.GetNotification();
@@ -55,7 +58,7 @@ namespace Firebase.Messaging
             var context = global::Android.App.Application.Context;
             var manager = (global::Android.App.NotificationManager)context.GetSystemService(global::Android.Content.Context.NotificationService);
             manager.CreateNotificationChannel(new global::Android.App.NotificationChannel("fcm_fallback_notification_channel", "Sonstiges", global::Android.App.NotificationImportance.Default));
-            var intent = new global::Android.Content.Intent("android.intent.action.MAIN");
+            var intent = new global::Android.Content.Intent("android.intent.action.MAIN").PutExtra(MessageId, shown + 1);
             foreach (var kv in message.Data)
                 intent.PutExtra(kv.Key, kv.Value);
             var tap = global::Android.App.PendingIntent.GetActivity(context, ++shown, intent, global::Android.App.PendingIntentFlags.Immutable);
@@ -108,6 +111,17 @@ namespace Plugin.Firebase.CloudMessaging
     {
         public static string ChannelId { get; set; }
         public static int SmallIconRef { get; set; }
+
+        /// <summary>Raises NotificationTapped for the intent of a push notification that the system showed, with the
+        /// push's data from its extras; any other intent raises nothing.</summary>
+        public static void OnNewIntent(global::Android.Content.Intent intent)
+        {
+            var extras = intent?.Extras;
+            if (extras == null || !extras.ContainsKey(global::Firebase.Messaging.FirebaseMessagingService.MessageId))
+                return;
+            var data = extras.KeySet().Where(k => k != global::Firebase.Messaging.FirebaseMessagingService.MessageId).ToDictionary(k => k, k => extras.Get(k)?.ToString());
+            CrossFirebaseCloudMessaging.Current.Tap(new FCMNotification(null, null, data));
+        }
     }
 
     public class CrossFirebaseCloudMessaging
@@ -131,6 +145,6 @@ namespace Plugin.Firebase.CloudMessaging
         }
 
         /// <summary>The user tapped a push notification shown by the system.</summary>
-        public void Tap(FCMNotification notification) => NotificationTapped?.Invoke(this, new FCMNotificationTappedEventArgs(notification));
+        internal void Tap(FCMNotification notification) => NotificationTapped?.Invoke(this, new FCMNotificationTappedEventArgs(notification));
     }
 }

@@ -83,7 +83,7 @@ public class JobsMessagingTests
         {
             "push title=Vereinschat body=\"Ben Keller: Neue Nachricht\" badge=3 command=gruppenchat id=1 caption=Vereinschat",
             "notification 1", "push Termine \"Neuer Termin am Freitag\"",
-            "sleep", "push Verein \"Neuer Beitrag\" command=pinnwand", "notification 2",
+            "sleep", "push Verein \"Neuer Beitrag\" command=pinnwand badge=4", "notification 2",
         }).ToArray());
         string push = Session.After(output, "push title=");
         Assert.Contains("1) Vereinschat – Ben Keller: Neue Nachricht", push);
@@ -95,8 +95,9 @@ public class JobsMessagingTests
         Assert.DoesNotContain("Benachrichtigungen:", opened);
         Assert.Contains("\"push\"", File.ReadAllText(Path.Combine(session.PortalData, "state", "geraete.json")));
         Assert.Contains("1) Termine – Neuer Termin am Freitag", Session.Shown(output, "push Termine \"Neuer Termin am Freitag\""));
-        Assert.Contains("Gerät: Benachrichtigung FCM-Notification:1#0: Verein – Neuer Beitrag", Session.Shown(output, "push Verein \"Neuer Beitrag\" command=pinnwand"));
+        Assert.Contains("Gerät: Benachrichtigung FCM-Notification:1#0: Verein – Neuer Beitrag", Session.Shown(output, "push Verein \"Neuer Beitrag\" command=pinnwand badge=4"));
         Assert.Contains("== Pinnwand ==", Session.After(output, "notification 2"));
+        Assert.Contains("Gerät: Symbol-Badge: 4", Session.After(output, "notification 2"));     // NotificationTapped
     }
 
     [Fact]

@@ -258,10 +258,13 @@ public class LayoutRulesTests
     public void PullOnARefreshviewShowsTheRebuiltControls()
     {
         app.Answers["termine"] = _ => (200, Termine);
-        var page = Own("refreshview", new ControlItem { type = "listview", webservice = "termine" });
+        var page = Own("refreshview", new ControlItem { type = "listview", webservice = "termine" }, new ControlItem { type = "button", caption = "Laden", action = "#reloadlistview" });
         app.Answers["termine"] = _ => (200, """[{"id":"4","caption":"Neu"}]""");
         app.Ui(() => RulesApp.Views<RefreshView>(page).Single().Command.Execute(null));
         Assert.Equal("Neu", Rows(page));
+        app.Answers["termine"] = _ => (200, """[{"id":"5","caption":"Später"}]""");
+        Tap(page, "Laden");                                         // a reload after the pull goes to the list on screen
+        Assert.Equal("Später", Rows(page));
     }
 
     [Fact]
@@ -323,9 +326,13 @@ public class LayoutRulesTests
     public void SuccessfulCheckWhileLockedBuildsTheAppAsAtTheStart()
     {
         Common.Write("auth.txt", "all");
-        app.Ui(() => { App.mainLayout.NotAuth(); App.CheckAuth(); });
+        app.Ui(() => { App.mainLayout.NotAuth(); App.app.SetMainPage(new ContentPage { Title = "Push" }); App.CheckAuth(); });
         app.Ui(() => Stubs.Device.FingerprintAnswer.TrySetResult(true));
-        Assert.Equal("Anmelden", RulesApp.Shown.Title);
+        Assert.Equal("Anmelden", RulesApp.Shown.Title);             // a page opened by a push replaced the lock page
+        Common.Write("auth.txt", "all");                            // the rebuilt layout wrote its own
+        app.Ui(() => { App.app.SetMainPage(new ContentPage { Title = "Push" }); App.CheckAuth(); });
+        app.Ui(() => Stubs.Device.FingerprintAnswer.TrySetResult(true));
+        Assert.Equal("Push", RulesApp.Shown.Title);                 // not locked since: nothing built again
     }
 
     [Fact]
