@@ -165,11 +165,9 @@ namespace TelroRel
                     }
                     else if (mainLayout.notAuthPage != null)
                     {
-                        // Unlocked: built again as at the start, with a new menu (the old one still
-                        // belongs to the side menu the lock page replaced), whatever page replaced
-                        // the lock page meanwhile.
+                        // Unlocked: built again as at the start, whatever page replaced the lock
+                        // page meanwhile.
                         mainLayout.notAuthPage = null;
-                        mainLayout.menu = new MenuPage();
                         mainLayout.LoadLayout();
                     }
                 }

@@ -250,6 +250,8 @@ namespace TelroRel
             ContentPage newPage = new ContentPage();
             newPage.Content = Controls.GetLabel("Zugriff verweigert.");
             App.app.InitPage(false);
+            // A new menu page (the old one still belongs to the side menu the lock page replaced), same items.
+            menu = new MenuPage { menu = menu.menu };
             App.app.SetMainPage(notAuthPage = newPage);                
         }
         /// <summary>Anwendung soll sich vom Server abmelden und sic hbeenden</summary>

@@ -320,6 +320,14 @@ public class LayoutRulesTests
     {
         app.Ui(() => { App.app.InitPage(true); App.mainLayout.NotAuth(); });
         Assert.Equal("Zugriff verweigert.", ((App.app.MainPage as ContentPage)?.Content as Label)?.Text);
+        // Badges refreshed and the layout loaded again while locked, as for a push's page that needs
+        // a login: no error, and the side menu comes back.
+        app.Answers["menu"] = _ => (200, RulesApp.LayoutJson.Replace("\"val\": \"nein\"", "\"val\": \"\""));
+        Stubs.Device.TakeNews();
+        app.Ui(() => App.mainLayout.RefreshBadges());
+        app.Ui(() => App.mainLayout.LoadLayout());
+        Assert.DoesNotContain(Stubs.Device.TakeNews(), n => n.Contains("Fehler") || n.StartsWith("Ausnahme"));
+        Assert.Same(App.mainLayout.menu, (App.app.MainPage as FlyoutPage)?.Flyout);
     }
 
     [Fact]
