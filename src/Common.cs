@@ -409,17 +409,19 @@ public class Common {
     }
 
     /// <summary>
-    /// The success callback also fires after a failure if dst exists, so a partly written or older
-    /// file counts as downloaded.
+    /// The file is written under dst only once it has come whole with a success status. The
+    /// success callback also fires after a failure if dst exists, so an older file counts as
+    /// downloaded.
     /// </summary>
     public static async void DownloadFile(Uri uri, string dst, WebserviceDelegate0 success, WebserviceDelegate0 error = null) {
         try {
             using (var client = new HttpClient())
-            using (var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, App.cts.Token))
+            using (var response = (await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, App.cts.Token)).EnsureSuccessStatusCode())
             using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
-            using (Stream streamToWriteTo = File.Open(dst, FileMode.Create)) {
+            using (Stream streamToWriteTo = File.Open(dst + ".part", FileMode.Create)) {
                 await streamToReadFrom.CopyToAsync(streamToWriteTo, 80 * 1024, App.cts.Token);
             }
+            File.Move(dst + ".part", dst, true);
             if (success != null) {
                 success();
             }
@@ -671,7 +673,7 @@ public class Common {
         if (ex is System.Net.Sockets.SocketException) {
             return;
         }
-        CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace);
+        CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace));
         var vo = new TelroRelCmd();
         vo.Alert("Fehler! " + nr, ex.Message + "\n" + ex.StackTrace);
     }

@@ -70,6 +70,8 @@ namespace TelroRel {
         /// </summary>
         static void OnTintColorPropertyChanged(BindableObject bindable, object oldValue, object newValue) {
             var image = (TintedImage)bindable;
+            // A new colour replaces the tint of the one before.
+            foreach (var tint in image.Behaviors.OfType<IconTintColorBehavior>().ToList()) image.Behaviors.Remove(tint);
             image.Behaviors.Add(new IconTintColorBehavior { TintColor = (Color)newValue });
         }
     }

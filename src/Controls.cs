@@ -50,20 +50,20 @@ namespace TelroRel
             };
             bool first = true;
             // Special schemes are passed to the system and the in-view navigation is cancelled.
-            // The checks use Contains on the whole URL, so a scheme appearing anywhere in the link
-            // matches.
+            // Mail and phone links are taken by the scheme they start with; the other checks use
+            // Contains on the whole URL, so a scheme appearing anywhere in the link matches.
             v.Navigating += (sender, e) =>
             {
-                if (e.Url.ToLower().Contains("mailto:"))
+                if (e.Url.ToLower().StartsWith("mailto:"))
                 {
-                    // Substring(7) strips "mailto:" and assumes the URL starts with it.
+                    // Substring(7) strips "mailto:".
                     string[] t = { e.Url.Substring(7) };
                     Email.ComposeAsync("", "", t);
                     e.Cancel = true;
                 }
-                else if (e.Url.ToLower().Contains("tel:"))
+                else if (e.Url.ToLower().StartsWith("tel:"))
                 {
-                    // Substring(4) strips "tel:" and likewise assumes it is at the start.
+                    // Substring(4) strips "tel:".
                     PhoneDialer.Open(e.Url.Substring(4));
                     e.Cancel = true;
                 }

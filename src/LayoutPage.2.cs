@@ -524,13 +524,14 @@ namespace TelroRel
 						AddLayout(carousel);
 						AddLayout(indicator);
 				
-						// The value is the auto-advance interval in seconds. The timer never stops
-						// and keeps running after the page is gone, looping back to the first
-						// item.
+						// The value is the auto-advance interval in seconds, looping back to the
+						// first item. The timer stops once the page is rebuilt or closed.
 						if (!string.IsNullOrEmpty(ctl.value))	{
 							int pos = 0;
 							int seconds = Convert.ToInt32(ctl.value);
+							int thisusagecount = usagecount;
 							Application.Current.Dispatcher.StartTimer(TimeSpan.FromSeconds(seconds), () => {
+								if (thisusagecount != usagecount || Page.Parent == null) return false;
 								List<ListItem> list = carousel.ItemsSource as List<ListItem>;
 								if (list == null) return true;
 								// Example: with 3 items the positions go 1, 2, 0, 1, ...
@@ -610,9 +611,9 @@ namespace TelroRel
 						img.Margin = new Thickness(0);
 						img.VerticalOptions = LayoutOptions.Start;
 						// Zooms to "faktor" (default "1,3") over "sekunden" seconds before the
-						// image is added, and the build waits for that zoom. The default factor
-						// uses a comma, so the parse depends on the current culture.
-						if (ctl.HasConfig("sekunden")) await img.ScaleTo(Convert.ToDouble(ctl.GetConfig("faktor", "1,3")), (uint)ctl.GetConfigInt("sekunden") * 1000);
+						// image is added, and the build waits for that zoom. The factor is read
+						// with a decimal comma, as its default is written.
+						if (ctl.HasConfig("sekunden")) await img.ScaleTo(Convert.ToDouble(ctl.GetConfig("faktor", "1,3"), System.Globalization.CultureInfo.GetCultureInfo("de-DE")), (uint)ctl.GetConfigInt("sekunden") * 1000);
 						AddLayout(img);
 					}
 					// Background Image
@@ -773,9 +774,8 @@ namespace TelroRel
 					else if (ctl.type.StartsWith("hidden")) {
 						var entry = new Entry();
 						// A value that names a form field posts that field's content; any other
-						// value is posted after placeholder replacement. A null value throws on
-						// ContainsKey.
-						entry.Text = (fields != null && fields.ContainsKey(ctl.value)) ? fields[ctl.value] : Replace(ctl.value);
+						// value is posted after placeholder replacement.
+						entry.Text = (fields != null && ctl.value != null && fields.ContainsKey(ctl.value)) ? fields[ctl.value] : Replace(ctl.value);
 						string name = (postprefix == null ? "" : postprefix) + ctl.name;
 						postFields.Add(name, entry);
 					}
@@ -957,9 +957,7 @@ namespace TelroRel
 								AutomationProperties.SetIsInAccessibleTree(input, true);
 								AutomationProperties.SetHelpText(input, RemoveDoppelpunkt(ctl.caption));
 							}
-							// A null value throws on ContainsKey here, unlike the plain entry
-							// further down.
-							input.Text = (fields != null && fields.ContainsKey(ctl.value)) ? fields[ctl.value] : Replace(ctl.value);
+							input.Text = (fields != null && ctl.value != null && fields.ContainsKey(ctl.value)) ? fields[ctl.value] : Replace(ctl.value);
 							input.TextColor = AppColors.EntryText;
 							input.BackgroundColor = GetItemColor(ctl, AppColors.EntryBack, 0);
 							input.PlaceholderColor = GetItemColor(ctl, AppColors.PlaceholdersText, 1);
@@ -1348,9 +1346,9 @@ namespace TelroRel
 								}
 								catch (Exception ex) {
 									ShowWaiting(false);
-									Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace);
+									Common.CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace));
 								}
-							}, (result) => { ShowWaiting(false); Common.CallWebservice("exeption:" + result); }, true, true);
+							}, (result) => { ShowWaiting(false); Common.CallWebservice("exeption:" + Uri.EscapeDataString(result)); }, true, true);
 						}
 
 					}
@@ -1424,8 +1422,7 @@ namespace TelroRel
 					// QR Code
 					else if (ctl.type == "qrcode") {
 
-						// A null value throws on ContainsKey.
-						string qrtext = fields != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : Replace(ctl.value);
+						string qrtext = fields != null && ctl.value != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : Replace(ctl.value);
 						ZXing.Net.Maui.Controls.BarcodeGeneratorView view = GenerateQR(qrtext);
 						AddLayout(view, true);
 
@@ -1433,7 +1430,7 @@ namespace TelroRel
 			
 					// Activity Indicator
 					else if (ctl.type == "wait")	{
-						AddLayout(waiting);
+						if (waitPos == 2 && !gridViews.ContainsKey(waiting)) AddLayout(waiting);
 					}
 				
 

@@ -204,6 +204,9 @@ namespace TelroRel
                     chat.ItemsSource = null;
                     chat.ItemsSource = chatItems;
 
+                    // As for the attachment, the stored copy is dropped so the message does not
+                    // come back from it.
+                    Common.Delete(webservice, false);
                     if (hasBild)
                         System.IO.File.Delete(GetFilename("Chat-Bilder", bild));
                 }
@@ -438,6 +441,7 @@ namespace TelroRel
                     }
                     catch (Exception x)
                     {
+                        Common.AlertFehler("Listen-Fehler", x);
                     }
                 }, result =>
                 {
@@ -610,7 +614,7 @@ namespace TelroRel
             catch (Exception x)
             {
                 // Errors are sent to the webservice as text instead of being shown.
-                Common.CallWebservice("exeption:" + x.Message + "\r\n" + x.StackTrace);
+                Common.CallWebservice("exeption:" + Uri.EscapeDataString(x.Message + "\r\n" + x.StackTrace));
             }
         }
 
@@ -747,7 +751,7 @@ namespace TelroRel
                             // If a search call fails, the stored copy is searched locally instead.
                             if (ctl.action == "#refreshlistview")
                             {
-                                var txt = Common.Read(ctl.webservice);
+                                var txt = Common.Read(ws);
                                 var suche = fields.ContainsKey("suche") ? fields["suche"].ToLower() : null;
                                 if (listviews != null)
                                     listviews[0].ItemsSource = ListViewBuildList(txt, suche);

@@ -67,11 +67,11 @@ namespace TelroRel
             {
                 if (Common.IsPush())
                 {
+                    Common.Delete("getchat&id=" + action.Substring(17));
                     await Page.Navigation.PopAsync();
                     if (parent != null)
                     {
-                        // In push mode the badges are refreshed after the pop and the cached chat
-                        // entry is not deleted. Only the non-push branch deletes it.
+                        // In push mode the badges are refreshed after the pop.
                         main.RefreshBadges(true, false);
                     }
                 }
@@ -655,14 +655,15 @@ namespace TelroRel
             // before the new one loads.
             App.cts.Cancel();
             App.cts = new CancellationTokenSource();
-            pageitem = Common.GetPage(pagename);
+            PageItem newpage = Common.GetPage(pagename);
             // If the page is unknown, the callstack entry has already been added but the page
             // stays as it is.
-            if (pageitem == null)
+            if (newpage == null)
             {
                 await Page.DisplayAlert("Fehler", "Seite " + pagename + " nicht gefunden", "OK");
                 return;
             }
+            pageitem = newpage;
             if (auswahl != null)
             {
                 Auswahl = auswahl;

@@ -23,8 +23,8 @@ namespace TelroRel
 
                     // Search words are split on single spaces; the empty pieces that come from
                     // double spaces are skipped below. An item is kept only if every word occurs
-                    // in caption or details. Only the item text is lowered, so any upper-case
-                    // letter in a search word never matches.
+                    // in caption or details. Only the item text is lowered here; the callers
+                    // hand in the search words lowered.
                     var suchteile = String.IsNullOrEmpty(suche) ? null : suche.Split(' ');
                     foreach (var dtitem in dt)
                     {
@@ -145,7 +145,7 @@ namespace TelroRel
                 var dtitem = new ListItem();
                 dtitem.caption = "Fehler";
                 dtitem.details = ex.Message;
-                Common.CallWebservice("exeption:" + json + "\r\n" + ex.Message + "\r\n" + ex.StackTrace);
+                Common.CallWebservice("exeption:" + Uri.EscapeDataString(json + "\r\n" + ex.Message + "\r\n" + ex.StackTrace));
                 data.Add(dtitem);
             }
             return data;
@@ -243,12 +243,12 @@ namespace TelroRel
             {
                 try
                 {
-                    var webclient = new System.Net.WebClient();
-                    webclient.DownloadFile(url, dfile);
+                    using (var webclient = new System.Net.WebClient())
+                        webclient.DownloadFile(url, dfile);
                 }
                 catch (Exception ex)
                 {
-                    Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace);
+                    Common.CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace));
                 }
             }
             return dfile;
@@ -651,7 +651,7 @@ namespace TelroRel
             ctl.caption = caption;
             ctl.name = "";
             ctl.value = "";
-            var gb = GetButtonGrid(ctl, icon, Replace(ctl.badge), false, border ? "0" : margin);
+            var gb = GetButtonGrid(ctl, icon, Replace(badge), false, border ? "0" : margin);
             gb.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => fkt(null, null)) });
             if (border)
             {

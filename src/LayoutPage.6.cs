@@ -215,10 +215,15 @@ public partial class LayoutPage
         if (images.Length == 0) { return; }
         int imagepos = 0;
         Image lastimage = null;
+        int thisusagecount = usagecount;
         Application.Current.Dispatcher.StartTimer(TimeSpan.FromSeconds(sekunden), () =>
         {
-            // Here the timer keeps running while the page is not current: it skips the tick but
-            // returns true, so it is never stopped by leaving the page.
+            // Once the page is rebuilt or closed the timer stops. While another page is current
+            // it skips the tick but returns true, so the slideshow goes on when it is shown again.
+            if (thisusagecount != usagecount || Page.Parent == null)
+            {
+                return false;
+            }
             if (this != App.layoutPage)
             {
                 return true;
@@ -270,7 +275,7 @@ public partial class LayoutPage
                     };
                     if (ctl.HasConfig("sekunden"))
                     {
-                        image.ScaleTo(Convert.ToDouble(ctl.GetConfig("faktor", "1,3")), (uint)ctl.GetConfigInt("sekunden") * 1000);
+                        image.ScaleTo(Convert.ToDouble(ctl.GetConfig("faktor", "1,3"), System.Globalization.CultureInfo.GetCultureInfo("de-DE")), (uint)ctl.GetConfigInt("sekunden") * 1000);
                     }
                     AbsoluteLayout.SetLayoutBounds(image, new Rect(0, 0, 1, 1));
                     AbsoluteLayout.SetLayoutFlags(image, AbsoluteLayoutFlags.All);
@@ -279,7 +284,7 @@ public partial class LayoutPage
                 else if (ctl.type == "images")
                 {
                     uint secs = (uint)ctl.GetConfigInt("sekunden", 2);
-                    double faktor = Convert.ToDouble(ctl.GetConfig("faktor", "1,3"));
+                    double faktor = Convert.ToDouble(ctl.GetConfig("faktor", "1,3"), System.Globalization.CultureInfo.GetCultureInfo("de-DE"));
                     if (!string.IsNullOrEmpty(ctl.webservice))
                     {
                         Common.CallWebservice(this.Replace(ctl.webservice), (response) =>

@@ -132,7 +132,7 @@ namespace TelroRel
 
             try
             {
-                var image = SkiaSharp.SKImage.FromEncodedData(bytes);
+                using var image = SkiaSharp.SKImage.FromEncodedData(bytes);
                 if (image.Width > size || image.Height > size)
                 {
                     SKImageInfo ii;
@@ -170,10 +170,11 @@ namespace TelroRel
                 fmt = SKEncodedImageFormat.Bmp;
             else
                 fmt = SKEncodedImageFormat.Jpeg;
-            SKImage img = SKImage.Create(ii);
+            using SKImage img = SKImage.Create(ii);
             image.ScalePixels(img.PeekPixels(), SKFilterQuality.Medium);
             // Quality 80 applies to the lossy formats.
-            return Common.StreamToMemory(img.Encode(fmt, 80).AsStream()).ToArray();
+            using var data = img.Encode(fmt, 80);
+            return Common.StreamToMemory(data.AsStream()).ToArray();
         }
 
         Dictionary<string, string> SaveFotosLokal(ControlItem ctl, string postprefix)
@@ -221,7 +222,7 @@ namespace TelroRel
                     {
                         // Decodes from the Base64 field and re-encodes at quality 80, as PNG only
                         // when the name ends in ".png".
-                        var bitmap = SKBitmap.Decode(Convert.FromBase64String(post_fields[fld]));
+                        using var bitmap = SKBitmap.Decode(Convert.FromBase64String(post_fields[fld]));
                         using (var stream = System.IO.File.Open(dirName, FileMode.Create))
                             bitmap.Encode(stream, filename.ToLower().EndsWith(".png") ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, 80);
                     }

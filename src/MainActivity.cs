@@ -10,6 +10,8 @@ namespace TelroRel
     public class MainActivity : Microsoft.Maui.MauiAppCompatActivity
     {
         internal static MainActivity Instance { get; private set; }
+        /// <summary>Die noch nicht erteilten Berechtigungen, in CheckAppPermissions zusammen angefragt</summary>
+        readonly List<string> permissions = new List<string>();
 
         protected override void OnCreate(Bundle bundle)
         {
@@ -40,7 +42,7 @@ namespace TelroRel
             {
                 if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, AndroidX.Core.Manifest.Permission.PostNotifications) != Android.Content.PM.Permission.Granted)
                 {
-                    AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { AndroidX.Core.Manifest.Permission.PostNotifications }, 0);
+                    permissions.Add(AndroidX.Core.Manifest.Permission.PostNotifications);
                 }
             }
 
@@ -121,32 +123,35 @@ namespace TelroRel
 
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.WriteExternalStorage }, 0);
+                permissions.Add(Android.Manifest.Permission.WriteExternalStorage);
             }
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadExternalStorage) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.ReadExternalStorage }, 0);
+                permissions.Add(Android.Manifest.Permission.ReadExternalStorage);
             }
 
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadMediaAudio) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.ReadMediaAudio }, 0);
+                permissions.Add(Android.Manifest.Permission.ReadMediaAudio);
             }
 
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadMediaImages) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.ReadMediaImages }, 0);
+                permissions.Add(Android.Manifest.Permission.ReadMediaImages);
             }
 
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.ReadMediaVideo) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.ReadMediaVideo }, 0);
+                permissions.Add(Android.Manifest.Permission.ReadMediaVideo);
             }
 
             if (AndroidX.Core.Content.ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.WriteSettings) != Android.Content.PM.Permission.Granted)
             {
-                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.WriteSettings }, 0);
+                permissions.Add(Android.Manifest.Permission.WriteSettings);
             }
+            // Android answers only one request at a time, so all are asked for together.
+            if (permissions.Count > 0)
+                AndroidX.Core.App.ActivityCompat.RequestPermissions(this, permissions.ToArray(), 0);
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [Android.Runtime.GeneratedEnum] Android.Content.PM.Permission[] grantResults)

@@ -64,7 +64,7 @@ namespace TelroRel
             {
                 // Start errors are shown with the stack trace and also sent to the server.
                 DisplayAlert("Fehler", ex.Message + "\r\n" + ex.StackTrace, "OK");
-                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, (Common.WebserviceDelegate)null, null);
+                Common.CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace), (Common.WebserviceDelegate)null, null);
             }
         }
         /// <summary>Prüft, ob zwischenzeitlich eine aktuelle Version im App-Store bereitsteht: 
@@ -510,7 +510,7 @@ namespace TelroRel
             }
             catch (Exception ex)
             {
-                Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace, (Common.WebserviceDelegate)null, null);
+                Common.CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace), (Common.WebserviceDelegate)null, null);
             }
 			// Any exception is reported to the server, and the caller receives null.
 			return null; //Error

@@ -26,6 +26,9 @@ public class MenuPage : ContentPage
 
             listView.ItemSelected += (sender, e) =>
             {
+                // Clearing SelectedItem below fires this again with null; the highlight stays.
+                if (e.SelectedItem == null)
+                    return;
                 if (selected != null)
                     selected.selectedcolor = AppColors.MenuBack;
                 selected = e.SelectedItem as MenuItem;
