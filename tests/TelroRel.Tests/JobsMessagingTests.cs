@@ -164,11 +164,15 @@ public class JobsMessagingTests
     public void J30_ShareClipboardAndFiles()
     {
         using var session = new Session();
+        session.Edit("lists/dokumente.json", "file=satzung.pdf&", "file=fehlt.pdf&");   // a row whose file the portal no longer has
         string output = session.Run(Session.Login.Concat(new[]
         {
             "tap Extras", "tap Bankverbindung kopieren", "tap Einladung teilen", "back",
             "tap Dokumente", "tap Satzung teilen", "tap Satzung öffnen", "tap Beitragsordnung in die Wallet", "tap Website teilen", "tap Hallenplan",
+            "tap Satzung",
         }).ToArray());
+        Assert.Contains("Download nicht möglich", Session.Shown(output, "tap Satzung"));
+        Assert.False(File.Exists(Path.Combine(session.PhoneData, "Dateien", "fehlt.pdf")));
         Assert.Contains("Gerät: In die Zwischenablage kopiert: IBAN DE00 1234 5678 0000 0000 00", Session.After(output, "tap Bankverbindung"));
         Assert.Contains("Gerät: Teilen \"Einladung\": Komm doch mal zum Training vorbei! TSV Musterstadt 1908 e.V.", Session.After(output, "tap Einladung teilen"));
         Assert.Matches(@"Gerät: Teilen ""Website"": http://127\.0\.0\.1:\d+/member-association/\?app&action=html&name=verein", Session.After(output, "tap Website teilen"));

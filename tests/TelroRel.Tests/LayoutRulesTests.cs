@@ -215,6 +215,42 @@ public class LayoutRulesTests
     }
 
     [Fact]
+    public void DeletedChatMessageDoesNotComeBackFromTheStoredCopy()
+    {
+        bool deleted = false;
+        Common.Delete("chat");
+        app.Answers["chat"] = c => (200, deleted || c.Action.Contains("&lastid=") ? "[]" : """[{"id":"3","caption":"02.06.2025 10:02 - Ben","details":"Hallo","link":"l","status":"D"}]""");
+        app.Answers["deletechatmessage"] = _ => { deleted = true; return (200, ""); };
+        app.Open("chat");
+        app.Ui(() => Phone.Ui.Tap("sf_foreward.png"));
+        app.Ui(() => Phone.Dialogs.Answer("Nachricht löschen"));
+        app.Ui(() => Phone.Dialogs.Answer("Ja"));
+        var chat = RulesApp.Views<CollectionView>(app.Open("chat")).Single();
+        Assert.DoesNotContain((IEnumerable<ChatItem>)chat.ItemsSource, i => i.Item?.id == "3");
+    }
+
+    [Fact]
+    public void TextFieldWithoutValueIsBuiltBesideTheFieldsThePageGot()
+    {
+        app.Answers["profil"] = _ => (200, """{"name":"Anna"}""");
+        App.layout = new Layout { pages = [new PageItem { name = "neu", caption = "Neu", webservice = "profil", controls = [
+            new ControlItem { type = "field", name = "name", value = "name" }, new ControlItem { type = "fieldtext", name = "notiz" }] }], config = [] };
+        var page = app.Open("neu");
+        Assert.Equal("Anna", RulesApp.Views<Entry>(page).Single().Text);
+        Assert.Equal("", RulesApp.Views<Editor>(page).Single().Text);
+    }
+
+    [Fact]
+    public void UnknownPageLeavesTheShownPageAsItWas()
+    {
+        var page = Own(null, new ControlItem { type = "button", caption = "Kaputt", action = ":gibtsnicht" });
+        Tap(page, "Kaputt");
+        Assert.Equal(Alert("Seite gibtsnicht nicht gefunden"), app.Dialogs());
+        app.Ui(() => App.layoutPage.Page_Appearing(null, null));   // shown again, as when a page pushed over it closes
+        Assert.Equal("Neu", RulesApp.Shown.Title);
+    }
+
+    [Fact]
     public void SubmitErrorShowsTheMessageThenRunsTheAction()
     {
         app.Answers["senden"] = _ => (200, "ERROR:Ungültig|ACTION:login");
