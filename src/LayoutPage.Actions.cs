@@ -210,10 +210,10 @@ namespace TelroRel
             {
                 // "#multiauswahlvideo" restricts the picker to videos and the other keyword
                 // restricts it to images.
-                var result1 = await FilePicker.PickMultipleAsync(new PickOptions { PickerTitle = "Bitte auswählen", FileTypes= action == "#multiauswahlvideo" ? FilePickerFileType.Videos : FilePickerFileType.Images });
-                if (result1 != null)
+                var files = await FilePicker.PickMultipleAsync(new PickOptions { PickerTitle = "Bitte auswählen", FileTypes= action == "#multiauswahlvideo" ? FilePickerFileType.Videos : FilePickerFileType.Images });
+                if (files != null)
                 {
-                    foreach (FileResult file in result1) { 
+                    foreach (FileResult file in files) { 
                         FileInfo f = new FileInfo (file.FullPath);
 
                         string filename;
@@ -267,9 +267,9 @@ namespace TelroRel
                     // The part before "&file=" is discarded and the file name runs up to "&type=".
                     // The full query after the prefix is still sent to the server unchanged.
                     Common.Parse(ref s, "&file=");
-                    string t = Common.Parse(ref s, "&type=");
+                    string filename = Common.Parse(ref s, "&type=");
                     string downloadDir = cmd.GetDownloadPath("Dateien");
-                    string tmpfile = Path.Combine(downloadDir, t);
+                    string tmpfile = Path.Combine(downloadDir, filename);
                     // The target path must resolve inside the download folder. This rejects names
                     // such as "../x" that would escape it.
                     if (!IsInsideFolder(downloadDir, tmpfile))
@@ -411,24 +411,23 @@ namespace TelroRel
                 // The fields are separated by "~" and indexed as follows: 0 total, 1 title, 2
                 // phone, 3 email, 4 skip-success flag, 5 foreign transaction id, and 6 an optional
                 // affiliate key. At least six fields are required or the indexing throws.
-                string[] sa = action.Substring(7).Split('~');
-                string affilaitekey = sa.Length > 6 ? sa[6] : Common.GetProperty("sumupaffiliatekey");
-                string toURL = "?affiliate-key=" + affilaitekey + "&app-id=" + Microsoft.Maui.ApplicationModel.AppInfo.PackageName + "&total=" + sa[0] + "&currency=EUR&title=" + sa[1] + (string.IsNullOrEmpty(sa[2]) ? "" : "&receipt-mobilephone=" + sa[2]) + (string.IsNullOrEmpty(sa[3]) ? "" : "&receipt-email=" + sa[3]) + (string.IsNullOrEmpty(sa[4]) ? "" : "&skip-screen-success=true") + "&foreign-tx-id=" + sa[5] + "&callback=chirosumup://result";
-                                      // On iOS the amount is also added, along with separate fail
-                                      // and success callbacks. Spaces are removed and ":" and "/"
-                                      // are percent-encoded in the query part, before the scheme
-                                      // prefix is prepended.
-                                      if (Common.iOS)
-                                      {
-                    toURL += "&amount=" + sa[0]; ;
-                                          toURL += "&callbackfail=chirosumup://result";
-                                          toURL += "&callbacksuccess=chirosumup://result";
+                string[] parts = action.Substring(7).Split('~');
+                string affiliatekey = parts.Length > 6 ? parts[6] : Common.GetProperty("sumupaffiliatekey");
+                string toURL = "?affiliate-key=" + affiliatekey + "&app-id=" + Microsoft.Maui.ApplicationModel.AppInfo.PackageName + "&total=" + parts[0] + "&currency=EUR&title=" + parts[1] + (string.IsNullOrEmpty(parts[2]) ? "" : "&receipt-mobilephone=" + parts[2]) + (string.IsNullOrEmpty(parts[3]) ? "" : "&receipt-email=" + parts[3]) + (string.IsNullOrEmpty(parts[4]) ? "" : "&skip-screen-success=true") + "&foreign-tx-id=" + parts[5] + "&callback=chirosumup://result";
+                // On iOS the amount is also added, along with separate fail and success
+                // callbacks. Spaces are removed and ":" and "/" are percent-encoded in the query
+                // part, before the scheme prefix is prepended.
+                if (Common.iOS)
+                {
+                    toURL += "&amount=" + parts[0];
+                    toURL += "&callbackfail=chirosumup://result";
+                    toURL += "&callbacksuccess=chirosumup://result";
 
-                                          toURL = toURL.Replace(" ", "");
-                                          toURL = toURL.Replace(":", "%3A");
-                                          toURL = toURL.Replace("/", "%2F");
-                                      }
-                                      toURL = "sumupmerchant://pay/1.0" + toURL;
+                    toURL = toURL.Replace(" ", "");
+                    toURL = toURL.Replace(":", "%3A");
+                    toURL = toURL.Replace("/", "%2F");
+                }
+                toURL = "sumupmerchant://pay/1.0" + toURL;
                 // The URL is reported to the server before the payment app is launched.
                 Common.CallWebservice("info:" + HttpUtility.UrlEncode(toURL));
                 new TelroRelCmd().LaunchApp(toURL);
@@ -511,33 +510,33 @@ namespace TelroRel
                 // The format is type~caption~payload. "url" shares a link, "file" downloads and
                 // then shares, "localfile" shares from the config folder, and any other type
                 // shares plain text.
-                string t = Common.Parse(ref s, "~");
+                string typ = Common.Parse(ref s, "~");
                 string cap = Common.Parse(ref s, "~");
-                if (t == "url")
+                if (typ == "url")
                 {
                     await Share.RequestAsync(new ShareTextRequest
                     {
                         Title = cap,
                         Uri = s
                     }) ;
-                } else if (t == "file")
+                } else if (typ == "file")
                 {
                     TelroRelCmd cmd = new TelroRelCmd();
                     if (cmd.HasPermissionFilesystem())
                     {
-                        string a = Common.Parse(ref s, "&file=");
-                        string d = Common.Parse(ref s, "&type=");
+                        string file = Common.Parse(ref s, "&file=");
+                        string filename = Common.Parse(ref s, "&type=");
                         string downloadDir = cmd.GetDownloadPath("Dateien");
-                        string tmpfile = Path.Combine(downloadDir, d);
+                        string tmpfile = Path.Combine(downloadDir, filename);
                         if (!IsInsideFolder(downloadDir, tmpfile))
                         {
                             await Page.DisplayAlert("Fehler", "Download nicht möglich", "OK");
                             return;
                         }
                         ShowWaiting(true);
-                        Common.DownloadFile(Common.GetUri("action=" + a), tmpfile, delegate () {
+                        Common.DownloadFile(Common.GetUri("action=" + file), tmpfile, delegate () {
                             ShowWaiting(false);
-                                                        Share.RequestAsync(new ShareFileRequest { Title = cap, File = new ShareFile(tmpfile) });
+                            Share.RequestAsync(new ShareFileRequest { Title = cap, File = new ShareFile(tmpfile) });
                         }, delegate () {
                             ShowWaiting(false);
                             Page.DisplayAlert("Fehler", "Download nicht möglich", "OK");
@@ -547,7 +546,7 @@ namespace TelroRel
                     {
                         await Page.DisplayAlert("Fehler", "Zugriff auf Dateisystem nicht erlaubt", "OK");
                     }
-                } else if (t == "localfile")
+                } else if (typ == "localfile")
                 {
                     TelroRelCmd cmd = new TelroRelCmd();
                     string tmpfile = Common.ConfigPath + "/" + s;

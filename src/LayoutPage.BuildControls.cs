@@ -242,30 +242,30 @@ namespace TelroRel
 						// "buttonmulti" offers camera, images, video and file; "buttonmultivideo"
 						// adds only video; any other "buttonmulti…" type offers only camera and
 						// images.
-						bool VIDEO = ctl.type == "buttonmulti" || ctl.type == "buttonmultivideo";
-						bool DATEI = ctl.type == "buttonmulti";
+						bool mitVideo = ctl.type == "buttonmulti" || ctl.type == "buttonmultivideo";
+						bool mitDatei = ctl.type == "buttonmulti";
 
 						Grid g = new Grid();
 						g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 						g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-						if (VIDEO) g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
-						if (DATEI) g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+						if (mitVideo) g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+						if (mitDatei) g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 						g.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
 						g.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
 						AddLayout(g);
 
 						View btnKamera = GetButtonX(Common.Dict("Kamera"), "sf_camera.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multicamera"; ButtonClick(ctl, postprefix); }, "0,0,5,2");
 						View btnBild = GetButtonX(Common.Dict("Bilder"), "sf_imagesadd.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multiauswahl"; ButtonClick(ctl, postprefix); }, "0,0,5,2");
-						View btnVideo = VIDEO ? GetButtonX("Video", "sf_video.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multiauswahlvideo"; ButtonClick(ctl, postprefix); }, "0,0,5,2") : null;
-						View btnDatei = DATEI ? GetButtonX(Common.Dict("Datei"), "sf_file.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multiauswahlfile"; ButtonClick(ctl, postprefix); }, "0,0,5,2") : null;
+						View btnVideo = mitVideo ? GetButtonX("Video", "sf_video.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multiauswahlvideo"; ButtonClick(ctl, postprefix); }, "0,0,5,2") : null;
+						View btnDatei = mitDatei ? GetButtonX(Common.Dict("Datei"), "sf_file.png", null, (ControlItem)ctl.Clone(), (sender, e) => { ctl.action = "#multiauswahlfile"; ButtonClick(ctl, postprefix); }, "0,0,5,2") : null;
 						View btnClear = GetButtonX("", "sf_cancel.png", null, (ControlItem)ctl.Clone(), (sender, e) => MultiauswahlClear(ctl.name), "0,0,5,2");
 						// The running column index keeps the clear button directly after the last
 						// shown choice, whatever the optional buttons present.
 						int i = 0;
 						g.Add(btnKamera, i++, 0);
 						g.Add(btnBild, i++, 0);
-						if (VIDEO) g.Add(btnVideo, i++, 0);
-						if (DATEI) g.Add(btnDatei, i++, 0);
+						if (mitVideo) g.Add(btnVideo, i++, 0);
+						if (mitDatei) g.Add(btnDatei, i++, 0);
 						g.Add(btnClear, i++, 0);
 						
 						// The indicator and item list are page fields, so only the last
@@ -1403,12 +1403,12 @@ namespace TelroRel
 								gridT.RowDefinitions.Add(new RowDefinition() { Height = GridLength.Auto });
 								col = 0;
 								gridT.Add(Controls.GetLabel(item.caption, false), col++, row);
-								foreach (var jtem in item.extra) {
+								foreach (var option in item.extra) {
 									var sw = new Switch();
-									sw.IsToggled = jtem.Value != "";
+									sw.IsToggled = option.Value != "";
 									// Each extra key yields one switch, posted as key plus item
 									// id, e.g. key "a" and id "5" give "a5".
-									postFields.Add(jtem.Key + item.id, sw);
+									postFields.Add(option.Key + item.id, sw);
 									gridT.Add(sw, col++, row);
 								}
 								row++;

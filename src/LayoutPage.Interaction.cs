@@ -10,12 +10,10 @@ using SkiaSharp;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using Microsoft.Maui.Devices.Sensors;
-using System.ComponentModel.Design;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using System.Threading.Tasks;
-using System.Linq.Expressions;
 using Microsoft.Maui.Graphics;
 
 namespace TelroRel
@@ -213,11 +211,11 @@ namespace TelroRel
                 else if (aktion.Contains("weiterleiten"))
                 {
                     var item = new ListItem();
-                    var m_von = itm.Item.caption;
+                    var von = itm.Item.caption;
                     // The caption is split at " - ", or at " / " if it has no " - ". An empty
                     // remaining part is shown as "Ich".
-                    var om_von = m_von.Contains(" - ") ? Common.Parse(ref m_von, " - ") : Common.Parse(ref m_von, " / ");
-                    var from = "> " + (string.IsNullOrEmpty(m_von) ? "Ich" : m_von) + " schrieb am " + om_von + ":\n";
+                    var datum = von.Contains(" - ") ? Common.Parse(ref von, " - ") : Common.Parse(ref von, " / ");
+                    var from = "> " + (string.IsNullOrEmpty(von) ? "Ich" : von) + " schrieb am " + datum + ":\n";
                     if (aktion == "Nachricht + " + anhang + " weiterleiten")
                     {
                         // extra5 carries the attachment names and extra4 the quoted text for the
@@ -240,11 +238,10 @@ namespace TelroRel
             {
                 // The part after "-" is a 1-based index into the message's attachment lines. For
                 // example "17-2" selects the second line.
-                var m_id = itm.id;
-                Common.Parse(ref m_id, "-");
-                var m_idx = m_id;
-                var m_attachments = itm.Item.attachments.Split('\n');
-                var attachment = m_attachments[Convert.ToInt32(m_idx) - 1];
+                var nr = itm.id;
+                Common.Parse(ref nr, "-");
+                var attachments = itm.Item.attachments.Split('\n');
+                var attachment = attachments[Convert.ToInt32(nr) - 1];
                 var bezeichnung = Common.Dict("Bild");
                 optionen.Add(bezeichnung + " öffnen");
 
@@ -294,9 +291,9 @@ namespace TelroRel
                 }
                 else if (aktion == "Nachricht mit diesem " + bezeichnung + " weiterleiten")
                 {
-                    var m_von = itm.Item.caption;
-                    var om_von = m_von.Contains(" - ") ? Common.Parse(ref m_von, " - ") : Common.Parse(ref m_von, " / ");
-                    var from = "> " + (string.IsNullOrEmpty(m_von) ? "Ich" : m_von) + " schrieb am " + om_von + ":\n";
+                    var von = itm.Item.caption;
+                    var datum = von.Contains(" - ") ? Common.Parse(ref von, " - ") : Common.Parse(ref von, " / ");
+                    var from = "> " + (string.IsNullOrEmpty(von) ? "Ich" : von) + " schrieb am " + datum + ":\n";
                     item.extra4 = from + Zitiere(nachricht);
                     item.extra5 = attachment;
                     OpenPage("messagessend", item);
@@ -451,8 +448,7 @@ namespace TelroRel
             }
             else
             {
-                var l = new List<ListItem>();
-                listview.ItemsSource = l;
+                listview.ItemsSource = new List<ListItem>();
             }
         }
 
@@ -529,9 +525,9 @@ namespace TelroRel
 
                 if (kvp.Value is RadioButton)
                 {
-                    var pp = kvp.Value as RadioButton;
-                    if (pp.IsChecked)
-                        dict.Add(pp.GroupName, pp.Content.ToString());
+                    var radio = kvp.Value as RadioButton;
+                    if (radio.IsChecked)
+                        dict.Add(radio.GroupName, radio.Content.ToString());
                 }
                 else
                 {
@@ -592,20 +588,20 @@ namespace TelroRel
                         var items = ListViewBuildList(result);
                         var oldday = "";
                         chatItems.Clear();
-                        var hasNoZ = false;
+                        var ungelesen = false;
 
                         for (var i = chatPos; i < items.Count; i++)
                         {
                             ChatAddRow(items[i], ref oldday);
                             // Badges are refreshed only if some entry's link contains "u".
-                            hasNoZ = hasNoZ || items[i].link.Contains("u");
+                            ungelesen = ungelesen || items[i].link.Contains("u");
                         }
 
                         chat.ItemsSource = null;
                         chat.ItemsSource = chatItems;
                         ScrollToListViewEnd();
 
-                        if (hasNoZ)
+                        if (ungelesen)
                             main.RefreshBadges(false, true);
                     },
                     null, true, deltasync);

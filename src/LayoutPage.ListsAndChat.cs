@@ -3,8 +3,6 @@ using CommunityToolkit.Maui.Views;
 using FFImageLoading.Maui;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using static Microsoft.Maui.ApplicationModel.Permissions;
-using static System.Net.WebRequestMethods;
 
 namespace TelroRel
 {
@@ -327,7 +325,7 @@ namespace TelroRel
 
             if (bild != null)
             {
-                AttChatAttachment(itm, bild, 0);
+                AddChatAttachment(itm, bild, 0);
             }
             if (!String.IsNullOrEmpty(itm.attachments))
             {
@@ -339,14 +337,14 @@ namespace TelroRel
                 {
                     if (b != "")
                     {
-                        AttChatAttachment(itm, b, nr++);
+                        AddChatAttachment(itm, b, nr++);
                     }
                 }
             }
             AddBackButtonToChat(itm);
         }
 
-        private void AttChatAttachment(ListItem itm, string bild, int nr)
+        private void AddChatAttachment(ListItem itm, string bild, int nr)
         {
             // Videos are played from the server URL and never cached; pictures get a preview
             // scaled to the page width minus 160.

@@ -5,7 +5,6 @@ using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Primitives;
 using System;
-using System.Reflection.Metadata;
 using Aspect = Microsoft.Maui.Aspect;
 using Grid = Microsoft.Maui.Controls.Grid;
 using Label = Microsoft.Maui.Controls.Label;
@@ -308,20 +307,20 @@ public partial class LayoutPage
                         // The colour setting holds comma-separated fields: box colour, text
                         // colour, font size and "B" for bold. Each field is optional from the end.
                         string[] config = ctl.color == null ? null : ctl.color.Split(',');
-                        string xx1 = ctl.type.Substring(3);
-                        string yy1 = ctl.value;
+                        string raster = ctl.type.Substring(3);
+                        string position = ctl.value;
                         // A type such as "box3x5" gives count 3 (the columns before "x") and
-                        // terrain 5 (the rest). A value "2,4" gives x = 2 and y = 4. Convert
+                        // rows 5 (the rest). A value "2,4" gives x = 2 and y = 4. Convert
                         // throws on malformed parts, and the catch below reports that.
-                        int count = Convert.ToInt32(Common.Parse(ref xx1, "x"));
-                        int terrain = Convert.ToInt32(xx1);
-                        int x = Convert.ToInt32(Common.Parse(ref yy1, ","));
-                        int y = Convert.ToInt32(yy1);
+                        int count = Convert.ToInt32(Common.Parse(ref raster, "x"));
+                        int rows = Convert.ToInt32(raster);
+                        int x = Convert.ToInt32(Common.Parse(ref position, ","));
+                        int y = Convert.ToInt32(position);
                         double height = 0.1;
-                        // Each row is 0.11 of the height: with terrain 5 and y = 4, posy = 1 -
+                        // Each row is 0.11 of the height: with rows 5 and y = 4, posy = 1 -
                         // 0.11 = 0.89, so the largest y sits at the bottom. The box is 0.1 high,
                         // which leaves a gap of 0.01.
-                        double posy = 1 - (0.11 * (terrain - y));
+                        double posy = 1 - (0.11 * (rows - y));
                         // Proportional x places the box within the free space. With count 3, x =
                         // 1,2,3 gives 0, 0.5, 1 (left, centre, right) at width 1/3. With count 1
                         // the box is placed at 0, which also avoids dividing by zero.
@@ -409,16 +408,16 @@ public partial class LayoutPage
         int height = string.IsNullOrEmpty(hstr) ? 60 : Convert.ToInt32(hstr);
         if (ctl != null) height = ctl.GetConfigHeight(height);
         Grid grid = new Grid();
-        var linevoid = new BoxView();
-        linevoid.BackgroundColor = Colors.LightGray;
-        linevoid.HeightRequest = 0;
-        linevoid.VerticalOptions = LayoutOptions.End;
+        var separator = new BoxView();
+        separator.BackgroundColor = Colors.LightGray;
+        separator.HeightRequest = 0;
+        separator.VerticalOptions = LayoutOptions.End;
 
         // The badge column is reserved when there is a badge text, or when an action is given. In
         // the second case the badge is registered under that action so it can be updated later.
         string etikett = !string.IsNullOrEmpty(badgeinfo) || !string.IsNullOrEmpty(action) ? "E" : "";
 
-        bool bigimage = !string.IsNullOrEmpty(details);
+        bool hasDetails = !string.IsNullOrEmpty(details);
 
         bool rightimage = !string.IsNullOrEmpty(right);
         // An icon-only cell (no caption and no details) gets a single full-width image row plus
@@ -435,7 +434,7 @@ public partial class LayoutPage
             actionimage.HeightRequest = height;
             actionimage.Source = icon;
             grid.Add(actionimage, 0, 0);
-            grid.Add(linevoid, 0, 1);
+            grid.Add(separator, 0, 1);
             return grid;
         }
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = height });
@@ -527,7 +526,7 @@ public partial class LayoutPage
             // order in which the columns were added.
             grid.Add(actionrightimage, (etikett != "") ? 3 : 2, 0);
         }
-        if (bigimage)
+        if (hasDetails)
         {
             var labeldetail = new Label() { FontSize = 12 };
             labeldetail.Margin = 0;
@@ -557,10 +556,10 @@ public partial class LayoutPage
 
         }
         // The separator goes in the last row and spans every column that was added.
-        grid.Add(linevoid, 0, bigimage ? 2 : 1);
+        grid.Add(separator, 0, hasDetails ? 2 : 1);
         // Spanning grid.ColumnDefinitions.Count makes the line cover the whole width, whatever
         // optional columns exist.
-        Grid.SetColumnSpan(linevoid, grid.ColumnDefinitions.Count);
+        Grid.SetColumnSpan(separator, grid.ColumnDefinitions.Count);
         grid.BackgroundColor = AppColors.ButtonBack;
         return grid;
     }

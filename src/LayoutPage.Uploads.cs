@@ -82,7 +82,7 @@ namespace TelroRel
                                 MultiauswahlInitControls(false);
                                 return false;
                             });
-                    })); ;
+                    }));
                 // The carousel and indicator are added to the layout only when create is true.
                 // Later calls just refill the existing carousel.
                 AddLayout(multiauswahlCarousel, false, true);

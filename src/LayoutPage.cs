@@ -343,15 +343,15 @@ namespace TelroRel
                     } else
                     {
                         GenerateGrid();
-                        var page = currentLayout;
+                        var headerGrid = currentLayout;
                         currentLayout = new Grid();
                         // gridViews is replaced so the controls built inside the scroll area are
                         // not mixed with the header rows already laid out by GenerateGrid.
                         gridViews = new Dictionary<View, bool>();
                         BuildControls(item.controls, fields);
                         ScrollView.Content = currentLayout;
-                        (page as Grid).Add(ScrollView, 0, gridcount);
-                        (Page as ContentPage).Content = page;
+                        (headerGrid as Grid).Add(ScrollView, 0, gridcount);
+                        (Page as ContentPage).Content = headerGrid;
                     }
                 }
                 else if (item.type != null && item.type.StartsWith("absolute"))
@@ -425,13 +425,13 @@ namespace TelroRel
                         else
                         {
                             GenerateGrid();
-                            var page = currentLayout;
+                            var headerGrid = currentLayout;
                             currentLayout = new Grid();
                             gridViews = new Dictionary<View, bool>();
                             BuildControls(item.controls, fields);
                             ScrollView.Content = currentLayout;
-                            (page as Grid).Add(ScrollView, 0, gridcount);
-                            refreshview.Content = page;
+                            (headerGrid as Grid).Add(ScrollView, 0, gridcount);
+                            refreshview.Content = headerGrid;
                         }
                     } else
                     {
