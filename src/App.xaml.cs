@@ -120,10 +120,10 @@ namespace TelroRel
         {
             if (Common.iOS)
             {
-                bool b = Application.Current.RequestedTheme == AppTheme.Dark;
-                if (b != isDark)
+                bool dark = Application.Current.RequestedTheme == AppTheme.Dark;
+                if (dark != isDark)
                 {
-                    isDark = b;
+                    isDark = dark;
                     Common.SetStdColors();
                     mainLayout.LoadLayout(null, true);
                 }
@@ -187,7 +187,7 @@ namespace TelroRel
             }
             try
             {
-                TelroRelCmd a = new TelroRelCmd();
+                TelroRelCmd cmd = new TelroRelCmd();
                 bool forcePass = false;
                 // At most two attempts: a result starting with "Fehler" retries once with
                 // forcePass set; "OK" ends the check, and anything else, including a second
@@ -195,12 +195,12 @@ namespace TelroRel
                 for (; ; )
                 {
                     lastTick = DateTime.Now.Ticks;
-                    string type = a.GetAuthenticationType();
+                    string type = cmd.GetAuthenticationType();
                     if (type == "None") break;
-                    string b = await a.AuthenticateUser(type, forcePass);
-                    if (b == "OK") return;
-                    if (b == null) break;
-                    if (b.StartsWith("Fehler") == false) break;
+                    string result = await cmd.AuthenticateUser(type, forcePass);
+                    if (result == "OK") return;
+                    if (result == null) break;
+                    if (result.StartsWith("Fehler") == false) break;
                     if (forcePass == true) break;
                     forcePass = true;
                 }

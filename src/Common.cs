@@ -1,7 +1,5 @@
 namespace TelroRel;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
-using System.Net.Security;
 using System.Globalization;
 using Microsoft.Maui.Controls;
 using System.Diagnostics;
@@ -373,11 +371,8 @@ public class Common {
             client.MaxResponseContentBufferSize = int.MaxValue - 9;
 
             Uri uri = GetUri((webservice == null ? null : "action=" + webservice));
-            var task = client.GetAsync(uri);
-            var response = task.Result;
-            var task1 = response.Content.ReadAsStringAsync();
-            string json = task1.Result;
-            return json;
+            var response = client.GetAsync(uri).Result;
+            return response.Content.ReadAsStringAsync().Result;
         } catch (Exception) {
             return "";
         }
@@ -674,8 +669,8 @@ public class Common {
             return;
         }
         CallWebservice("exeption:" + Uri.EscapeDataString(ex.Message + "\r\n" + ex.StackTrace));
-        var vo = new TelroRelCmd();
-        vo.Alert("Fehler! " + nr, ex.Message + "\n" + ex.StackTrace);
+        var cmd = new TelroRelCmd();
+        cmd.Alert("Fehler! " + nr, ex.Message + "\n" + ex.StackTrace);
     }
 
     public static ImageSource GetImageSource(string icon, Color color) {
@@ -704,8 +699,8 @@ public class Common {
     }
 
     public static void SetBadge(int count) {
-        var TelroRel = new TelroRelCmd();
-        TelroRel.SetIconBadge(count);
+        var cmd = new TelroRelCmd();
+        cmd.SetIconBadge(count);
     }
 
     public static bool IsPush() {

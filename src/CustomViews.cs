@@ -120,7 +120,6 @@ namespace TelroRel {
                 Label details = new Label();
                 details.Margin = new Thickness(0, 0, 0, Common.GetSizeMargin());
                 details.SetBinding(Label.TextProperty, "details");
-                details.SetBinding(Label.TextProperty, "details");
                 details.SetBinding(Label.TextColorProperty, "detailscolor");
                 details.FontSize = Common.GetFontSize(typeof(Label), -2);
                 Common.SetFont(details);
@@ -156,21 +155,21 @@ namespace TelroRel {
                         // response updates only the row that was swiped. Each field changes only
                         // when the response supplies it.
                         Common.CallWebservice(url, (result) => {
-                            ListItem lixx = ReadJson.ListItem(result);
-                            if(lixx != null && lixx.caption != null)
-                                caption.Text = lixx.caption;
-                            if(lixx != null && lixx.details != null)
-                                details.Text = lixx.details;
-                            if(lixx != null && lixx.color != null)
-                                caption.TextColor = LayoutPage.GetItemColor(lixx.color, AppColors.Text);
-                            if(lixx != null && lixx.icon != null)
-                                icon.Source = lixx.icon;
-                            if(lixx != null && lixx.action != null) {
+                            ListItem responseItem = ReadJson.ListItem(result);
+                            if(responseItem != null && responseItem.caption != null)
+                                caption.Text = responseItem.caption;
+                            if(responseItem != null && responseItem.details != null)
+                                details.Text = responseItem.details;
+                            if(responseItem != null && responseItem.color != null)
+                                caption.TextColor = LayoutPage.GetItemColor(responseItem.color, AppColors.Text);
+                            if(responseItem != null && responseItem.icon != null)
+                                icon.Source = responseItem.icon;
+                            if(responseItem != null && responseItem.action != null) {
                                 // The follow-up action runs through a new ControlItem that carries
                                 // only the action. The response item is passed along with it.
-                                ControlItem cci = new ControlItem();
-                                cci.action = lixx.action;
-                                layoutPage.ExecuteAction(cci, lixx);
+                                ControlItem control = new ControlItem();
+                                control.action = responseItem.action;
+                                layoutPage.ExecuteAction(control, responseItem);
                             }
                         }, (result) => {
                             // On failure the error text returned by the web service is shown in an

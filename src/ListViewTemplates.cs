@@ -55,8 +55,8 @@ public class ListViewTemplates
                 Content = layout,
                 BorderColor = Colors.Gray,
                 BackgroundColor = Colors.White,
-                Margin = (Thickness)8,
-                Padding = (Thickness)0,
+                Margin = 8,
+                Padding = 0,
                 HasShadow = true,
                 CornerRadius = 8,
                 IsClippedToBounds = true
@@ -103,20 +103,20 @@ public class ListViewTemplates
             // throws. Columns are numbered from 1 in the order given.
             string[] list = value.Split('|');
 
-            bool extra2 = false;
+            bool secondRow = false;
 
             // Any "label2" entry adds a second row to the whole grid. It then makes every other
             // column span both rows so the cells stay aligned.
             foreach(string item in list)
             {
                 if(item.StartsWith("label2"))
-                    extra2 = true;
+                    secondRow = true;
             }
 
             Grid grid = new Grid();
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            if(extra2)
+            if(secondRow)
                 grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
 
@@ -179,7 +179,7 @@ public class ListViewTemplates
                     Common.SetFont(label);
                     grid.Add(label, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(label, 2);
                 }
                 else if (td[0].StartsWith("image"))
@@ -198,7 +198,7 @@ public class ListViewTemplates
                     image.SetBinding(Image.SourceProperty, "extra" + i.ToString());
                     grid.Add(image, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(image, 2);
                 } else if(td[0] == "button")
                 {
@@ -221,7 +221,7 @@ public class ListViewTemplates
 
                     grid.Add(button, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(button, 2);
 
                 }
@@ -231,7 +231,7 @@ public class ListViewTemplates
                     frame.SetBinding(DateFrame.DateValueProperty, "extra" + i.ToString());
                     grid.Add(frame, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(frame, 2);
                 } else if(td[0] == "badge")
                 {
@@ -241,7 +241,7 @@ public class ListViewTemplates
                     badge.SetBinding(Badge.TextProperty, "badge");
                     grid.Add(badge, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(badge, 2);
                 }
             }
@@ -263,18 +263,18 @@ public class ListViewTemplates
         {
             string[] list = value.Split('|');
 
-            bool extra2 = false;
+            bool secondRow = false;
 
             foreach (string item in list)
             {
                 if (item.StartsWith("label2"))
-                    extra2 = true;
+                    secondRow = true;
             }
 
             Grid grid = new Grid();
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
-            if (extra2)
+            if (secondRow)
                 grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
 
@@ -336,7 +336,7 @@ public class ListViewTemplates
                     Common.SetFont(label);
                     grid.Add(label, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(label, 2);
                 }
                 else if (td[0].StartsWith("image"))
@@ -353,7 +353,7 @@ public class ListViewTemplates
                     image.SetBinding(Image.SourceProperty, "extra" + i.ToString());
                     grid.Add(image, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(image, 2);
                 }
                 else if (td[0] == "button")
@@ -371,7 +371,7 @@ public class ListViewTemplates
 
                     grid.Add(button, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(button, 2);
 
                 }
@@ -381,7 +381,7 @@ public class ListViewTemplates
                     frame.SetBinding(DateFrame.DateValueProperty, "extra" + i.ToString());
                     grid.Add(frame, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(frame, 2);
                 }
                 else if (td[0] == "badge")
@@ -390,7 +390,7 @@ public class ListViewTemplates
                     badge.SetBinding(Badge.TextProperty, "badge");
                     grid.Add(badge, i - 1, 0);
 
-                    if (extra2)
+                    if (secondRow)
                         Microsoft.Maui.Controls.Grid.SetRowSpan(badge, 2);
                 }
             }

@@ -22,14 +22,14 @@ namespace TelroRel
             stars = new Image[sterne];
             for (int i = 0; i < sterne; i++)
             {
-                Image lbl = new Image() { WidthRequest = 25, HeightRequest = 25 };
-                lbl.GestureRecognizers.Add(new TapGestureRecognizer()
+                Image star = new Image() { WidthRequest = 25, HeightRequest = 25 };
+                star.GestureRecognizers.Add(new TapGestureRecognizer()
                 {
                     Command = ItemTappedCommand,
                     CommandParameter = i + 1
                 });
-                layout.Children.Add(lbl);
-                stars[i] = lbl;
+                layout.Children.Add(star);
+                stars[i] = star;
             }
             fillStar(value);
             Content = layout;

@@ -52,7 +52,6 @@ namespace TelroRel
                 if (keys != null && keys.ContainsKey("channel"))
                 {
                     channelName = keys["channel"];
-                    var sndHint = keys["channel"];
                 }
 
                 var name = new Java.Lang.String(channelName);
@@ -309,9 +308,9 @@ namespace TelroRel
 
         public Task<string> AuthenticateUser(string at, bool forcePass = false)
         {
-            TaskCompletionSource<string> tsc = new TaskCompletionSource<string>();
-            tsc.SetResult("?");
-            return tsc.Task;
+            TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
+            tcs.SetResult("?");
+            return tcs.Task;
         }
         #endregion
         public void CancelAllNotifications()
