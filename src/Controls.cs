@@ -1,8 +1,6 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using static Microsoft.Maui.Controls.Button;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace TelroRel
 {
@@ -96,8 +94,7 @@ namespace TelroRel
             if (setStandard)
             {
                 lbl.FontAttributes = Common.iOS ? FontAttributes.Bold : FontAttributes.None;
-                // Both ternaries give 0, so the margin is zero on every platform.
-                lbl.Margin = new Thickness(Common.iOS ? 0 : 0, Common.iOS ? 0 : 0, 0, 0);
+                lbl.Margin = new Thickness(0);
             }
             else if (ctl != null && ctl.HasConfig("margin"))
             {

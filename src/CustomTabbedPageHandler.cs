@@ -1,9 +1,7 @@
 using Google.Android.Material.BottomNavigation;
-using Microsoft.Extensions.Primitives;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Graphics.Platform;
 using Microsoft.Maui.Handlers;
-using ZXing.QrCode.Internal;
 
 namespace TelroRel;
 

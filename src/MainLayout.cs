@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection.Metadata.Ecma335;
 using Microsoft.Maui.Graphics;
 namespace TelroRel
 {
@@ -766,10 +765,9 @@ namespace TelroRel
                     }
                 });
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // Errors from permission or location requests are caught here and go no further.
-                var errm = ex.Message;
             }
         }
 
