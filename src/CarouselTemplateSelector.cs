@@ -37,28 +37,28 @@ namespace TelroRel
         protected override DataTemplate OnSelectTemplate(object item, BindableObject container)
         {
             // Items of any other type get no template.
-            var msg = item as ListItem;
+            var listItem = item as ListItem;
 
-            if (msg == null)
+            if (listItem == null)
             {
                 return null;
             }
 
             // Checked first, so an item marked IMAGE in either caption or extra2 always gets the
             // full image card, even if it also has details or an icon.
-            if (msg.caption == "IMAGE" || msg.extra2 == "IMAGE")
+            if (listItem.caption == "IMAGE" || listItem.extra2 == "IMAGE")
             {
                 return image;
             }
-            else if (msg.caption == "BILD" && !string.IsNullOrEmpty(msg.details))
+            else if (listItem.caption == "BILD" && !string.IsNullOrEmpty(listItem.details))
             {
                 return bildtext;
             }
-            else if (msg.caption == "BILD")
+            else if (listItem.caption == "BILD")
             {
                 return bild;
             }
-            else if (!string.IsNullOrEmpty(msg.icon))
+            else if (!string.IsNullOrEmpty(listItem.icon))
             {
                 return icon;
             }

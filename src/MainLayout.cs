@@ -203,21 +203,21 @@ namespace TelroRel
             }
             else
             {
-                ListItem auswahlx = null;
+                ListItem auswahl = null;
                 if (action.Contains("-"))
                 {
-                    auswahlx = new ListItem();
+                    auswahl = new ListItem();
                     // The action is split at the first '-'. For example, "news-42" opens layout
                     // "news" with a selection whose id is "42".
                     int pos = action.IndexOf("-");
-                    auswahlx.id = action.Substring(pos + 1);
+                    auswahl.id = action.Substring(pos + 1);
                     action = action.Substring(0, pos);
                 }
                 ///normal page to call
                 PageItem pi = Common.GetPage(action);
                 if (pi != null)
                 {
-                    OpenPage(pi, auswahlx);
+                    OpenPage(pi, auswahl);
                 }
                 else
                 {
